@@ -1,0 +1,14 @@
+using System.Windows.Controls;
+
+namespace ObroLio.Resources.UserControls.Theater.Views;
+
+public partial class TheaterMovieListEditView : UserControl
+{
+    /// <summary>
+    /// Code-behind holds only initialization; behavior sits in markup and view model.
+    /// </summary>
+    public TheaterMovieListEditView()
+    {
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,14 @@
+using System.Windows.Controls;
+
+namespace ObroLio.Resources.UserControls.Theater.Views;
+
+public partial class TheaterNoFilesSearchView : UserControl
+{
+    /// <summary>
+    /// Code-behind only loads the XAML; no logic lives here.
+    /// </summary>
+    public TheaterNoFilesSearchView()
+    {
+        InitializeComponent();
+    }
+}
