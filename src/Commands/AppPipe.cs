@@ -1,6 +1,7 @@
 using ObroLio.Resources.Helper;
 using ObroLio.Resources.Interface;
 using ObroLio.Resources.Models;
+using ObroLio.ViewModels;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Pipes;

@@ -72,10 +72,10 @@ internal static class DownloadQualityMatcher
         if (byLabel != null)
             return byLabel;
 
-        // The label is wrapped in a temporary item only to reuse its tier parsing; None and Auto
-        // are too vague to pick an item by.
+        // The label is wrapped in a temporary item only to reuse its tier parsing; Auto is too
+        // vague to pick an item by.
         var tier = new QualityItemModel { quality = selectedQuality }.PlaybackQualityTier;
-        if (tier == VideoQualityEnum.None || tier == VideoQualityEnum.Auto)
+        if (tier == VideoQualityEnum.Auto)
             return null;
 
         // The tier fallback never returns an original item, and returns nothing when the target

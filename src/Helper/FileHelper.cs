@@ -563,7 +563,7 @@ namespace ObroLio.Resources.Helper
         /// </summary>
         /// <param name="files"></param>
         /// <returns></returns>
-        public static Image FilesDragImageGet(List<Models.FileInfoModel> files)
+        public static Image FilesDragImageGet(this List<Models.FileInfoModel> files)
         {
             Image image = null!;
             var uri = "";

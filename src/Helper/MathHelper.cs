@@ -1,13 +1,13 @@
 namespace ObroLio.Resources.Helper;
 
-internal class MathHelper
+internal static class MathHelper
 {
     /// <summary>
     /// Reduces "a/b" with the sign on the numerator and a null denominator when it reduces to 1.
     /// Example: "6/-8" gives (-3, 4) and "4/2" gives (2, null). Throws on blank text, anything but
     /// one slash, non-integers or a zero denominator.
     /// </summary>
-    public static (int, int?) Reduce(string fraction)
+    public static (int denominator, int? numerator) Reduce(this string fraction)
     {
         if (string.IsNullOrWhiteSpace(fraction))
         {

@@ -7,6 +7,12 @@ namespace ObroLio.Resources.Helper;
 /// </summary>
 internal readonly record struct PlayerWindowCandidate(string TypeName, bool IsVisible, bool IsLoaded);
 
+internal enum PlayerWindowOpenKind
+{
+    ReuseExisting,
+    OpenNew,
+}
+
 /// <summary>
 /// ReuseIndex is -1 when Kind is OpenNew; CloseIndexes are positions in the input list.
 /// </summary>

@@ -24,7 +24,7 @@ namespace ObroLio.Resources.Helper
         /// so a T nested inside another T is not returned. Children that are not FrameworkElement,
         /// such as visuals or content elements, are skipped along with their subtrees.
         /// </summary>
-        internal static IList<T> FindChildren<T>(DependencyObject element) where T : FrameworkElement
+        internal static IList<T> FindChildren<T>(this DependencyObject element) where T : FrameworkElement
         {
             var list = new List<T>();
             int count = VisualTreeHelper.GetChildrenCount(element);
@@ -47,7 +47,7 @@ namespace ObroLio.Resources.Helper
         /// Walks up the visual parents and returns the nearest ancestor of type T. It returns null
         /// at the root, or when a parent is not a FrameworkElement.
         /// </summary>
-        internal static T FindParent<T>(DependencyObject element) where T : FrameworkElement
+        internal static T FindParent<T>(this DependencyObject element) where T : FrameworkElement
         {
             if (VisualTreeHelper.GetParent(element) is not FrameworkElement parent)
                 return default;
@@ -77,7 +77,7 @@ namespace ObroLio.Resources.Helper
             return false;
         }
 
-        internal static bool IsScrollToBottomOrHasSpace(object p)
+        internal static bool IsScrollToBottomOrHasSpace(this object p)
         {
             if (p is ScrollChangedEventArgs { OriginalSource: ScrollViewer sv } arg2)
             {
@@ -93,7 +93,7 @@ namespace ObroLio.Resources.Helper
             return false;
         }
         
-        internal static bool IsScrollNearBottomOrHasSpace(object p)
+        internal static bool IsScrollNearBottomOrHasSpace(this object p)
         {
             if (p is ScrollChangedEventArgs { OriginalSource: ScrollViewer sv } arg2)
             {
@@ -113,7 +113,7 @@ namespace ObroLio.Resources.Helper
             return false;
         }
         
-        internal static bool IsListViewHasSpace(ListView lst)
+        internal static bool IsListViewHasSpace(this ListView lst)
         {
             var scrollViewer = FindChildren<ScrollViewer>(lst).FirstOrDefault();
             if (scrollViewer != null)

@@ -1292,7 +1292,7 @@ public static class VideoQualityHelper
 
         // A decision of Reuse with an index outside the snapshot is treated as "no reusable
         // window", and the caller opens a new one.
-        if (decision.Kind != PlayerWindowOpenDecisionKind.Reuse ||
+        if (decision.Kind != PlayerWindowOpenKind.ReuseExisting ||
             decision.ReuseIndex < 0 ||
             decision.ReuseIndex >= openWindows.Count)
         {

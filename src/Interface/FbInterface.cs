@@ -7,12 +7,13 @@ using System.IO;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Security.Authentication;
-using static ObroLio.App.GlobalVariable;
 
 namespace ObroLio.Resources.Interface;
 
 public static class FbInterface
 {
+    // ServerVariable is an instance member of App.GlobalVariable, read here unqualified
+    private static ServerVariableModel ServerVariable => App.GlobalVariable.ServerVariable;
     #region 用户相关
     /// <summary>
     /// 检查账号是否可用

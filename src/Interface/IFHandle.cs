@@ -268,23 +268,23 @@ public static class IFHandle
    /// result to tell errors from data.
    /// </summary>
    public static async Task<string> ApiCertificateRequestAsync(Dictionary<string, object?> dic, string? url = null,
-      string? path = null, string name = "file", string contentType = "application/octet-stream",
-      bool allowRefresh = true)
+      string? filePath = null, string name = "file", string mediaType = "application/octet-stream",
+      bool checkToken = true)
    {
       url ??= App.GlobalVariable.Api;
       try
       {
          var request = new RestRequest { Method = Method.Post };
          // A path that does not exist is silently ignored, and the request is sent without a file.
-         var hasFile = path != null && File.Exists(path);
+         var hasFile = filePath != null && File.Exists(filePath);
          if (hasFile)
          {
             request.AlwaysMultipartFormData = true;
-            var bytes = await File.ReadAllBytesAsync(path!).ConfigureAwait(false);
-            var fileName = Path.GetFileName(path!);
-            request.AddFile(name, bytes, fileName, contentType);
+            var bytes = await File.ReadAllBytesAsync(filePath!).ConfigureAwait(false);
+            var fileName = Path.GetFileName(filePath!);
+            request.AddFile(name, bytes, fileName, mediaType);
             ApiV2Diagnostics.Write("REQ file field={0} fileName={1} size={2} contentType={3}",
-               name, fileName, bytes.Length, contentType);
+               name, fileName, bytes.Length, mediaType);
          }
 
          await Task.Run(() => ParamConfigure(dic));
@@ -313,7 +313,7 @@ public static class IFHandle
 
          if (IsMainApi(url))
          {
-            var processed = await HandleV2ResponseAsync(content, url, allowRefresh).ConfigureAwait(false);
+            var processed = await HandleV2ResponseAsync(content, url, checkToken).ConfigureAwait(false);
             LogV2Response(dic, processed);
             return processed;
          }
@@ -686,6 +686,14 @@ public static class IFHandle
          data = data
       });
    }
+}
+
+/// <summary>
+/// Extension form of IFHandle.Analyze (json.Analyze&lt;T&gt;(out msg)); the plain static stays for its using-static callers.
+/// </summary>
+public static class IFHandleExtensions
+{
+   public static T? Analyze<T>(this string strJson, out CodeMsgModel codeMsg, string name = "") => IFHandle.Analyze<T>(strJson, out codeMsg, name);
 }
 
 public class CodeMsgModel

@@ -1,4 +1,3 @@
-using ObroLio.Resources.Models.NotificationModel;
 using Prism.Mvvm;
 using static ObroLio.Resources.Models.SettingModel;
 

@@ -31,7 +31,7 @@ public class GlobalVariableModel
     public string ChannelUrl { get; set; }
     public bool IsLoaded { get; set; } //是否启动完成
 
-    public List<StartParamModel> StartEvent { get; set; }
+    public List<StartParamModel> StartEvent { get; set; } = new();
     public string RoamingPath
     {
         // Lazily built once as %AppData%\<process name>; renaming the executable moves the folder.

@@ -11,6 +11,20 @@ public class Tags
     public string vendor_id { get; set; }
 }
 
+public class StreamsItem
+{
+    public string codec_type { get; set; }
+    public Tags tags { get; set; }
+}
+
+/// <summary>
+/// tags stays untyped: the readers take it as a JObject and walk its keys.
+/// </summary>
+public class Format
+{
+    public object tags { get; set; }
+}
+
 public class Side_data_listItem
 {
     public string side_data_type { get; set; }

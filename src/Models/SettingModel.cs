@@ -1,4 +1,3 @@
-using ObroLio.Resources.Utils;
 using Prism.Mvvm;
 using System;
 using System.Collections.Generic;

@@ -2,6 +2,7 @@ using System;
 using System.Globalization;
 using ObroLio.Resources.Helper;
 using ObroLio.Resources.Langs;
+using ObroLio.ViewModels;
 using Prism.Mvvm;
 
 namespace ObroLio.Resources.Models

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using ObroLio.Resources.Interface;
-using ObroLio.Resources.Services;
 using Newtonsoft.Json.Linq;
 
 namespace ObroLio.Resources.Models {

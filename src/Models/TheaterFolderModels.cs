@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using ObroLio.Resources.Helper;
 using ObroLio.Resources.Interface;
-using ObroLio.Resources.Services;
 using Newtonsoft.Json.Linq;
 using Prism.Mvvm;
 

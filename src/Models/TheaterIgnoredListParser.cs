@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using ObroLio.Resources.Helper;
 using ObroLio.Resources.Interface;
-using ObroLio.Resources.Services;
 using Newtonsoft.Json.Linq;
 
 namespace ObroLio.Resources.Models {

@@ -124,7 +124,7 @@ public class TheaterSectionModel : BindableBase
 
     public bool IsGenreSection => SectionType == TheaterSectionType.Genre;
 
-    public bool IsCompilationSection => SectionType is TheaterSectionType.Favorite or TheaterSectionType.Collection;
+    public bool IsCompilationSection => SectionType is TheaterSectionType.Festival or TheaterSectionType.Streaming;
 
     public bool IsOfflineSection => SectionType == TheaterSectionType.Offline;
 

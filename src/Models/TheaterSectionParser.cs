@@ -350,8 +350,8 @@ public static class TheaterSectionParser
                 DurationText = TheaterMediaTextHelper.BuildDurationText(
                     media,
                     sectionType is TheaterSectionType.Recent or TheaterSectionType.WatchAgain
-                        ? TheaterCardLayout.Cover
-                        : TheaterCardLayout.Poster)
+                        ? TheaterCardLayout.RecentPlay
+                        : TheaterCardLayout.CoverOnly)
             }) ?? Enumerable.Empty<TheaterDisplayItemModel>()
         };
     }

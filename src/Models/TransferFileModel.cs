@@ -409,9 +409,9 @@ namespace ObroLio.Resources.Models
                     if (!HlsDownloadHelper.ShouldShowQualityDialog(download, choices) && HlsDownloadHelper.IsVideoFile(contextFile))
                     {
                         var quality = await VideoQualityHelper.FetchQualityListAsync(contextFile);
-                        if (quality.QualityList != null)
+                        if (quality.qualityLst != null)
                         {
-                            var fromPlayback = HlsDownloadHelper.BuildChoicesFromPlaybackList(quality.QualityList, download.file_name);
+                            var fromPlayback = HlsDownloadHelper.BuildChoicesFromPlaybackList(quality.qualityLst, download.file_name);
                             if (fromPlayback.Count > choices.Count)
                                 choices = fromPlayback;
                         }
@@ -764,11 +764,11 @@ namespace ObroLio.Resources.Models
             if (!HlsDownloadHelper.ShouldShowQualityDialog(downloadItem, choices) && HlsDownloadHelper.IsVideoFile(contextFile))
             {
                 var quality = await VideoQualityHelper.FetchQualityListAsync(contextFile);
-                if (quality.QualityList != null)
+                if (quality.qualityLst != null)
                 {
                     // Here the playback list is first merged with offline downloads, unlike the
                     // plain download path.
-                    var qualityList = VideoQualityHelper.MergeWithOfflineDownloads(quality.QualityList, contextFile);
+                    var qualityList = VideoQualityHelper.MergeWithOfflineDownloads(quality.qualityLst, contextFile);
                     var fromPlayback = HlsDownloadHelper.BuildChoicesFromPlaybackList(qualityList, downloadItem.file_name);
                     if (fromPlayback.Count > choices.Count)
                         choices = fromPlayback;

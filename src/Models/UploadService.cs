@@ -1,7 +1,6 @@
 using Downloader;
 using ObroLio.Resources.Interface;
 using ObroLio.Resources.Models;
-using ObroLio.Resources.Utilities;
 using static ObroLio.Resources.Interface.FbInterface;
 using static ObroLio.Resources.Interface.IFHandle;
 using static ObroLio.Resources.Extensions.PrismManager;

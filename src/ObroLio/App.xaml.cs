@@ -49,6 +49,7 @@ using Prism.DryIoc;
 using Prism.Ioc;
 using System.Diagnostics;
 using System.Globalization;
+using System.IO;
 using System.Net;
 using System.Runtime.InteropServices;
 using System.Text;
@@ -216,7 +217,7 @@ namespace ObroLio
             containerRegistry.RegisterDialog<PropertiesImdbBindView, PropertiesImdbBindViewModel>();
             containerRegistry.RegisterDialog<PropertiesScreenshotView, PropertiesScreenshotViewModel>();
             containerRegistry.RegisterDialog<PropertiesView, PropertiesViewModel>();
-            containerRegistry.RegisterDialog<SyncLogView, SyncLogViewModel>();
+            containerRegistry.RegisterDialog<Resources.UserControls.Dialog.Properties.Views.SyncLogView, Resources.UserControls.Dialog.Properties.ViewModels.SyncLogViewModel>();
             #endregion
 
             #region 设置

@@ -13,6 +13,21 @@ namespace Microsoft.Windows.AppNotifications
     {
         public static AppNotificationManager Default { get; } = new();
 
+        // No toast is ever shown, so none is clicked: the event is never raised.
+        public event global::Windows.Foundation.TypedEventHandler<AppNotificationManager, AppNotificationActivatedEventArgs>? NotificationInvoked
+        {
+            add { }
+            remove { }
+        }
+
+        public void Register()
+        {
+        }
+
+        public void Unregister()
+        {
+        }
+
         public void Show(AppNotification notification)
         {
         }

@@ -1,16 +1,10 @@
 using ObroLio.Resources.Commands;
 using ObroLio.Resources.Extensions;
 using ObroLio.Resources.Helper;
-using ObroLio.Resources.Helper.DataObjectUtilities;
 using ObroLio.Resources.Interface;
 using ObroLio.Resources.Langs;
 using ObroLio.Resources.Models;
-using ObroLio.Resources.Models.Base;
 using ObroLio.Resources.UserControls.Dialog.Channel.ViewModels;
-using ObroLio.Resources.UserControls.Dialog.Theater.ViewModels;
-using ObroLio.Resources.UserControls.File.Dialog.ViewModels;
-using ObroLio.Resources.UserControls.Dialog.Login.ViewModels;
-using ObroLio.Resources.UserControls.File.ViewModels;
 using ObroLio.Views;
 using Microsoft.Data.Sqlite;
 using Newtonsoft.Json;

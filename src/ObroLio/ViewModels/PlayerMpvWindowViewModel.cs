@@ -773,7 +773,7 @@ namespace ObroLio.ViewModels
                 }
 
                 if (client == null ||
-                    PlayerPlaybackEndRules.ShouldAbortInFlightPlay(playGeneration, _playGeneration, isEnd: false))
+                    PlayerPlaybackEndRules.ShouldAbortInFlightPlay(playGeneration, _playGeneration, windowClosing: false))
                 {
                     MpvPlayerDiagnostics.Write(
                         "Play aborted: client not ready. hwnd=0x{0:X} isEnd={1} gen={2}/{3}",
@@ -784,7 +784,7 @@ namespace ObroLio.ViewModels
                     // An error is reported only when the client is missing for the current play; a
                     // superseded request aborts silently.
                     if (client == null &&
-                        !PlayerPlaybackEndRules.ShouldAbortInFlightPlay(playGeneration, _playGeneration, isEnd: false))
+                        !PlayerPlaybackEndRules.ShouldAbortInFlightPlay(playGeneration, _playGeneration, windowClosing: false))
                     {
                         PublishPlayer("EncounteredError", new Dictionary<string, object> { { "EncounteredError", null } });
                     }
@@ -800,7 +800,7 @@ namespace ObroLio.ViewModels
                 {
                     // The generation is checked again on the UI thread, because a newer Play can
                     // arrive while this call is being marshalled.
-                    if (PlayerPlaybackEndRules.ShouldAbortInFlightPlay(playGeneration, _playGeneration, isEnd: false))
+                    if (PlayerPlaybackEndRules.ShouldAbortInFlightPlay(playGeneration, _playGeneration, windowClosing: false))
                     {
                         return;
                     }

@@ -4,6 +4,24 @@ using System.IO;
 
 namespace ObroLio.ViewModels;
 
+public enum ConflictReasonKind
+{
+    Unknown,
+    CloudDeletedLocalFilePresent,
+    CloudDeletedLocalDirectoryPresent,
+}
+
+public enum KeepLocalDestinationValidation
+{
+    Valid,
+    InvalidPath,
+    InsideSyncRoot,
+    SourceOutsideSyncRoot,
+    DestinationParentMissing,
+    DifferentVolume,
+    DestinationExists,
+}
+
 public static class SyncConflictDisplayRules
 {
     public const string CloudDeletedLocalDataPresentCode = "cloud_deleted_local_data_present";

@@ -15,8 +15,6 @@ using System.Text.Json.Serialization;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
-using ServerVariable = ObroLio.Resources.Models.UWPModel.ServerVariable;
-using SettingConstant = ObroLio.Resources.Models.UWPModel.SettingConstant;
 using ObroLio.Resources.Extensions;
 using DesktopBridge;
 using Prism.Commands;

@@ -26,8 +26,7 @@ using System.Runtime.InteropServices;
 using ObroLio.Resources.Commands;
 using System.Text.Json.Serialization;
 using Microsoft.Win32;
-using ObroLio.Resources.Commands.ControlCommands;
-using ObroLio.Resources.Template.Views;
+using static ObroLio.Resources.Commands.ControlCommands;
 using ObroLio.Resources.Interface;
 using System.Text.Json;
 
@@ -228,7 +227,7 @@ namespace ObroLio.Resources.UserControls.FirstLevel.ViewModels
 					else
 					{
 						_dialog.ShowDialog(PrismManager.LoadingView, new DialogParameters() {
-						{ "task", FbInterface.File_shareAsync(new [] { fileInfo.fid_original }, fileInfo.uid_original, direct: 0, cascade: 0, is_take_code: 1, is_transfer: 0, is_only_share: 1) } }, (args) =>
+						{ "task", FbInterface.File_shareAsync(new [] { fileInfo.fid_original }, fileInfo.uid_original, password: 0, expire: 0, shareType: 1, readOnly: 0, check: 1) } }, (args) =>
 						{
 							if (args.Result == ButtonResult.Yes)
 							{
@@ -623,7 +622,7 @@ namespace ObroLio.Resources.UserControls.FirstLevel.ViewModels
 					{
 						if (fileInfo.is_dir == 1)
 						{
-							_dialog.ShowDialog(PrismManager.LoadingView, new DialogParameters() { { "task", FbInterface.File_shareAsync(new[] { fileInfo.fid_original }, fileInfo.uid_original, direct: 0, cascade: 0, is_take_code: 0, is_transfer: 0, is_only_share: 1) } }, (args) =>
+							_dialog.ShowDialog(PrismManager.LoadingView, new DialogParameters() { { "task", FbInterface.File_shareAsync(new[] { fileInfo.fid_original }, fileInfo.uid_original, password: 0, expire: 0, shareType: 0, readOnly: 0, check: 1) } }, (args) =>
 							{
 								if (args.Result == ButtonResult.Yes)
 								{
@@ -855,7 +854,7 @@ namespace ObroLio.Resources.UserControls.FirstLevel.ViewModels
 								var fileIds = files.Cast<FileInfoModel>().Select(fileInfo => fileInfo.fid).ToArray();
 								/** 加载动画 */
 								_dialog.ShowDialog(PrismManager.LoadingView, new DialogParameters() {
-								{ "task", FbInterface.File_moveAsync(fileIds, toFileInfo.fid_original, fid_subscribe: files.First().fid_subscribe, files.First().uid_original, to_share_fid: toFileInfo.fid_share, to_uid: toFileInfo.uid_original)}}, (args) =>
+								{ "task", FbInterface.File_moveAsync(fileIds, toFileInfo.fid_original, from_fid: files.First().fid_subscribe, files.First().uid_original, to_fid: toFileInfo.fid_share, to_uid: toFileInfo.uid_original)}}, (args) =>
 								{
 									if (args.Result == ButtonResult.Yes)
 									{
@@ -895,7 +894,7 @@ namespace ObroLio.Resources.UserControls.FirstLevel.ViewModels
 								var fileIds = files.Cast<FileInfoModel>().Select(fileInfo => fileInfo.fid_original).ToArray();
 								/** 加载动画 */
 								_dialog.ShowDialog(PrismManager.LoadingView, new DialogParameters() {
-								{ "task", FbInterface.File_copyAsync(fileIds, toFileInfo.fid_original, files.First().fid_share, files.First().uid_original, to_share_fid: toFileInfo.fid_share, to_uid: toFileInfo.uid_original)}}, (args) =>
+								{ "task", FbInterface.File_copyAsync(fileIds, toFileInfo.fid_original, files.First().fid_share, files.First().uid_original, to_fid: toFileInfo.fid_share, to_uid: toFileInfo.uid_original)}}, (args) =>
 								{
 									if (args.Result == ButtonResult.Yes)
 									{

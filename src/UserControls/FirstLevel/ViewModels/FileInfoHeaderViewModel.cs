@@ -124,7 +124,7 @@ namespace ObroLio.Resources.UserControls.FirstLevel.ViewModels
                     // The server delete call is not awaited, so the list clears immediately
                     // whatever the result.
                     HistoryLst.Clear();
-                    FbInterface.User_search_history_deleteAsync();
+                    FbInterface.User_search_history_deleteAsync("all");
                 }
 				else if (p.Equals("GlobalSearch"))
 				{

@@ -2,7 +2,7 @@ using System.Collections.ObjectModel;
 using System.IO;
 using System.Windows.Media.Animation;
 using Downloader;
-using ObroLio.Resources.Commands.ControlCommands;
+using static ObroLio.Resources.Commands.ControlCommands;
 using ObroLio.Resources.Extensions;
 using ObroLio.Resources.Helper;
 using ObroLio.Resources.Interface;

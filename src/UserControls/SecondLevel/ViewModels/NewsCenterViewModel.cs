@@ -4,7 +4,7 @@ using Prism.Commands;
 using Prism.Mvvm;
 using Prism.Regions;
 using ObroLio.Resources.Extensions;
-using ObroLio.Resources.Commands.ControlCommands;
+using static ObroLio.Resources.Commands.ControlCommands;
 
 namespace ObroLio.Resources.UserControls.SecondLevel.ViewModels;
 

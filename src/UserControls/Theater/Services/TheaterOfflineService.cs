@@ -80,7 +80,7 @@ internal static class TheaterOfflineService
 
         // Keeps a leading Continue section first and places the offline row directly after it.
         // Otherwise the offline row goes at the top.
-        var insertIndex = sections.Count > 0 && sections[0].SectionType == TheaterSectionType.Continue ? 1 : 0;
+        var insertIndex = sections.Count > 0 && sections[0].SectionType == TheaterSectionType.Recent ? 1 : 0;
         sections.Insert(insertIndex, section);
     }
 

@@ -265,7 +265,7 @@ internal static class TheaterPlaybackHelper {
         }
 
         FileDownloadContext downloadContext = await FileParentListHelper
-            .ResolveFileDownloadContextAsync(fileInfo, includeIsUploaded: true, throwIfMissing: false)
+            .ResolveFileDownloadContextAsync(fileInfo, isTheaterDownload: true, forceParentList: false)
             .ConfigureAwait(false);
         fileInfo = downloadContext.File;
         // The download context may return a different File instance, so the caller's metadata is

@@ -51,7 +51,7 @@ internal static class TheaterFavoriteEditorSession
 
 internal static class TheaterFileDownloadState
 {
-    public static Models.DownloadModel GetActiveDownload(int fidOriginal)
+    public static DownloadModel GetActiveDownload(int fidOriginal)
     {
         // When several transfers exist for the same original fid, the last one added wins. Null
         // FileInfo entries are skipped.
@@ -79,7 +79,7 @@ internal static class TheaterFileDownloadState
     /// A Completed status is not enough on its own. The file path must be set and the file must
     /// still exist, so a deleted file counts as not downloaded.
     /// </summary>
-    public static bool IsDownloaded(Models.DownloadModel download)
+    public static bool IsDownloaded(DownloadModel download)
     {
         return download != null
                && download.Status == DownloadStatus.Completed
@@ -91,7 +91,7 @@ internal static class TheaterFileDownloadState
     /// With no transfer the button is shown. With a finished or in-progress transfer it is hidden.
     /// Otherwise it is shown only for None, Stopped or Failed.
     /// </summary>
-    public static bool ShowDownloadButton(Models.DownloadModel download)
+    public static bool ShowDownloadButton(DownloadModel download)
     {
         if (download == null)
         {

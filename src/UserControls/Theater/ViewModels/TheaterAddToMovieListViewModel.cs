@@ -154,7 +154,7 @@ namespace ObroLio.Resources.UserControls.Theater.ViewModels
                 // error shown.
                 if (args.Result != ButtonResult.Yes) return;
 
-                IFHandle.Analyze(args.Parameters.GetValue<string>("request") ?? string.Empty, out CodeMsgModel code, "");
+                IFHandle.Analyze<object>(args.Parameters.GetValue<string>("request") ?? string.Empty, out CodeMsgModel code, "");
                 if (code.code != 1)
                 {
                     ShowError(code);
@@ -205,7 +205,7 @@ namespace ObroLio.Resources.UserControls.Theater.ViewModels
             {
                 if (args.Result != ButtonResult.Yes) return;
 
-                IFHandle.Analyze(args.Parameters.GetValue<string>("request") ?? string.Empty, out CodeMsgModel code, "");
+                IFHandle.Analyze<object>(args.Parameters.GetValue<string>("request") ?? string.Empty, out CodeMsgModel code, "");
                 if (code.code != 1)
                 {
                     ShowError(code);

@@ -3,7 +3,6 @@ using ObroLio.Resources.Helper;
 using ObroLio.Resources.Interface;
 using ObroLio.Resources.Langs;
 using ObroLio.Resources.Models;
-using ObroLio.Resources.ViewModels.Dialogs;
 using Newtonsoft.Json.Linq;
 using Prism.Commands;
 using Prism.Events;
@@ -638,7 +637,7 @@ abstract class TheaterDetailViewModelBase : BindableBase, INavigationAware
             else
                 json = await FbInterface.Movie_movie_collectAsync(Media.imdb_id);
 
-            IFHandle.Analyze(json, out CodeMsgModel codeMsg, "");
+            IFHandle.Analyze<object>(json, out CodeMsgModel codeMsg, "");
             if (codeMsg.code != 1)
             {
                 _dialog.ShowDialog(PrismManager.TooltipView, new DialogParameters
@@ -1277,7 +1276,7 @@ abstract class TheaterDetailViewModelBase : BindableBase, INavigationAware
                                        }
 
                                    var request = args.Parameters.GetValue<string>("request") ?? string.Empty;
-                                   IFHandle.Analyze(request, out CodeMsgModel codeMsg, "");
+                                   IFHandle.Analyze<object>(request, out CodeMsgModel codeMsg, "");
                                    if (codeMsg.code != 1)
                                        {
                                        _dialog.ShowDialog(PrismManager.TooltipView, new DialogParameters
@@ -1318,7 +1317,7 @@ abstract class TheaterDetailViewModelBase : BindableBase, INavigationAware
                                        return;
 
                                    var json = args.Parameters.GetValue<string>("request") ?? string.Empty;
-                                   IFHandle.Analyze(json, out CodeMsgModel codeMsg, "");
+                                   IFHandle.Analyze<object>(json, out CodeMsgModel codeMsg, "");
                                    // code -1 from the share call is shown as "no files to share"
                                    // instead of the server message.
                                    if (codeMsg.code == -1)
@@ -1378,7 +1377,7 @@ abstract class TheaterDetailViewModelBase : BindableBase, INavigationAware
                                            return;
 
                                        var request = args.Parameters.GetValue<string>("request") ?? string.Empty;
-                                       IFHandle.Analyze(request, out CodeMsgModel codeMsg, "");
+                                       IFHandle.Analyze<object>(request, out CodeMsgModel codeMsg, "");
                                        if (codeMsg.code != 1)
                                            {
                                            _dialog.ShowDialog(PrismManager.TooltipView, new DialogParameters
@@ -1408,7 +1407,7 @@ abstract class TheaterDetailViewModelBase : BindableBase, INavigationAware
                                            return;
 
                                        var request = args.Parameters.GetValue<string>("request") ?? string.Empty;
-                                       IFHandle.Analyze(request, out CodeMsgModel codeMsg, "");
+                                       IFHandle.Analyze<object>(request, out CodeMsgModel codeMsg, "");
                                        if (codeMsg.code != 1)
                                            {
                                            _dialog.ShowDialog(PrismManager.TooltipView, new DialogParameters

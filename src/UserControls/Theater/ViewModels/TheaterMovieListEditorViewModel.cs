@@ -284,7 +284,7 @@ namespace ObroLio.Resources.UserControls.Theater.ViewModels
             // A null Media counts as a movie, because only an explicit IsMovie == false yields
             // false.
             var isMovie = item.Media?.IsMovie != false;
-            TheaterDisplayItemBuilder.ApplyGridLayout(item, logoTitleOnBottom: !isMovie);
+            TheaterDisplayItemBuilder.ApplyGridLayout(item, isTvShow: !isMovie);
 
             return TheaterDisplayItemBuilder.ApplyMovieListDetailLayout(item, isMovie);
         }

@@ -143,7 +143,7 @@ namespace ObroLio.Resources.UserControls.Theater.ViewModels
             // The false argument is keepSubscriberReferenceAlive, so the aggregator holds only a
             // weak reference to this handler.
             _favoritesChangedToken = _eventAggregator.GetEvent<MessageSentEvent>().Subscribe(
-                _ => _ = RefreshFavoriteEntryAsync(),
+                msg => _ = RefreshFavoriteEntryAsync(),
                 ThreadOption.UIThread,
                 false,
                 msg => msg.Key == PrismManager.TheaterFavoriteEditorViewModel &&

@@ -222,22 +222,22 @@ internal sealed class TheaterMovieListRecommendViewModel : BindableBase, INaviga
         {
             case TheaterSectionType.Genre:
                 TheaterMovieListNavigationHelper.NavigateToMediaListSection(
-                    _regionManager, _eventAggregator, section, useGenreTitle: true);
+                    _regionManager, _eventAggregator, section, useHomePlaylist: true);
                 break;
-            case TheaterSectionType.Cinema:
+            case TheaterSectionType.Festival:
             case TheaterSectionType.Streaming:
                 TheaterMovieListNavigationHelper.NavigateToCompilationList(
                     _regionManager, _eventAggregator, section);
                 break;
             default:
                 TheaterMovieListNavigationHelper.NavigateToMediaListSection(
-                    _regionManager, _eventAggregator, section, useGenreTitle: true);
+                    _regionManager, _eventAggregator, section, useHomePlaylist: true);
                 break;
         }
     }
 
     /// <summary>
-    /// A compilation is looked up in the loaded Cinema or Streaming sections by id, and Streaming
+    /// A compilation is looked up in the loaded Festival or Streaming sections by id, and Streaming
     /// is used when it is in neither.
     /// </summary>
     private TheaterSectionType ResolveCompilationSectionType(TheaterDisplayItemModel item)
@@ -247,7 +247,7 @@ internal sealed class TheaterMovieListRecommendViewModel : BindableBase, INaviga
 
         foreach (var section in Sections)
         {
-            if (section.SectionType is not (TheaterSectionType.Cinema or TheaterSectionType.Streaming))
+            if (section.SectionType is not (TheaterSectionType.Festival or TheaterSectionType.Streaming))
                 continue;
             if (section.Items.Any(x => x.Compilation?.id == item.Compilation.id))
                 return section.SectionType;

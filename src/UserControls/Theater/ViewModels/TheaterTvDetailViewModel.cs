@@ -558,7 +558,7 @@ internal sealed class TheaterTvDetailViewModel : TheaterDetailViewModelBase
 
     private static int ResolveEpisodeYear(Episode_listItem? episode)
     {
-        return TheaterSeasonSelectionRules.ResolveReleaseYear(episode?.release_time, episode?.release_date);
+        return TheaterSeasonSelectionRules.ResolveReleaseYear(episode?.release_time ?? 0, episode?.release_date);
     }
 
     protected override void NotifyAllPropertiesChanged()

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Windows;
-using ObroLio.Resources.Constants;
 using ObroLio.Resources.Helper;
 using Prism.Mvvm;
 

@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
 using Downloader;
-using ObroLio.Resources.Constants;
 using ObroLio.Resources.Extensions;
 using ObroLio.Resources.Helper;
 using ObroLio.Resources.Interface;
@@ -337,7 +336,7 @@ namespace ObroLio.Resources.UserControls.VlcPlayer.ViewModels
 
                             // Only locally sourced subtitles send a delete request. The request is
                             // fire-and-forget, and its result or failure is not observed.
-                            if (item.Type == SubtitleType.Local)
+                            if (item.Type == SubtitleType.LocalSubtitle)
                             {
                                 _ = FbInterface.User_subtitle_selectAsync(item.sid, FileInfo.oss_fid, "delete");
                             }

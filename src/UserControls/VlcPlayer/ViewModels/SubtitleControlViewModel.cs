@@ -4,7 +4,6 @@ using System.ComponentModel;
 using System.Windows;
 using System.Windows.Input;
 using Downloader;
-using ObroLio.Resources.Constants;
 using ObroLio.Resources.Extensions;
 using ObroLio.Resources.Helper;
 using LibVLCSharp.Shared;

@@ -12,9 +12,7 @@ using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
 using System.Windows.Controls;
-using static App.GlobalVariable;
 using static ObroLio.Resources.Extensions.PrismManager;
-using static ObroLio.Resources.Helper.MananConsole;
 using static ObroLio.Resources.Interface.IFHandle;
 using static System.Net.Mime.MediaTypeNames;
 
@@ -22,6 +20,8 @@ namespace ObroLio.Resources.UserControls.VlcPlayer.ViewModels
 {
     internal class SubtitleTranslateViewModel : BindableBase
     {
+        // SettingConstant is an instance member of App.GlobalVariable, read here unqualified
+        private static SettingModel SettingConstant => App.GlobalVariable.SettingConstant;
         public SubtitlePropertyModel SubtitleProperty { get; set; }
 
         public SubtitleItemModel SubtitleItemTemp { get; set; }
@@ -95,7 +95,7 @@ namespace ObroLio.Resources.UserControls.VlcPlayer.ViewModels
                 // a finished translation, if there is one with lines, and then switches back.
                 if (p.Equals("Return"))
                 {
-                    _eventAggregator.GetEvent<MessageSentEvent>().Publish(new KeyDictionary(SubtitleContentViewModel, new()
+                    _eventAggregator.GetEvent<MessageSentEvent>().Publish(new KeyDictionary(ObroLio.Resources.Extensions.PrismManager.SubtitleContentViewModel, new()
                     {
                         {"SubtitleSwitch", SubtitleControlView }
                     }));
@@ -109,7 +109,7 @@ namespace ObroLio.Resources.UserControls.VlcPlayer.ViewModels
                             ConfirmTranslatedSubtitle();
                         }
                     }
-                    _eventAggregator.GetEvent<MessageSentEvent>().Publish(new KeyDictionary(SubtitleContentViewModel, new()
+                    _eventAggregator.GetEvent<MessageSentEvent>().Publish(new KeyDictionary(ObroLio.Resources.Extensions.PrismManager.SubtitleContentViewModel, new()
                     {
                         {"SubtitleSwitch", SubtitleControlView }
                     }));
@@ -282,13 +282,13 @@ namespace ObroLio.Resources.UserControls.VlcPlayer.ViewModels
                 SubtitleProperty.ContentText = _translatedText;
                 SubtitleProperty.Content = Content;
             }
-            _eventAggregator.GetEvent<MessageSentEvent>().Publish(new KeyDictionary(SubtitleContentViewModel, new()
+            _eventAggregator.GetEvent<MessageSentEvent>().Publish(new KeyDictionary(ObroLio.Resources.Extensions.PrismManager.SubtitleContentViewModel, new()
             {
                 { "Item", SubtitleItemTemp },
                 { "ContentText", _translatedText },
                 { "Content", Content },
             }));
-            _eventAggregator.GetEvent<MessageSentEvent>().Publish(new KeyDictionary(VideoSubtitleLstViewModel, new()
+            _eventAggregator.GetEvent<MessageSentEvent>().Publish(new KeyDictionary(ObroLio.Resources.Extensions.PrismManager.VideoSubtitleLstViewModel, new()
             {
                 { "TranslatedSubtitle", SubtitleItemTemp },
             }));

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using ObroLio.Resources.Extensions;
 using ObroLio.Resources.Helper;
-using ObroLio.Resources.Languages;
 using ObroLio.Resources.Models;
 using Prism.Commands;
 using Prism.Events;

@@ -565,7 +565,7 @@ public partial class PlayerView
         // A null list is normalised to empty before preparation, so the view model never receives
         // a null list.
         qualityLst.list ??= new List<QualityItemModel>();
-        VideoQualityHelper.PrepareQualityListForDisplay(qualityLst, preferredAttribute: null);
+        VideoQualityHelper.PrepareQualityListForDisplay(qualityLst);
 
         // An existing view is reused and only its data is swapped, which keeps the view and its
         // view model alive across refreshes.

@@ -1,10 +1,11 @@
 using ObroLio.Resources.Models;
 using ObroLio.Resources.Extensions;
 using ObroLio.Resources.Helper;
-using ObroLio.Resources.Services;
 using ObroLio.Resources.UserControls.Dialog.AudioPlayer.Views;
 using Newtonsoft.Json;
-using MenuModel = ObroLio.Resources.Models.MenuModel;
+using Prism.Events;
+using Prism.Mvvm;
+using Prism.Services.Dialogs;
 using PlayerAudioModel = ObroLio.Resources.Models.PlayerAudioModel;
 
 namespace ObroLio.Resources.UserControls.Dialog.AudioPlayer.ViewModels;

@@ -13,7 +13,7 @@ using ObroLio.Resources.Langs;
 using System.Windows.Input;
 using WinRT;
 using MouseEventArgs = System.Windows.Input.MouseEventArgs;
-using PenEventArgs = System.Windows.Input.PenEventArgs;
+using Prism.Events;
 using Window = System.Windows.Window;
 
 namespace ObroLio.Resources.UserControls.Dialog.AudioPlayer.Views;

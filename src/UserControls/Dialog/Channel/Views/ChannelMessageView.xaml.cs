@@ -1,7 +1,6 @@
 using ObroLio.Resources.Extensions;
 using ObroLio.Resources.Helper;
 using ObroLio.Resources.Models;
-using ObroLio.Resources.Tool.ChannelHelper;
 using ObroLio.Resources.UserControls.Dialog.Channel.ViewModels;
 using Prism.Events;
 using Prism.Services.Dialogs;

@@ -266,7 +266,7 @@ namespace ObroLio.Resources.UserControls.Dialog.Download.ViewModels
             var localPath = DownloadSubtitleHelper.BuildSubtitleFilePath(_download, item.Source);
             var previewItem = new SubtitleItemModel
             {
-                Type = File.Exists(localPath) ? SubtitleType.local : SubtitleType.srt,
+                Type = File.Exists(localPath) ? SubtitleType.LocalSubtitle : SubtitleType.Subtitle,
                 sid = item.Source.sid,
                 name = item.DisplayName,
                 lang = item.Source.lang,

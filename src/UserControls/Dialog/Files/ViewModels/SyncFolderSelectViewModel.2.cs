@@ -5,7 +5,6 @@ using ObroLio.Resources.Helper;
 using ObroLio.Resources.Interface;
 using ObroLio.Resources.Langs;
 using ObroLio.Resources.Models;
-using ObroLio.Resources.Tool;
 using Newtonsoft.Json;
 using Prism.Commands;
 using Prism.Events;

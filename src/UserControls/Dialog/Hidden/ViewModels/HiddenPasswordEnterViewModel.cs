@@ -34,7 +34,7 @@ class HiddenPasswordEnterViewModel : BindableBase, INavigationAware, IRegionMemb
                     if (args.Result == ButtonResult.OK)
                     {
                         string result = args.Parameters.GetValue<string>("request");
-                        string? Content = IFHandle.Analyze<CodeMsgModel>(result, out CodeMsgModel codeMsgModel);
+                        string? Content = IFHandle.Analyze<string>(result, out CodeMsgModel codeMsgModel);
                         if (codeMsgModel.code == 1)
                         {
                             //验证成功

@@ -32,7 +32,7 @@ class HiddenPasswordSetViewModel : BindableBase, INavigationAware, IRegionMember
                     if (args.Result == ButtonResult.OK)
                     {
                         string result = args.Parameters.GetValue<string>("request");
-                        string? Content = IFHandle.Analyze<CodeMsgModel>(result, out CodeMsgModel codeMsgModel);
+                        string? Content = IFHandle.Analyze<string>(result, out CodeMsgModel codeMsgModel);
                         if(codeMsgModel.code == 1)
                         {
                             // The navigation message goes out before the global flags are updated.

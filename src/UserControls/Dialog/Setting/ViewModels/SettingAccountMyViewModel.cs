@@ -51,7 +51,7 @@ namespace ObroLio.Resources.UserControls.Dialog.Setting.ViewModels
                             {
                                 // The continuation runs on a pool thread; the avatar is set only
                                 // when the reply parses and the user is known.
-                                var model = Interface.IFHandle.Analyze<UserInfoModel>(t.Result, out _);
+                                var model = Interface.IFHandle.Analyze<UserInfoModel>(t.Result, out var _);
                                 if (model is not null && UserInfo is not null)
                                 {
                                     UserInfo.avatar = model.avatar;

@@ -2,6 +2,7 @@ using ObroLio.Resources.Commands;
 using ObroLio.Resources.Extensions;
 using ObroLio.Resources.Helper;
 using ObroLio.Resources.Models;
+using ObroLio.ViewModels;
 using Prism.Commands;
 using Prism.Events;
 using Prism.Mvvm;

@@ -12,6 +12,7 @@ using ObroLio.Resources.Helper;
 using ObroLio.Resources.Interface;
 using ObroLio.Resources.Langs;
 using ObroLio.Resources.Models;
+using ObroLio.ViewModels;
 using Prism.Commands;
 using Prism.Events;
 using Prism.Mvvm;

@@ -1,6 +1,5 @@
 using ObroLio.Resources.Commands;
 using ObroLio.Resources.Extensions;
-using ObroLio.Resources.Extensions.XTabControl;
 using ObroLio.Resources.Helper;
 using ObroLio.Resources.Interface;
 using ObroLio.Resources.Models;

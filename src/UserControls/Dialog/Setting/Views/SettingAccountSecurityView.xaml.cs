@@ -1,6 +1,7 @@
 using ObroLio.Resources.Extensions;
 using ObroLio.Resources.Interface;
 using ObroLio.Resources.Helper;
+using System.Windows.Controls;
 
 namespace ObroLio.Resources.UserControls.Dialog.Setting.Views;
 

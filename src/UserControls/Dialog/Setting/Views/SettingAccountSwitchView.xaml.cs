@@ -1,3 +1,5 @@
+using System.Windows.Controls;
+
 namespace ObroLio.Resources.UserControls.Dialog.Setting.Views;
 
 /// <summary>

@@ -1,4 +1,3 @@
-using ObroLio.Resources.CustomControl;
 using ObroLio.Resources.Extensions;
 using ObroLio.Resources.Helper;
 using ObroLio.Resources.Interface;

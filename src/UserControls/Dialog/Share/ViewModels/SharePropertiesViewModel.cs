@@ -9,6 +9,8 @@ using Prism.Regions;
 using Prism.Services.Dialogs;
 using System;
 using System.Linq;
+using System.Windows;
+using System.Windows.Controls;
 
 namespace ObroLio.Resources.UserControls.Dialog.Share.ViewModels;
 
@@ -112,7 +114,7 @@ internal class SharePropertiesViewModel : BindableBase, INavigationAware, IRegio
 				// loading dialog and not the plain access update.
 				if (item.read_only == 2)
 				{
-					_dialog.ShowDialog(PrismManager.LoadingView, new() { { "task", FbInterface.User_share_file_transferAsync(FileInfo.fid, item.uid_org) } },
+					_dialog.ShowDialog(PrismManager.LoadingView, new DialogParameters { { "task", FbInterface.User_share_file_transferAsync(FileInfo.fid, item.uid_org) } },
 					args =>
 					{
 						if (args.Result == ButtonResult.Yes)

@@ -30,7 +30,7 @@ internal class ShareRemoveViewModel : BindableBase, INavigationAware, IRegionMem
 		{
 			// The command parameter is a bool mapped to 1 or 0 for the delete call; a non-bool
 			// parameter throws on the cast.
-			_dialog.ShowDialog(PrismManager.LoadingView, new() { { "task", FbInterface.User_share_file_deleteAsync((bool)p ? 1 : 0, FileInfo.fid) } },
+			_dialog.ShowDialog(PrismManager.LoadingView, new DialogParameters { { "task", FbInterface.User_share_file_deleteAsync((bool)p ? 1 : 0, FileInfo.fid) } },
 			args =>
 			{
 				if (args.Result == ButtonResult.Yes)

@@ -9,7 +9,7 @@ using Prism.Events;
 using Prism.Mvvm;
 using Prism.Regions;
 using Prism.Services.Dialogs;
-using LoginView = ObroLio.Resources.UserControls.Dialog.Login.Views.LoginView;
+using LoginView = ObroLio.Resources.UserControls.Dialog.Views.LoginView;
 
 namespace ObroLio.Resources.UserControls.Dialog.Transfer.ViewModels;
 

@@ -1,11 +1,10 @@
 using Downloader;
-using ObroLio.Resources.Commands.ControlCommands;
+using static ObroLio.Resources.Commands.ControlCommands;
 using ObroLio.Resources.Extensions;
 using ObroLio.Resources.Helper;
 using ObroLio.Resources.Interface;
 using ObroLio.Resources.Langs;
 using ObroLio.Resources.Models;
-using ObroLio.Resources.UserControls.FirstLevel.AudioController.ViewModels;
 using Newtonsoft.Json;
 using Prism.Commands;
 using Prism.Events;
@@ -504,7 +503,7 @@ namespace ObroLio.Resources.UserControls.FirstLevel.FileInfoDirectory.ViewModels
 
                     FbInterface.User_share_listAsync(1, ++LoadingShare.IndexPage, LoadingShare.Pagelimit).ContinueWith(t =>
                     {
-                        var file = IFHandle.Analyze<FileInfoModel>(t.Result);
+                        var file = IFHandle.Analyze<FileInfoModel>(t.Result, out _);
 
                         if (file != null)
                         {
@@ -1348,7 +1347,7 @@ namespace ObroLio.Resources.UserControls.FirstLevel.FileInfoDirectory.ViewModels
                 LoadingSubscribe = new LoadingMoreModel();
 
                 string lastTime = FileListDatabase.GetItem(FileInfo.file_name ?? "");
-                var lastFile = IFHandle.Analyze<FileInfoModel>(lastTime);
+                var lastFile = IFHandle.Analyze<FileInfoModel>(lastTime, out _);
                 if (lastFile != null)
                 {
                     // The cached list is shown at once. IsLoadingCache blocks paging until the
@@ -1372,7 +1371,7 @@ namespace ObroLio.Resources.UserControls.FirstLevel.FileInfoDirectory.ViewModels
 
                     if (!resultTime.Equals(cacheTime))
                     {
-                        var file = IFHandle.Analyze<FileInfoModel>(t.Result);
+                        var file = IFHandle.Analyze<FileInfoModel>(t.Result, out _);
 
                         if (file != null)
                         {
@@ -1402,7 +1401,7 @@ namespace ObroLio.Resources.UserControls.FirstLevel.FileInfoDirectory.ViewModels
                 // state are kept.
                 FbInterface.User_share_listAsync(1, 1, LoadingShare.Pagelimit).ContinueWith(t =>
                 {
-                    var file = IFHandle.Analyze<FileInfoModel>(t.Result);
+                    var file = IFHandle.Analyze<FileInfoModel>(t.Result, out _);
 
                     if (file != null)
                     {

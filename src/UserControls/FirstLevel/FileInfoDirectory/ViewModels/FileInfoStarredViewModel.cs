@@ -1,11 +1,10 @@
 using Downloader;
-using ObroLio.Resources.Commands.ControlCommands;
+using static ObroLio.Resources.Commands.ControlCommands;
 using ObroLio.Resources.Extensions;
 using ObroLio.Resources.Helper;
 using ObroLio.Resources.Interface;
 using ObroLio.Resources.Langs;
 using ObroLio.Resources.Models;
-using ObroLio.Resources.UserControls.FirstLevel.FileDirectory.Views.MainContents;
 using Newtonsoft.Json;
 using Prism.Commands;
 using Prism.Events;
@@ -130,7 +129,7 @@ namespace ObroLio.Resources.UserControls.FirstLevel.FileInfoDirectory.ViewModels
                             // types, first ask whether to download them for offline viewing.
                             if (fileInfo.file_size < 10485760 && (fileInfo.Extension == FileExtension.Txt || fileInfo.Extension == FileExtension.Word || fileInfo.Extension == FileExtension.Excel || fileInfo.Extension == FileExtension.PPT || fileInfo.Extension == FileExtension.Pdf))
                             {
-                                App.GlobalVariable.TransferFile.DownLoadFiles(new List<FileInfoModel>() { fileInfo }, isOpen: true);
+                                App.GlobalVariable.TransferFile.DownLoadFiles(new List<FileInfoModel>() { fileInfo }, isPreview: true);
                             }
                             else
                             {
@@ -294,7 +293,7 @@ namespace ObroLio.Resources.UserControls.FirstLevel.FileInfoDirectory.ViewModels
                             // The page index is pre-incremented so that each scroll request asks
                             // for the next page. With Pagelimit 50 and IndexPage 1, the next
                             // request asks for page 2, which holds items 51 to 100.
-                            FbInterface.File_collect_listAsync(++Loading.IndexPage, Loading.Pagelimit, order_by: "custom").ContinueWith(t =>
+                            FbInterface.File_collect_listAsync(++Loading.IndexPage, Loading.Pagelimit, order: "custom").ContinueWith(t =>
                             {
                                 // Results are also skipped while a full load is running, because
                                 // that load will replace Files anyway.
@@ -434,7 +433,7 @@ namespace ObroLio.Resources.UserControls.FirstLevel.FileInfoDirectory.ViewModels
                     // for page 1. IsLoading makes any scroll page that is still in flight discard
                     // its result.
                     Loading = new LoadingMoreModel() { IsLoading = true };
-                    FbInterface.File_collect_listAsync(++Loading.IndexPage, Loading.Pagelimit, order_by: "custom").ContinueWith(t =>
+                    FbInterface.File_collect_listAsync(++Loading.IndexPage, Loading.Pagelimit, order: "custom").ContinueWith(t =>
                     {
                         var fileInfoML = IFHandle.Analyze<FileInfoModel>(t.Result, out var cmm);
                         if (fileInfoML != null)
@@ -565,7 +564,7 @@ namespace ObroLio.Resources.UserControls.FirstLevel.FileInfoDirectory.ViewModels
                         }
                         else
                         {
-                            _dialog.ShowDialog(PrismManager.LoadingView, new DialogParameters { { "task", FbInterface.File_collect_cancelAsync([fileInfo.fid]) } }, args =>
+                            _dialog.ShowDialog(PrismManager.LoadingView, new DialogParameters { { "task", FbInterface.File_collect_cancelAsync(new[] { fileInfo.fid }) } }, args =>
                             {
                                 if (args.Result == ButtonResult.Yes)
                                 {
@@ -601,7 +600,7 @@ namespace ObroLio.Resources.UserControls.FirstLevel.FileInfoDirectory.ViewModels
                         // The action flips the watched state. A missing or unfinished progress
                         // sends 1, and a finished one sends 0.
                         var num = fileInfo.video_progress?.over != 1 ? 1 : 0;
-                        _dialog.ShowDialog(PrismManager.LoadingView, new DialogParameters { { "task", FbInterface.Video_overAsync([fileInfo.fid_original], num) } }, args =>
+                        _dialog.ShowDialog(PrismManager.LoadingView, new DialogParameters { { "task", FbInterface.Video_overAsync(new[] { fileInfo.fid_original }, num) } }, args =>
                         {
                             if (args.Result == ButtonResult.Yes)
                             {
@@ -997,7 +996,7 @@ namespace ObroLio.Resources.UserControls.FirstLevel.FileInfoDirectory.ViewModels
                 {
                     Loading.IsLoading = true;
                 }
-                FbInterface.File_collect_listAsync(++Loading.IndexPage, Loading.Pagelimit, order_by: "custom").ContinueWith(t =>
+                FbInterface.File_collect_listAsync(++Loading.IndexPage, Loading.Pagelimit, order: "custom").ContinueWith(t =>
                 {
                     // The file_list parts of the network and cached responses are compared as
                     // text. The list is rebuilt and re-cached only when they differ, so an
@@ -1034,7 +1033,7 @@ namespace ObroLio.Resources.UserControls.FirstLevel.FileInfoDirectory.ViewModels
             {
                 // Page 1 is asked for directly instead of by incrementing, so returning to this
                 // view does not advance the scroll index.
-                FbInterface.File_collect_listAsync(1, Loading.Pagelimit, order_by: "custom").ContinueWith(t =>
+                FbInterface.File_collect_listAsync(1, Loading.Pagelimit, order: "custom").ContinueWith(t =>
                 {
                     var fileInfoML = IFHandle.Analyze<FileInfoModel>(t.Result, out var cmm);
                     if (fileInfoML != null)
