@@ -25,7 +25,7 @@ public class GlobalVariableModel
     public int UploadReplaceState { get; set; } //上传文件替换状态
     public int TransferUploadState { get; set; } //文件转移上传进度 1-取消
     public int RegionCount { get; set; } //播放器层数
-    public bool NeedPassword { get; set; }//需要密码
+    public bool NeedPassword { get; set; } = true;//需要密码
     public bool IsDropCollect { get; set; } //拖拽收藏
 
     public string ChannelUrl { get; set; }

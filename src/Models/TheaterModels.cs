@@ -120,7 +120,7 @@ public class TheaterSectionModel : BindableBase
     /// </summary>
     public bool ShowMore => total > 0;
 
-    public bool IsRecentSection => SectionType is TheaterSectionType.General or TheaterSectionType.WatchAgain;
+    public bool IsRecentSection => SectionType is TheaterSectionType.Recent or TheaterSectionType.WatchAgain;
 
     public bool IsGenreSection => SectionType == TheaterSectionType.Genre;
 
@@ -382,7 +382,7 @@ internal static class TheaterDisplayItemBuilder
 
         // Matches TheaterSectionModel.IsRecentSection, but list screens use a fixed width of 200:
         // 200 / (16 / 9) = 112.5, which Math.Round takes to 112, giving a height of 164.
-        if (sectionType is TheaterSectionType.General or TheaterSectionType.WatchAgain)
+        if (sectionType is TheaterSectionType.Recent or TheaterSectionType.WatchAgain)
         {
             item.CardLayout = TheaterCardLayout.RecentPlay;
             item.ItemWidth = 200;

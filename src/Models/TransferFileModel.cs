@@ -208,9 +208,9 @@ namespace ObroLio.Resources.Models
 
                     Download_DownloadStatusChanged();
 
-                    // The event name is the current content view's URI plus "Model", so the
-                    // message reaches whichever view is on screen.
-                    var eventName = $"{_regionManager.Regions[PrismManager.FileInfoContentViewRegionName].NavigationService.Journal.CurrentEntry.Uri}Model";
+                    // The event name is the current content view's URI plus "ViewModel" (the
+                    // PrismManager key form), so the message reaches whichever view is on screen.
+                    var eventName = $"{_regionManager.Regions[PrismManager.FileInfoContentViewRegionName].NavigationService.Journal.CurrentEntry.Uri}ViewModel";
 
                     _eventAggregator.GetEvent<MessageSentEvent>().Publish(new KeyDictionary(eventName, new()
                     {
@@ -702,7 +702,7 @@ namespace ObroLio.Resources.Models
 
                 if (e == DownloadStatus.Stopped || e == DownloadStatus.Completed)
                 {
-                    var eventName = $"{_regionManager.Regions[PrismManager.FileInfoContentViewRegionName].NavigationService.Journal.CurrentEntry.Uri}Model";
+                    var eventName = $"{_regionManager.Regions[PrismManager.FileInfoContentViewRegionName].NavigationService.Journal.CurrentEntry.Uri}ViewModel";
 
                     _eventAggregator.GetEvent<MessageSentEvent>().Publish(new KeyDictionary(eventName, new()
                     {

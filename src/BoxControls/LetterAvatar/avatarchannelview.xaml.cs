@@ -43,7 +43,10 @@ public partial class AvatarChannelView : UserControl
 
     private void BtnChannel_Click(object sender, RoutedEventArgs e)
     {
-        ControlCommands.ProcessStartCommand!.Execute($"https://www.obrolio.com/channel/{Detail?.uid}");
+        if (Application.Current.MainWindow is FebMainWindow window && window.DataContext is FebMainWindowViewModel model)
+            model.DialogWindowOpen(PrismManager.ChannelArticleListView, new DialogParameters {
+                { "value", Detail?.uid }
+            });
     }
 
     private void BtnMessage_Click(object sender, RoutedEventArgs e)
@@ -90,7 +93,10 @@ public partial class AvatarChannelView : UserControl
 
     private void BorderArticle_MouseLeftButtonDown(object sender, System.Windows.Input.MouseButtonEventArgs e)
     {
-        if (sender is Border border && border.DataContext is ArticleModel model)
-            ControlCommands.ProcessStartCommand!.Execute($"https://www.obrolio.com/channel/article/{model.id}");
+        if (sender is Border border && border.DataContext is ArticleModel article && Application.Current.MainWindow is FebMainWindow window && window.DataContext is FebMainWindowViewModel model)
+            model.DialogWindowOpen(PrismManager.ChannelArticleDetailView, new DialogParameters {
+                { "value", article },
+                { "User", Detail?.channel_user }
+            });
     }
 }

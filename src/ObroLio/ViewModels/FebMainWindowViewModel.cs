@@ -101,6 +101,11 @@ namespace ObroLio.ViewModels
                                     App.GlobalVariable.UserInfo.region.Equals("china");
                                 App.GlobalVariable.IsTest =
                                     App.GlobalVariable.UserInfo.region.Equals("snowtop");
+                                App.GlobalVariable.SettingConstant.Sync_uid = App.GlobalVariable.UserInfo.uid_v2;
+                                App.GlobalVariable.SettingConstant.Sync_uid_org = App.GlobalVariable.UserInfo.uid_org.ToString();
+                                IsVip = App.GlobalVariable.UserInfo.is_vip == 1;
+                                IsSyncStop = App.GlobalVariable.SettingConstant.IsSyncStop;
+                                IsSyncStart = !IsSyncStop;
                                 UserInfoDatabase.SetItem("UserInfo",
                                     ObroLio.Resources.Interface.IFHandle.Standard(App.GlobalVariable.UserInfo));
                                 AppPipe.EnsureCloudForCurrentAccount();
@@ -639,7 +644,7 @@ namespace ObroLio.ViewModels
                 x => x.First(), x => x.Last());
             if (param.Contains("//share/?"))
             {
-                if (param.Contains("pandadisk://") != App.GlobalVariable.IsTest)
+                if (param.Contains("rallatec://") != App.GlobalVariable.IsTest)
                 {
                     _dialog.ShowDialog(PrismManager.TooltipView, new DialogParameters
                     {

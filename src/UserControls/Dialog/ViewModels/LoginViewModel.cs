@@ -8,6 +8,7 @@ using Prism.Mvvm;
 using Prism.Services.Dialogs;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Net.Http;
 using System.Windows;
@@ -91,6 +92,24 @@ namespace ObroLio.Resources.UserControls.Dialog.ViewModels
         public event Action<IDialogResult> RequestClose;
         private readonly IDialogService _dialog;
         private readonly IEventAggregator _eventAggregator;
+        public LoginViewModel(IDialogService dialog, IEventAggregator eventAggregator)
+        {
+            _dialog = dialog;
+            _eventAggregator = eventAggregator;
+            StateChangedCommand = new DelegateCommand<object>(StateChanged);
+            CountrySelectCommand = new DelegateCommand<object>(CountrySelect);
+            RegionTextChangedCommand = new DelegateCommand<object>(RegionTextChanged);
+            // Without a parameter LoginCommand starts the Google browser flow.
+            GoogleLoginCommand = new DelegateCommand<object>(Login);
+            LoginCommand = new DelegateCommand<object>(Login);
+            // One entry per country or region .NET knows. ChineseName takes the display name, which
+            // is in the UI language only where the system supplies names in it.
+            CultureList = CultureInfo.GetCultures(CultureTypes.SpecificCultures)
+                .Select(culture => new RegionInfo(culture.Name)).DistinctBy(region => region.Name)
+                .Where(region => region.Name.All(char.IsLetter)).OrderBy(region => region.EnglishName)
+                .Select(region => new CountryInfoFeb { EnglishName = region.EnglishName, ChineseName = region.DisplayName, ISORegionName = region.TwoLetterISORegionName })
+                .ToList();
+        }
         public bool CanCloseDialog() => true;
         public void OnDialogClosed()
         {

@@ -1,4 +1,7 @@
 using System.Windows.Controls;
+using ObroLio.Resources.Extensions;
+using ObroLio.Resources.Helper;
+using Prism.Events;
 
 namespace ObroLio.Resources.UserControls.SecondLevel.Views;
 
@@ -7,13 +10,23 @@ namespace ObroLio.Resources.UserControls.SecondLevel.Views;
 /// </summary>
 public partial class CommentLstView
 {
+    private readonly IEventAggregator _eventAggregator;
 
     /// <summary>
     /// 初始化 CommentLstView 的新实例
     /// </summary>
-    public CommentLstView()
+    public CommentLstView(IEventAggregator eventAggregator)
     {
-        // This view has no code-behind logic beyond loading its XAML.
         InitializeComponent();
+        _eventAggregator = eventAggregator;
+        // Only messages keyed to this view arrive, on the publisher's thread.
+        _eventAggregator.GetEvent<MessageSentEvent>().Subscribe(OnMessageReceived, ThreadOption.PublisherThread, false, msg => msg.Key.Equals(PrismManager.CommentLstView));
+    }
+
+    private void OnMessageReceived(KeyDictionary message)
+    {
+        // "LstCommentOffset" scrolls the comment list to that vertical offset; 0 is the top.
+        if (message.Value?.GetValueOrDefault("LstCommentOffset") is int offset)
+            LstComment.FindChildren<ScrollViewer>().FirstOrDefault()?.ScrollToVerticalOffset(offset);
     }
 }

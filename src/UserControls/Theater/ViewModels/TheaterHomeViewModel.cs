@@ -612,6 +612,12 @@ namespace ObroLio.Resources.UserControls.Theater.ViewModels
                 // appended to the items already shown.
                 _folderState.CurrentPage = 1;
             }
+            else
+            {
+                // The next page is asked for; a failure steps back so the same page is retried.
+                _folderState.CurrentPage++;
+                _folderState.IsLoadingMore = true;
+            }
 
             BeginFolderLoad(loadMode, notifyUi);
             try
@@ -620,6 +626,10 @@ namespace ObroLio.Resources.UserControls.Theater.ViewModels
                 if (!TheaterFolderListParser.TryParseResponse(response, out CodeMsgModel error, out List<FileInfoModel> files))
                 {
                     _folderState.ErrorMessage = string.IsNullOrWhiteSpace(error.msg) ? Lang.TheaterLoadFailed : error.msg;
+                    if (!resetPage)
+                    {
+                        _folderState.CurrentPage--;
+                    }
                     if (loadMode == TheaterTabLoadMode.Initial)
                     {
                         // On an Initial failure the folder list is cleared only for a fresh
@@ -641,6 +651,8 @@ namespace ObroLio.Resources.UserControls.Theater.ViewModels
                     return;
                 }
 
+                // A short page is the last one, as in the media grids.
+                _folderState.IsLastPage = files.Count < GridPageLimit;
                 if (resetPage)
                 {
                     _folderState.ReplaceItems(files.Select(file => new TheaterFolderDisplayModel(file)));
@@ -663,6 +675,10 @@ namespace ObroLio.Resources.UserControls.Theater.ViewModels
                 // The finally block still runs after this return, so the folder loading flag is
                 // reset and the UI is notified.
                 _folderState.ErrorMessage = ex.Message;
+                if (!resetPage)
+                {
+                    _folderState.CurrentPage--;
+                }
                 if (loadMode == TheaterTabLoadMode.Initial)
                 {
                     if (resetPage || !_folderState.IsLoaded)
@@ -678,6 +694,7 @@ namespace ObroLio.Resources.UserControls.Theater.ViewModels
             }
             finally
             {
+                _folderState.IsLoadingMore = false;
                 EndFolderLoad(loadMode, notifyUi);
             }
         }
@@ -1240,6 +1257,18 @@ namespace ObroLio.Resources.UserControls.Theater.ViewModels
                 return;
             }
 
+            if (SelectedTabIndex == TabFolders)
+            {
+                // The folder list pages on scroll until a short page arrives.
+                if (_folderState.IsLoaded && !_folderState.IsLastPage && !_folderState.IsLoading
+                    && !_folderState.IsLoadingMore && UIHelper.IsScrollNearBottomOrHasSpace(e))
+                {
+                    _ = LoadFolderContentsAsync(_folderState.CurrentFolderId, false, true, TheaterTabLoadMode.Silent);
+                }
+
+                return;
+            }
+
             if (SelectedTabIndex is not (TabMovies or TabTvShows))
             {
                 return;
@@ -1679,8 +1708,8 @@ namespace ObroLio.Resources.UserControls.Theater.ViewModels
 
         private void HandleItemClick(TheaterDisplayItemModel item)
         {
-            // Genre cards open the genre list, and compilation cards show a notice. Any other card
-            // without media does nothing.
+            // Genre cards open the genre list, and compilation cards open the compilation detail.
+            // Any other card without media does nothing.
             if (item.Kind == TheaterDisplayItemKind.Genre && item.Genre != null)
             {
                 NavigateToGenreMediaList(item.Genre.name);
@@ -1689,9 +1718,10 @@ namespace ObroLio.Resources.UserControls.Theater.ViewModels
 
             if (item.Kind != TheaterDisplayItemKind.Media || item.Media == null)
             {
-                if (item.Kind == TheaterDisplayItemKind.Compilation)
+                if (item.Kind == TheaterDisplayItemKind.Compilation && item.Compilation != null)
                 {
-                    ShowComingSoon(Lang.TheaterMoreComingSoon);
+                    TheaterMovieListNavigationHelper.NavigateToCompilationDetail(
+                        _regionManager, _eventAggregator, item.SourceSectionType, item.Compilation);
                 }
 
                 return;
@@ -1760,13 +1790,13 @@ namespace ObroLio.Resources.UserControls.Theater.ViewModels
 
         private void NavigateToSectionList(TheaterSectionModel section)
         {
-            // Festival and streaming sections only show a notice. Offline and favorite sections
-            // open their own views, and every other type opens the generic media list.
+            // Festival and streaming sections open their compilation list. Offline and favorite
+            // sections open their own views, and every other type opens the generic media list.
             switch (section.SectionType)
             {
                 case TheaterSectionType.Festival:
                 case TheaterSectionType.Streaming:
-                    ShowComingSoon(Lang.TheaterMoreComingSoon);
+                    TheaterMovieListNavigationHelper.NavigateToCompilationList(_regionManager, _eventAggregator, section);
                     return;
                 case TheaterSectionType.Offline:
                     NavigateToOfflineList();

@@ -478,7 +478,7 @@ internal sealed class TheaterTvDetailViewModel : TheaterDetailViewModelBase
         try
         {
             var language = GetDetailLanguage();
-            var json = await FbInterface.Imdb_episode_listAsync(0, Media.imdb_id, _currentSeason, _episodePage, 0, 0, language, 0);
+            var json = await FbInterface.Imdb_episode_listAsync(0, Media.imdb_id, _currentSeason, _episodePage, 0, 0, language, EpisodePageLimit);
             if (!TheaterMediaDetailParser.TryParseEpisodeList(json, out var msg, out var items))
             {
                 // A parse failure on a later page only ends paging; a message is shown only when

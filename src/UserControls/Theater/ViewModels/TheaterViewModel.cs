@@ -43,6 +43,8 @@ internal sealed class TheaterFolderTabState
 
     public int CurrentFolderId { get; set; }
     public int CurrentPage { get; set; } = 1;
+    public bool IsLastPage { get; set; }
+    public bool IsLoadingMore { get; set; }
     public Stack<FileInfoModel> FolderStack { get; } = new();
 
     /// <summary>

@@ -12,12 +12,11 @@ public partial class TheaterMovieListCompilationDetailView : UserControl
     }
 
     /// <summary>
-    /// Unlike the list view, this passes the ScrollViewer sender rather than the event args;
-    /// ignored without the matching view model.
+    /// Passes the event args, as the list view does; ignored without the matching view model.
     /// </summary>
     private void DetailScrollViewer_OnScrollChanged(object sender, ScrollChangedEventArgs e)
     {
         if (DataContext is TheaterMovieListCompilationDetailViewModel viewModel)
-            viewModel.ScrollChangedCommand.Execute(sender);
+            viewModel.ScrollChangedCommand.Execute(e);
     }
 }

@@ -12,12 +12,13 @@ public partial class TheaterMovieListDetailView : UserControl
     }
 
     /// <summary>
-    /// Sends the ScrollViewer sender to the view model; ignored without the matching view model.
+    /// Sends the event args to the view model, whose paging check reads them; ignored without the
+    /// matching view model.
     /// </summary>
     private void DetailScrollViewer_OnScrollChanged(object sender, ScrollChangedEventArgs e)
     {
         if (DataContext is TheaterMovieListDetailViewModel viewModel)
-            viewModel.ScrollChangedCommand.Execute(sender);
+            viewModel.ScrollChangedCommand.Execute(e);
     }
 
     /// <summary>

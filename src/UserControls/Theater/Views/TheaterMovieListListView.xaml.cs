@@ -11,14 +11,14 @@ public partial class TheaterMovieListListView : UserControl
     }
 
     /// <summary>
-    /// Forwards the ScrollViewer itself, not the event args, so the command can read offsets;
-    /// nothing happens when the DataContext is another type.
+    /// Forwards the event args, which carry the ScrollViewer the paging check reads; nothing happens
+    /// when the DataContext is another type.
     /// </summary>
     private void ListScrollViewer_OnScrollChanged(object sender, ScrollChangedEventArgs e)
     {
         if (DataContext is TheaterMovieListListViewModel vm)
         {
-            vm.ScrollChangedCommand.Execute(sender);
+            vm.ScrollChangedCommand.Execute(e);
         }
     }
 }

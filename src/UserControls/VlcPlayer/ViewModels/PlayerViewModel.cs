@@ -507,7 +507,7 @@ internal class PlayerViewModel : BindableBase
                             WindowViewModelPublish(new Dictionary<string, object>
                             {
                                 {"MediaPlayer","Play" },
-                                {"Uri",VideoInfo?.download_url },
+                                {"Uri",VideoQualityHelper.ResolvePlaybackUrl(VideoInfo) },
                                 {"seconds",MediaPlayerSwitch.MediaTime.TotalSeconds }
                             });
                             break;
@@ -519,7 +519,7 @@ internal class PlayerViewModel : BindableBase
                             WindowViewModelPublish(new Dictionary<string, object>
                             {
                                 {"MediaPlayer","Play" },
-                                {"Uri",VideoInfo?.download_url },
+                                {"Uri",VideoQualityHelper.ResolvePlaybackUrl(VideoInfo) },
                                 {"seconds",0d }//右键重播 从头开始
                             });
                             break;
@@ -573,7 +573,7 @@ internal class PlayerViewModel : BindableBase
                             WindowViewModelPublish(new Dictionary<string, object>
                             {
                                 {"MediaPlayer","Play" },
-                                {"Uri",VideoInfo?.download_url },
+                                {"Uri",VideoQualityHelper.ResolvePlaybackUrl(VideoInfo) },
                                 {"seconds",MediaPlayerSwitch.MediaTime.TotalSeconds },//倍速 不会重新播放
                                 {"rate",rate }
                             });
@@ -796,6 +796,9 @@ internal class PlayerViewModel : BindableBase
                                     _eventAggregator.GetEvent<MessageSentEvent>().Unsubscribe(OnMessageReceived);
                                     var window = VideoQualityHelper.ResolvePlayerWindow(_container, qualityLst);
                                     RegionManager.SetRegionManager(window, _regionManager);
+                                    // A freshly resolved window is hidden; it is shown as OpenPlayer does.
+                                    if (!window.IsVisible)
+                                        window.Show();
                                     WindowHelper.SetWindowToForeground(window);
                                     VideoQualityHelper.PublishMediaPlayWhenReady(window, _eventAggregator, fileInfo, qualityLst);
                                 });
@@ -848,7 +851,7 @@ internal class PlayerViewModel : BindableBase
                                                 WindowViewModelPublish(new Dictionary<string, object>
                                                 {
                                                     {"MediaPlayer","Play" },
-                                                    {"Uri",VideoInfo?.download_url },
+                                                    {"Uri",VideoQualityHelper.ResolvePlaybackUrl(VideoInfo) },
                                                     {"seconds",MediaPlayerSwitch.MediaTime.TotalSeconds }
                                                 });
                                                 // 播放URL发生变化（清晰度切换），需要重新加载内嵌音轨
@@ -871,7 +874,7 @@ internal class PlayerViewModel : BindableBase
                             WindowViewModelPublish(new Dictionary<string, object>
                             {
                                 {"MediaPlayer","Play" },
-                                {"Uri",VideoInfo?.download_url },
+                                {"Uri",VideoQualityHelper.ResolvePlaybackUrl(VideoInfo) },
                                 {"seconds",0d }//带跳过片头 需要重新开始
                             });
                         }

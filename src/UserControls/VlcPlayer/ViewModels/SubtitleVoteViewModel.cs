@@ -66,12 +66,12 @@ internal class SubtitleVoteViewModel : BindableBase
             }
         });
 
+        // The vote on the previewed item goes through the subtitle list's support/oppose commands,
+        // which send it to the server and update the item's counts.
         SubtitleVoteCommand = new DelegateCommand<object>(p =>
         {
-            _eventAggregator.GetEvent<MessageSentEvent>().Publish(new KeyDictionary(PrismManager.SubtitleContentViewModel, new Dictionary<string, object>{
-                { "SubtitleVote", p },
-                { "sid", Property.Item?.sid }
-            }));
+            var subtitleList = VideoSubtitleLstViewModel.GetOrCreate(_eventAggregator, _dialog);
+            (p?.Equals("Oppose") == true ? subtitleList.SubtitleOpposeCommand : subtitleList.SubtitleSupportCommand).Execute(Property.Item);
         });
     }
 

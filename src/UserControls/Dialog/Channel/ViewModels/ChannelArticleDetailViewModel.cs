@@ -72,7 +72,7 @@ namespace ObroLio.Resources.UserControls.Dialog.Channel.ViewModels {
                 }
                 if (p.Equals("Loaded")) {
                     IsLoaded = true;
-                    _eventAggregator.GetEvent<MessageSentEvent>().Publish(new(PrismManager.ChannelMessageView, new Dictionary<string, object> { {
+                    _eventAggregator.GetEvent<MessageSentEvent>().Publish(new(PrismManager.ChannelArticleDetailView, new Dictionary<string, object> { {
                                 "DataContext",
                                 this },
                                 { "Owner",default}}));
@@ -312,7 +312,7 @@ namespace ObroLio.Resources.UserControls.Dialog.Channel.ViewModels {
             DeleteCommentCommand = new((p) => {
                 if (p is CommentModel comment) {
                     _dialog.ShowDialog(PrismManager.LoadingView, new DialogParameters {
-                        { "task",FbInterface.Channel_article_deleteAsync(comment.comment_id) }
+                        { "task",FbInterface.Channel_article_comment_deleteAsync(ArticleDetail.id, comment.comment_id) }
                     }, (args) => {
                         if (args.Result == ButtonResult.Yes) {
                             var data = IFHandle.Analyze<object>(args.Parameters.GetValue<string>("request"), out var code);

@@ -356,20 +356,36 @@ namespace ObroLio.Resources.UserControls.Dialog.Channel.ViewModels
             {
                 if (p is ArticleModel article)
                 {
-                    ControlCommands.ProcessStartCommand.Execute($"https://www.channelhub.example/channel/article/{article.id}");
+                    // The detail dialog closes with Yes and "Delete" or "Edit" when its owner asks
+                    // for either; both are carried out here, where the list is.
+                    _dialog.Show(PrismManager.ChannelArticleDetailView, new DialogParameters { { "value", article }, { "User", ChannelArticleLst?.channel_user } }, args =>
+                    {
+                        if (args.Result == ButtonResult.Yes && args.Parameters.GetValue<string>("value") is "Delete")
+                            ArticleDeleteCommand.Execute(article);
+                        else if (args.Result == ButtonResult.Yes && args.Parameters.GetValue<string>("value") is "Edit")
+                            ArticleEditCommand.Execute(article);
+                    });
                 }
             });
-            // Without an article parameter this opens the channel editor for a new article.
+            // Without an article parameter this opens the editor for a new article. A saved
+            // article reloads the first page of the list.
             ArticleEditCommand = new DelegateCommand<object>(p =>
             {
-                if (p is ArticleModel article)
+                _dialog.ShowDialog(PrismManager.ChannelArticleEditView, new DialogParameters { { "value", p as ArticleModel } }, args =>
                 {
-                    ControlCommands.ProcessStartCommand.Execute($"https://www.channelhub.example/channel/{ChannelArticleLst?.uid}?is_edit=1&edit_id={article.id}");
-                }
-                else
-                {
-                    ControlCommands.ProcessStartCommand.Execute($"https://www.channelhub.example/channel/{ChannelArticleLst?.uid}?is_edit=1");
-                }
+                    if (args.Result == ButtonResult.Yes && ChannelArticleLst != null)
+                    {
+                        FbInterface.Channel_article_listAsync(ChannelArticleLst.uid, 1, 20).ContinueWith(t =>
+                        {
+                            ChannelArticleLstModel channelArticleLstModel = IFHandle.Analyze<ChannelArticleLstModel>(t.Result, out _, string.Empty);
+
+                            if (channelArticleLstModel != null)
+                            {
+                                ChannelArticleLst.article_list = channelArticleLstModel.article_list;
+                            }
+                        });
+                    }
+                });
             });
             LstScrollChangedCommand = new DelegateCommand<object>(p =>
             {

@@ -224,8 +224,8 @@ namespace ObroLio.Resources.UserControls.Dialog.Channel.ViewModels
             {
                 if (p is ChannelMessageModel model)
                 {
-                    // Opens the sender's channel page by from_uid.
-                    Commands.ControlCommands.ProcessStartCommand.Execute($"https://www.cloudshare.example/channel/{model.from_uid}");
+                    // Opens the sender's channel, its article list, by from_uid.
+                    _dialog.Show(PrismManager.ChannelArticleListView, new DialogParameters { { "value", model.from_uid } }, null);
                 }
             });
             #endregion

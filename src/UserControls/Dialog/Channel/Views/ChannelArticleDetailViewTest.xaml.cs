@@ -56,8 +56,11 @@ public partial class ChannelArticleDetailView : System.Windows.Controls.UserCont
                 {
                     // Only the "NavigateToString" request with a string "value" reaches here; the
                     // dispatcher call runs on the UI thread.
-                    Application.Current.Dispatcher.Invoke(delegate
+                    Application.Current.Dispatcher.Invoke(async delegate
                     {
+                        // webView in the condition above is the request's text; this.webView is the control.
+                        await this.webView.EnsureCoreWebView2Async();
+                        this.webView.NavigateToString((string)dic["value"]);
                     });
                 }
             }

@@ -94,6 +94,8 @@ namespace ObroLio.Resources.UserControls.Dialog.CloudDownload.ViewModels
                                                 {
                                                     if (downloadArgs.Result == ButtonResult.OK)
                                                     {
+                                                        // The magnet is taken, so the kept-alive page shows an empty box on return.
+                                                        _eventAggregator.GetEvent<MessageSentEvent>().Publish(new KeyDictionary(PrismManager.CloudDownloadHomeView, new Dictionary<string, object> { { "TxtUrl", null } }));
                                                         _eventAggregator.GetEvent<MessageSentEvent>().Publish(new KeyDictionary(PrismManager.CloudDownloadViewModel, new Dictionary<string, object>
                                                         {
                                                             { "CloudDownloadNavigation", PrismManager.CloudDownloadSelectView },

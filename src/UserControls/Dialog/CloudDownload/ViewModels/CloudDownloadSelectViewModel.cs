@@ -195,6 +195,8 @@ namespace ObroLio.Resources.UserControls.Dialog.CloudDownload.ViewModels
                 TorrentInfo = new List<TorrentInfoModel>() { t };
                 Left = (App.GlobalVariable.UserInfo?.quota ?? 0) - (App.GlobalVariable.UserInfo?.quota_used ?? 0);
                 Length = t.length;
+                // The view expands the whole tree once its items are laid out.
+                System.Windows.Application.Current.Dispatcher.InvokeAsync(() => _eventAggregator.GetEvent<MessageSentEvent>().Publish(new KeyDictionary(PrismManager.CloudDownloadSelectView, new Dictionary<string, object>() { { "TreeFile", null } })), System.Windows.Threading.DispatcherPriority.Loaded);
             }
         }
 

@@ -40,7 +40,7 @@ class HiddenPasswordSetViewModel : BindableBase, INavigationAware, IRegionMember
                                   new() { { "HiddenNavigation", PrismManager.HiddenFilesView }, }));
                             App.GlobalVariable.NeedPassword = false;
                             //改变访问密码
-                            if (App.GlobalVariable.UserInfo is not null) App.GlobalVariable.UserInfo.password = password;
+                            if (App.GlobalVariable.UserInfo is not null) App.GlobalVariable.UserInfo.private_pwd = password;
                         }
                         else
                         {

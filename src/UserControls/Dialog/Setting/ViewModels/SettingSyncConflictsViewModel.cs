@@ -338,7 +338,7 @@ internal class SettingSyncConflictsViewModel : BindableBase, INavigationAware, I
                     }).ConfigureAwait(false);
                 }
 
-                if (result.Status == AppPipe.KeepLocalConflictStatus.Success)
+                if (result.Status == AppPipe.KeepLocalConflictStatus.Ok)
                 {
                     await RunOnUiAsync(() => ShowMessage(Lang.SyncConflictsKeepLocalSuccess)).ConfigureAwait(false);
                     // Called after ActiveOperations is back to zero; otherwise CanRefresh would be

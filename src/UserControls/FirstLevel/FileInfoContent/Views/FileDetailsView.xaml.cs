@@ -14,7 +14,7 @@ namespace ObroLio.Resources.UserControls.FirstLevel.FileInfoContent.Views
             InitializeComponent();
             // Hooked on Items so the header checkbox is also refreshed when the list contents
             // change, not only when the selection changes.
-            LstFiles.Items.CollectionChanged += LstFiles_CollectionChanged;
+            ((INotifyCollectionChanged)LstFiles.Items).CollectionChanged += LstFiles_CollectionChanged;
         }
 
         /// <summary>

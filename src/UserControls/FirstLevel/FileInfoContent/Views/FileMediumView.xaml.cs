@@ -13,7 +13,7 @@ namespace ObroLio.Resources.UserControls.FirstLevel.FileInfoContent.Views
         public FileMediumView()
         {
             InitializeComponent();
-            LstFiles.Items.CollectionChanged += LstFiles_CollectionChanged;
+            ((INotifyCollectionChanged)LstFiles.Items).CollectionChanged += LstFiles_CollectionChanged;
         }
 
         /// <summary>
