@@ -29,10 +29,10 @@ namespace ObroLio.Resources.Helper
             if (!string.IsNullOrWhiteSpace(notes))
                 para.Add("message", notes);
 
-            // onConfirmed runs only on OK; cancel or close does nothing.
+            // onConfirmed runs only on Yes; cancel or close does nothing.
             dialog.ShowDialog(Extensions.PrismManager.AskAboutView, para, (args) =>
             {
-                if (args.Result == ButtonResult.OK)
+                if (args.Result == ButtonResult.Yes)
                 {
                     onConfirmed();
                 }

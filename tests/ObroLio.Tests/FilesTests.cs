@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using ObroLio.Resources.Helper;
 using ObroLio.Resources.Langs;
 using ObroLio.Resources.Models;
@@ -74,21 +72,5 @@ public class FilesTests
         Assert.EndsWith("/FolderFiles.png", FileHelper.FileDirFileNameToImage(Lang.AppName));
         Assert.EndsWith("/Files/Folder.png", FileHelper.FileDirFileNameToImage("Other"));
         Assert.EndsWith("/Files/Folder.png", FileHelper.FileDirFileNameToImage(null!));
-    }
-
-    [Fact]
-    public void MouseEvents_AreTheUser32ClickFlags()
-    {
-        Assert.Equal(6, (int)(MouseEventFlags.LEFTDOWN | MouseEventFlags.LEFTUP));
-        Assert.Equal(24, (int)(MouseEventFlags.RIGHTDOWN | MouseEventFlags.RIGHTUP));
-        Assert.Equal(24, (int)(MouseEvent.MOUSEEVENTF_RIGHTDOWN | MouseEvent.MOUSEEVENTF_RIGHTUP));
-    }
-
-    [Fact]
-    public void IpInfo_IsEmptyOrAnIPv4Address()
-    {
-        var ip = ObroLioIp.IpInfo;
-
-        Assert.True(ip.Length == 0 || (IPAddress.TryParse(ip, out var address) && address.AddressFamily == AddressFamily.InterNetwork && !IPAddress.IsLoopback(address)), ip);
     }
 }

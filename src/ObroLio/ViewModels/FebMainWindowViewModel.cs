@@ -623,7 +623,7 @@ namespace ObroLio.ViewModels
 
         public void DialogWindowOpen(string view, DialogParameters parameters)
         {
-            if (view.Equals(PrismManager.ChannelMessageView))
+            if (view.Equals(PrismManager.ChannelMessageView) || view.Equals(PrismManager.ChannelArticleListView) || view.Equals(PrismManager.ChannelArticleDetailView))
             {
                 _dialog.Show(view, parameters, null);
                 return;

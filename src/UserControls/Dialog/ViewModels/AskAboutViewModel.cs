@@ -21,7 +21,7 @@ namespace ObroLio.Resources.UserControls.Dialog.ViewModels
                 // A null parameter throws here, and anything other than "OK" counts as Cancel.
                 if(p.Equals("OK"))
                 {
-                    RequestClose?.Invoke(new Prism.Services.Dialogs.DialogResult(ButtonResult.OK));
+                    RequestClose?.Invoke(new Prism.Services.Dialogs.DialogResult(ButtonResult.Yes));
                 }
                 else
                 {

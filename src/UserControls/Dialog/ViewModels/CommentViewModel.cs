@@ -272,7 +272,7 @@ internal class CommentViewModel : BindableBase, IDialogAware
         });
         TypeCommentCommand = new DelegateCommand<object>(p =>
         {
-            if (p.Equals("Close")) RequestClose?.Invoke(new DialogResult(ButtonResult.No));
+            if (p.Equals("Close")) RequestClose?.Invoke(new DialogResult(ButtonResult.Yes));
             if (p.Equals("Return"))
             {
                 // Comments acts as a navigation stack: pop the current comment and reload the one

@@ -156,7 +156,7 @@ namespace ObroLio.Resources.UserControls.Dialog.ViewModels
                     {
                         this._dialog.ShowDialog(PrismManager.AskAboutView, new DialogParameters() { { "value", "Are you sure discard the content being edited ?" } }, (args) =>
                         {
-                            if (args.Result == ButtonResult.OK)
+                            if (args.Result == ButtonResult.Yes)
                             {
                                 this.RequestClose?.Invoke(new DialogResult(ButtonResult.Cancel));
                             }
@@ -298,7 +298,7 @@ namespace ObroLio.Resources.UserControls.Dialog.ViewModels
                         // would be posted before any image ids exist.
                         this._dialog.ShowDialog(PrismManager.LoadingView, new DialogParameters() { { "task", tasks } }, (args) =>
                         {
-                            if (args.Result == ButtonResult.OK)
+                            if (args.Result == ButtonResult.Yes)
                             {
                                 foreach (var request in args.Parameters.GetValue<string[]>("requests"))
                                 {
@@ -373,12 +373,12 @@ namespace ObroLio.Resources.UserControls.Dialog.ViewModels
 
                         this._dialog.ShowDialog(PrismManager.LoadingView, new DialogParameters() { { "task", task } }, (args) =>
                         {
-                            if (args.Result == ButtonResult.OK)
+                            if (args.Result == ButtonResult.Yes)
                             {
                                 var model = args.Parameters.GetValue<string>("request").Analyze<CommentModel>(out CodeMsgModel msg);
                                 if (model is not null)
                                 {
-                                    this.RequestClose?.Invoke(new DialogResult(ButtonResult.OK, new DialogParameters() { { "value", model } }));
+                                    this.RequestClose?.Invoke(new DialogResult(ButtonResult.Yes, new DialogParameters() { { "value", model } }));
                                     return;
                                 }
                                 // When the server rejects the comment, the error is shown and the

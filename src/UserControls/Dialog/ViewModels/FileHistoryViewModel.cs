@@ -37,14 +37,14 @@ namespace ObroLio.Resources.UserControls.Dialog.ViewModels
                 {
                     // The request task is started here, before the loading dialog opens, and the
                     // loading dialog reports the raw response under "request" when it closes with
-                    // OK.
+                    // Yes.
                     _dialog.ShowDialog(PrismManager.LoadingView, new DialogParameters
                     {
                         { "task", FbInterface.File_history_downloadAsync(FileInfo.fid,fileHistory.id,FileInfo.fid_share,FileInfo.uid_original)}
                     },
                      args =>
                      {
-                         if (args.Result == ButtonResult.OK)
+                         if (args.Result == ButtonResult.Yes)
                          {
                              // A null model means the response did not parse into a download list,
                              // so the message in code is shown instead.
@@ -86,7 +86,7 @@ namespace ObroLio.Resources.UserControls.Dialog.ViewModels
                     },
                      args =>
                      {
-                         if (args.Result == ButtonResult.OK)
+                         if (args.Result == ButtonResult.Yes)
                          {
                              // The tooltip shows the server message whether or not the restore
                              // succeeded.
@@ -142,7 +142,7 @@ namespace ObroLio.Resources.UserControls.Dialog.ViewModels
                     },
                      args =>
                      {
-                         if (args.Result == ButtonResult.OK)
+                         if (args.Result == ButtonResult.Yes)
                          {
                              // The folder picker returns the target folder as a FileInfoModel
                              // under "value".
@@ -153,7 +153,7 @@ namespace ObroLio.Resources.UserControls.Dialog.ViewModels
                              },
                              args =>
                              {
-                                 if (args.Result == ButtonResult.OK)
+                                 if (args.Result == ButtonResult.Yes)
                                  {
                                      var model=IFHandle.Analyze<FileInfoModel>(args.Parameters.GetValue<string>("request"),out CodeMsgModel code);
 
@@ -197,7 +197,7 @@ namespace ObroLio.Resources.UserControls.Dialog.ViewModels
                     },
                      args =>
                      {
-                         if (args.Result == ButtonResult.OK)
+                         if (args.Result == ButtonResult.Yes)
                          {
                              var model = IFHandle.Analyze<FileInfoModel>(args.Parameters.GetValue<string>("request"),out CodeMsgModel code);
                              if(code.code == 1)

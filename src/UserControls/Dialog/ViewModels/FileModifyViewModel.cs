@@ -49,7 +49,7 @@ namespace ObroLio.Resources.UserControls.Dialog.ViewModels
                             },
                              args =>
                              {
-                                 if (args.Result == ButtonResult.OK)
+                                 if (args.Result == ButtonResult.Yes)
                                  {
                                      var model=IFHandle.Analyze<CodeMsgModel>(args.Parameters.GetValue<string>("request"),out CodeMsgModel code);
                                      if (code.code == 1)
@@ -86,7 +86,7 @@ namespace ObroLio.Resources.UserControls.Dialog.ViewModels
                             },
                              args =>
                              {
-                                 if (args.Result == ButtonResult.OK)
+                                 if (args.Result == ButtonResult.Yes)
                                  {
                                      var model = IFHandle.Analyze<CodeMsgModel>(args.Parameters.GetValue<string>("request"), out CodeMsgModel code);
                                      if (code.code == 1)

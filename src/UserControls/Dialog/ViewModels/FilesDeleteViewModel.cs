@@ -6,7 +6,7 @@ using System;
 namespace ObroLio.Resources.UserControls.Dialog.ViewModels
 {
     /// <summary>
-    /// Confirmation prompt. OK means delete, and Cancel means keep.
+    /// Confirmation prompt. Yes means delete, and Cancel means keep.
     /// </summary>
     internal class FilesDeleteViewModel : BindableBase, IDialogAware
     {
@@ -22,7 +22,7 @@ namespace ObroLio.Resources.UserControls.Dialog.ViewModels
             DeleteCommand = new DelegateCommand(() =>
             {
 
-                RequestClose?.Invoke(new DialogResult(ButtonResult.OK));
+                RequestClose?.Invoke(new DialogResult(ButtonResult.Yes));
             });
 
         }

@@ -199,7 +199,7 @@ namespace ObroLio.Resources.UserControls.FirstLevel.ViewModels
 				if (p is FileInfoModel fileInfo)
 				{
 					// Items inside a shared or subscribed folder first show the limit dialog. On
-					// Yes, it jumps to the subscription root in the breadcrumb before opening the
+					// OK, it jumps to the subscription root in the breadcrumb before opening the
 					// share view.
 					if (fileInfo.is_shared_sub == 1 || fileInfo.fid_subscribe > 0)
 					{
@@ -207,7 +207,7 @@ namespace ObroLio.Resources.UserControls.FirstLevel.ViewModels
 						{ "value", fileInfo },
 						{ "title", Catalog?.FirstOrDefault(x => x.IsShareSubscribe)?.file_name }},(args) =>
 						{
-							if (args.Result == ButtonResult.Yes)
+							if (args.Result == ButtonResult.OK)
 							{
 								/** 动态链接 */
 								CatalogNavigateCommand?.Execute(Catalog?.First(x => x.IsShareSubscribe));

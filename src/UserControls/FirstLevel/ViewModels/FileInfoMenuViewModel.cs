@@ -90,7 +90,7 @@ internal class FileInfoMenuViewModel : BindableBase, INavigationAware
             }
             else if (p.Equals("My Channel"))
             {
-                ControlCommands.ProcessStartCommand.Execute($"https://www.obrolio.com/channel/{UserInfo?.uid_org}");
+                _dialog.Show(PrismManager.ChannelArticleListView);
             }
             else if (p.Equals("Devices"))
             {
@@ -135,7 +135,7 @@ internal class FileInfoMenuViewModel : BindableBase, INavigationAware
             }
             else if (p.Equals("News Center"))
             {
-                ControlCommands.ProcessStartCommand.Execute("https://www.obrolio.com/article/news");
+                _regionManager.RequestNavigate(PrismManager.MainViewRegionName, PrismManager.NewsCenterView);
             }
             else if (p.Equals("Settings"))
             {

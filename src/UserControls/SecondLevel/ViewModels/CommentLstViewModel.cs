@@ -34,9 +34,9 @@ internal class CommentLstViewModel : BindableBase, INavigationAware, IRegionMemb
                 IsCover = true;
                 _dialog.ShowDialog(PrismManager.CommentView, new DialogParameters { { "Detail", FileInfo }, { "Comment", comment } }, args =>
                 {
-                    // The list is reloaded only when the dialog closes with OK, so a cancelled
+                    // The list is reloaded only when the dialog closes with Yes, so a cancelled
                     // dialog keeps the current page and scroll position.
-                    if (args.Result == ButtonResult.OK)
+                    if (args.Result == ButtonResult.Yes)
                         CommentLoad();
                 });
                 IsCover = false;
@@ -81,7 +81,7 @@ internal class CommentLstViewModel : BindableBase, INavigationAware, IRegionMemb
                 // loading page 1 asks for page 2.
                 _dialog.ShowDialog(PrismManager.LoadingView, new DialogParameters { { "task", FbInterface.File_comment_listAsync(FileInfo.fid_original, FileInfo.uid_original, ++Loading.IndexPage, IsAsc ? "dateline_asc" : "update_time_desc") } }, args =>
                 {
-                    if (args.Result == ButtonResult.OK)
+                    if (args.Result == ButtonResult.Yes)
                     {
                         CodeMsgModel Code;
                         List<CommentModel> list = IFHandle.Analyze<List<CommentModel>>(args.Parameters.GetValue<string>("request"), out Code, "list");
@@ -125,7 +125,7 @@ internal class CommentLstViewModel : BindableBase, INavigationAware, IRegionMemb
                 IsCover = true;
                 _dialog.ShowDialog(PrismManager.CommentWriteView, new DialogParameters { { "Detail", FileInfo } }, args =>
                 {
-                    if (args.Result == ButtonResult.OK)
+                    if (args.Result == ButtonResult.Yes)
                         CommentLoad();
                 });
                 IsCover = false;
@@ -136,7 +136,7 @@ internal class CommentLstViewModel : BindableBase, INavigationAware, IRegionMemb
                 IsCover = true;
                 _dialog.ShowDialog(PrismManager.CommentWriteView, new DialogParameters { { "Detail", FileInfo }, { "Comment", comment } }, args =>
                 {
-                    if (args.Result == ButtonResult.OK)
+                    if (args.Result == ButtonResult.Yes)
                         CommentLoad();
                 });
                 IsCover = false;
@@ -150,7 +150,7 @@ internal class CommentLstViewModel : BindableBase, INavigationAware, IRegionMemb
                 // anything else asks to remove it.
                 _dialog.ShowDialog(PrismManager.LoadingView, new DialogParameters { { "task", FbInterface.File_comment_supportAsync(FileInfo.fid_original, FileInfo.uid_original, comment.comment_id, ((comment.support_status == 0) ? 1 : 0)) } }, args =>
                 {
-                    if (args.Result == ButtonResult.OK)
+                    if (args.Result == ButtonResult.Yes)
                     {
                         IFHandle.Analyze<object>(args.Parameters.GetValue<string>("request"), out CodeMsgModel Code);
                         if (Code.code == 1)
@@ -180,7 +180,7 @@ internal class CommentLstViewModel : BindableBase, INavigationAware, IRegionMemb
             {
                 _dialog.ShowDialog(PrismManager.LoadingView, new DialogParameters { { "task", FbInterface.File_comment_deleteAsync(comment.fid, comment.uid, comment.comment_id) } }, args =>
                 {
-                    if (args.Result == ButtonResult.OK)
+                    if (args.Result == ButtonResult.Yes)
                     {
                         IFHandle.Analyze<object>(args.Parameters.GetValue<string>("request"), out CodeMsgModel Code);
                         // The comment is only marked deleted and stays in the list; is_delete
@@ -201,7 +201,7 @@ internal class CommentLstViewModel : BindableBase, INavigationAware, IRegionMemb
                 // blocked, i.e. blocked equals 1.
                 _dialog.ShowDialog(PrismManager.LoadingView, new DialogParameters { { "task", FbInterface.File_comment_blockAsync(comment.uid, comment.blocked == 1 ? "delete" : "add") } }, args =>
                 {
-                    if (args.Result == ButtonResult.OK)
+                    if (args.Result == ButtonResult.Yes)
                     {
                         IFHandle.Analyze<object>(args.Parameters.GetValue<string>("request"), out CodeMsgModel Code);
                         if (Code.code == 1)
@@ -304,7 +304,7 @@ internal class CommentLstViewModel : BindableBase, INavigationAware, IRegionMemb
         Loading = new LoadingMoreModel();
         _dialog.ShowDialog(PrismManager.LoadingView, new DialogParameters { { "task", FbInterface.File_comment_listAsync(FileInfo.fid_original, FileInfo.uid_original, ++Loading.IndexPage, IsAsc ? "dateline_asc" : "update_time_desc") } }, args =>
         {
-            if (args.Result == ButtonResult.OK)
+            if (args.Result == ButtonResult.Yes)
             {
                 CodeMsgModel Code;
                 List<CommentModel> list = IFHandle.Analyze<List<CommentModel>>(args.Parameters.GetValue<string>("request"), out Code, "list");
@@ -341,7 +341,7 @@ internal class CommentLstViewModel : BindableBase, INavigationAware, IRegionMemb
             // because the view is new.
             _dialog.ShowDialog(PrismManager.LoadingView, new DialogParameters { { "task", FbInterface.File_comment_listAsync(FileInfo.fid_original, FileInfo.uid_original, ++Loading.IndexPage, IsAsc ? "dateline_asc" : "update_time_desc") } }, args =>
             {
-                if (args.Result == ButtonResult.OK)
+                if (args.Result == ButtonResult.Yes)
                 {
                     CodeMsgModel Code;
                     List<CommentModel> list = IFHandle.Analyze<List<CommentModel>>(args.Parameters.GetValue<string>("request"), out Code, "list");

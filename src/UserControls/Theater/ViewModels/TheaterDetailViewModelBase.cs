@@ -578,7 +578,7 @@ abstract class TheaterDetailViewModelBase : BindableBase, INavigationAware
         {
             // Cancelling the dialog, or choosing the language already in use (compared ignoring
             // case), triggers no reload.
-            if (args.Result != ButtonResult.OK)
+            if (args.Result != ButtonResult.Yes)
                 return;
 
             var chosen = args.Parameters.GetValue<string>("value");
@@ -1000,7 +1000,7 @@ abstract class TheaterDetailViewModelBase : BindableBase, INavigationAware
                                                          },
                            args =>
                                {
-                                   if (args.Result != ButtonResult.OK)
+                                   if (args.Result != ButtonResult.Yes)
                                    {
                                        completion.TrySetResult(false);
                                        return;
@@ -1269,7 +1269,7 @@ abstract class TheaterDetailViewModelBase : BindableBase, INavigationAware
                                                         },
                            args =>
                                {
-                                   if (args.Result != ButtonResult.OK)
+                                   if (args.Result != ButtonResult.Yes)
                                        {
                                        completion.TrySetResult(false);
                                        return;
@@ -1313,7 +1313,7 @@ abstract class TheaterDetailViewModelBase : BindableBase, INavigationAware
                                                         },
                            args =>
                                {
-                                   if (args.Result != ButtonResult.OK)
+                                   if (args.Result != ButtonResult.Yes)
                                        return;
 
                                    var json = args.Parameters.GetValue<string>("request") ?? string.Empty;
@@ -1373,7 +1373,7 @@ abstract class TheaterDetailViewModelBase : BindableBase, INavigationAware
                                                             },
                                args =>
                                    {
-                                       if (args.Result != ButtonResult.OK)
+                                       if (args.Result != ButtonResult.Yes)
                                            return;
 
                                        var request = args.Parameters.GetValue<string>("request") ?? string.Empty;
@@ -1403,7 +1403,7 @@ abstract class TheaterDetailViewModelBase : BindableBase, INavigationAware
                                                             },
                                args =>
                                    {
-                                       if (args.Result != ButtonResult.OK)
+                                       if (args.Result != ButtonResult.Yes)
                                            return;
 
                                        var request = args.Parameters.GetValue<string>("request") ?? string.Empty;

@@ -18,7 +18,7 @@ namespace ObroLio.Resources.UserControls.Theater.ViewModels
         {
             SelectActionCommand = new DelegateCommand<string>(action =>
             {
-                // A blank or missing action is reported as Cancel, so the caller only sees OK with
+                // A blank or missing action is reported as Cancel, so the caller only sees Yes with
                 // a non-empty action.
                 if (string.IsNullOrWhiteSpace(action))
                 {
@@ -26,7 +26,7 @@ namespace ObroLio.Resources.UserControls.Theater.ViewModels
                     return;
                 }
 
-                RequestClose?.Invoke(new DialogResult(ButtonResult.OK, new DialogParameters
+                RequestClose?.Invoke(new DialogResult(ButtonResult.Yes, new DialogParameters
                 {
                     { "Action", action }
                 }));

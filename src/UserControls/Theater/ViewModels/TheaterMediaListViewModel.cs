@@ -537,7 +537,7 @@ internal sealed class TheaterMediaListViewModel : BindableBase, INavigationAware
             },
             async args =>
             {
-                if (args.Result != ButtonResult.OK)
+                if (args.Result != ButtonResult.Yes)
                 {
                     return;
                 }

@@ -144,7 +144,7 @@ internal sealed class TheaterMovieListCoverViewModel : BindableBase, INavigation
             },
             args =>
             {
-                if (args.Result != ButtonResult.OK)
+                if (args.Result != ButtonResult.Yes)
                     return;
                 var result = args.Parameters.GetValue<List<FileInfoModel>>("value");
                 var file = result?.FirstOrDefault();

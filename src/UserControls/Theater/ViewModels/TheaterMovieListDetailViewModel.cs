@@ -353,7 +353,7 @@ internal sealed class TheaterMovieListDetailViewModel : BindableBase, INavigatio
             },
             async args =>
             {
-                if (args.Result != ButtonResult.OK)
+                if (args.Result != ButtonResult.Yes)
                     return;
                 await DeleteAsync();
             });

@@ -420,9 +420,9 @@ namespace ObroLio.Resources.UserControls.Theater.ViewModels
                 },
                 result =>
                 {
-                    // Any result other than OK, such as a dismissed dialog, leaves the editor open
+                    // Any result other than Yes, such as a dismissed dialog, leaves the editor open
                     // and shows no message.
-                    if (result.Result != ButtonResult.OK)
+                    if (result.Result != ButtonResult.Yes)
                     {
                         return;
                     }
@@ -456,7 +456,7 @@ namespace ObroLio.Resources.UserControls.Theater.ViewModels
                 },
                 result =>
                 {
-                    if (result.Result != ButtonResult.OK)
+                    if (result.Result != ButtonResult.Yes)
                     {
                         return;
                     }

@@ -769,7 +769,7 @@ internal class PlayerViewModel : BindableBase
                                 _dialog.ShowDialog(PrismManager.LoadingView, videoInfo, arg =>
                                 {
                                     QualityLstModel qualityLst = null;
-                                    if (arg.Result == ButtonResult.OK)
+                                    if (arg.Result == ButtonResult.Yes)
                                     {
                                         if (arg.Parameters is DialogParameters result)
                                             qualityLst = result.GetValue<QualityLstModel>("QualityLst");
@@ -831,14 +831,14 @@ internal class PlayerViewModel : BindableBase
                         {
                             _dialog.ShowDialog(PrismManager.SpeedTestView, new Action<IDialogResult>(args =>
                             {
-                                if (args.Result == ButtonResult.OK)
+                                if (args.Result == ButtonResult.Yes)
                                 {
                                     _dialog.ShowDialog(PrismManager.LoadingView, new DialogParameters
                                     {
                                         {"downloadurl",FileInfo }
                                     }, new Action<IDialogResult>(arg =>
                                     {
-                                        if (arg.Result == ButtonResult.OK)
+                                        if (arg.Result == ButtonResult.Yes)
                                         {
                                             if (arg.Parameters is DialogParameters result)
                                             {

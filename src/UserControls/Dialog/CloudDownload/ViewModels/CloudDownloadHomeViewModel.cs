@@ -38,7 +38,7 @@ namespace ObroLio.Resources.UserControls.Dialog.CloudDownload.ViewModels
                     { "IsShare", true }
                 }, (IDialogResult args) =>
                 {
-                    if (args.Result == ButtonResult.OK)
+                    if (args.Result == ButtonResult.Yes)
                     {
                         FileInfoModel file = args.Parameters.GetValue<FileInfoModel>("value");
                         FileInfo = file;
@@ -69,7 +69,7 @@ namespace ObroLio.Resources.UserControls.Dialog.CloudDownload.ViewModels
                                 { "task", FbInterface.Parse_magnetAsync(strMagnet) }
                             }, (args) =>
                             {
-                                if (args.Result == ButtonResult.OK)
+                                if (args.Result == ButtonResult.Yes)
                                 {
                                     string info = args.Parameters.GetValue<string>("request");
 
@@ -92,7 +92,7 @@ namespace ObroLio.Resources.UserControls.Dialog.CloudDownload.ViewModels
                                                     { "task", FileHelper.FileDownload(url, _path) }
                                                 }, (downloadArgs) =>
                                                 {
-                                                    if (downloadArgs.Result == ButtonResult.OK)
+                                                    if (downloadArgs.Result == ButtonResult.Yes)
                                                     {
                                                         // The magnet is taken, so the kept-alive page shows an empty box on return.
                                                         _eventAggregator.GetEvent<MessageSentEvent>().Publish(new KeyDictionary(PrismManager.CloudDownloadHomeView, new Dictionary<string, object> { { "TxtUrl", null } }));
@@ -149,7 +149,7 @@ namespace ObroLio.Resources.UserControls.Dialog.CloudDownload.ViewModels
                         { "task", FbInterface.Add_taskAsync(_path, files, null, "") }
                     }, (args) =>
                     {
-                        if (args.Result == ButtonResult.OK)
+                        if (args.Result == ButtonResult.Yes)
                         {
                             IFHandle.Analyze<CodeMsgModel>(args.Parameters.GetValue<string>("request"), out CodeMsgModel msg, "");
                             // Only code 1 counts as success. Any other code shows the service's
@@ -233,7 +233,7 @@ namespace ObroLio.Resources.UserControls.Dialog.CloudDownload.ViewModels
                         { "task", FbInterface.File_downloadAsync(new int[] { fileTorrent.fid_original }, fileTorrent.fid_share, fileTorrent.uid_original) }
                     }, (Prism.Services.Dialogs.IDialogResult args) =>
                     {
-                        if (args.Result == ButtonResult.OK)
+                        if (args.Result == ButtonResult.Yes)
                         {
                             List<FileInfoDownloadModel>? fids = IFHandle.Analyze<List<FileInfoDownloadModel>>(args.Parameters.GetValue<string>("request"), out CodeMsgModel msg, "");
                             if (fids is not null && fids.FirstOrDefault()?.download_url is string url)
@@ -245,7 +245,7 @@ namespace ObroLio.Resources.UserControls.Dialog.CloudDownload.ViewModels
                                     { "task", FileHelper.FileDownload(url, path) }
                                 }, (d) =>
                                 {
-                                    if (d.Result == ButtonResult.OK)
+                                    if (d.Result == ButtonResult.Yes)
                                     {
                                         // Re-entering with a FileInfo sends the downloaded copy
                                         // through the same parse step used for picked and dropped
@@ -264,7 +264,7 @@ namespace ObroLio.Resources.UserControls.Dialog.CloudDownload.ViewModels
                         { "task", FbInterface.Parse_torrentAsync(file, 0) }
                     }, (Prism.Services.Dialogs.IDialogResult args) =>
                     {
-                        if (args.Result == ButtonResult.OK)
+                        if (args.Result == ButtonResult.Yes)
                         {
                             // 显示详细信息
                             TorrentInfoModel? _value = IFHandle.Analyze<TorrentInfoModel>(args.Parameters.GetValue<string>("request"), out CodeMsgModel msg, "info");

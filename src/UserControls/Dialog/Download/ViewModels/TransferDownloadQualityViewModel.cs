@@ -40,7 +40,7 @@ namespace ObroLio.Resources.UserControls.Dialog.Download.ViewModels
                 else if (p is QualityItemModel item)
                 {
                     // Streamed (HLS) items need an audio-language priority first; when none is
-                    // set, the choice is parked until that dialog answers Yes.
+                    // set, the choice is parked until that dialog answers OK.
                     if (HlsDownloadHelper.IsHlsQualityItem(item) && !AudioLanguagePriorityHelper.IsSet)
                     {
                         _pendingQuality = item;
@@ -103,7 +103,7 @@ namespace ObroLio.Resources.UserControls.Dialog.Download.ViewModels
             _pendingQuality = pendingQuality;
             _dialog.ShowDialog(PrismManager.SettingAudioLanguagePriorityView, null, args =>
             {
-                if (args.Result == ButtonResult.Yes)
+                if (args.Result == ButtonResult.OK)
                 {
                     // Cleared after use so a later priority confirmation cannot reuse an old
                     // choice.

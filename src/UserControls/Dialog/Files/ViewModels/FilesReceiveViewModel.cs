@@ -63,7 +63,7 @@ namespace ObroLio.Resources.UserControls.Dialog.Files.ViewModels
                         },
                         (args) =>
                         {
-                            if (args.Result == ButtonResult.OK)
+                            if (args.Result == ButtonResult.Yes)
                             {
                                 var fileSave = args.Parameters.GetValue<FileInfoModel>("value");
                                 Task<string> task = null;
@@ -89,7 +89,7 @@ namespace ObroLio.Resources.UserControls.Dialog.Files.ViewModels
 
                                 _dialog.ShowDialog(PrismManager.LoadingView, new DialogParameters() { { "task", task } }, (args) =>
                                 {
-                                    if (args.Result == ButtonResult.OK)
+                                    if (args.Result == ButtonResult.Yes)
                                     {
                                         var r = IFHandle.Analyze<FileInfoModel>(args.Parameters.GetValue<string>("request"), out CodeMsgModel msg);
                                         if (r != null)
@@ -132,7 +132,7 @@ namespace ObroLio.Resources.UserControls.Dialog.Files.ViewModels
                         },
                         (args) =>
                         {
-                            if (args.Result == ButtonResult.OK)
+                            if (args.Result == ButtonResult.Yes)
                             {
                                 // The preview dialog returns the user's selection in "value".
                                 // Passing it on reuses the normal save path with that selection.
@@ -213,7 +213,7 @@ namespace ObroLio.Resources.UserControls.Dialog.Files.ViewModels
 
                 _dialog.ShowDialog(PrismManager.LoadingView, new DialogParameters() { { "task", FbInterface.Get_share_by_pkAsync(noti.pk) } }, (args) =>
                 {
-                    if (args.Result == ButtonResult.OK)
+                    if (args.Result == ButtonResult.Yes)
                     {
                         var r = IFHandle.Analyze<ShareLinkModel>(args.Parameters.GetValue<string>("request"), out CodeMsgModel msg);
                         if (r != null)
@@ -240,7 +240,7 @@ namespace ObroLio.Resources.UserControls.Dialog.Files.ViewModels
                     }
                     else
                     {
-                        // Closes only when the loading dialog itself did not return OK. An OK with
+                        // Closes only when the loading dialog itself did not return Yes. A Yes with
                         // an unparseable response leaves the dialog open and empty.
                         RequestClose?.Invoke((new DialogResult(ButtonResult.Cancel)));
                     }

@@ -48,7 +48,7 @@ namespace ObroLio.Resources.UserControls.Dialog.Files.ViewModels
                 {
                     _eventAggregator.GetEvent<MessageSentEvent>().Publish(new KeyDictionary(PrismManager.FilesViewModel, new Dictionary<string, object>() 
                     { 
-                        { "RequestClose", ButtonResult.OK },
+                        { "RequestClose", ButtonResult.Yes },
                         { "value", Files.Where(x => x.IsSelected && (FileExtension)x.Extension != 0).ToList() }
                     }));
                 }

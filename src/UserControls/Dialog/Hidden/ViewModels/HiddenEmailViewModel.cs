@@ -25,10 +25,10 @@ class HiddenEmailViewModel : BindableBase, INavigationAware, IRegionMemberLifeti
         ResendEmailCommand = new DelegateCommand<object>(p =>
         {
             // The loading dialog runs the task and hands back the raw reply under "request" when
-            // it reports OK.
+            // it reports Yes.
             _dialog.ShowDialog(PrismManager.LoadingView, new DialogParameters() { { "task", FbInterface.User_private_dir_send_emailAsync() } }, args =>
             {
-                if (args.Result == ButtonResult.OK)
+                if (args.Result == ButtonResult.Yes)
                 {
                     string result = args.Parameters.GetValue<string>("request");
                     string? Content = IFHandle.Analyze<string>(result, out CodeMsgModel codeMsgModel, "email");

@@ -49,7 +49,7 @@ class HiddenFilesViewModel : BindableBase, INavigationAware, IRegionMemberLifeti
                 // Only the selected file's hide_fid is sent, as a one-element array.
                 _dialog.ShowDialog(PrismManager.LoadingView, new DialogParameters() { { "task", FbInterface.File_hide_updateAsync(new int[] { itemSelected.hide_fid }, is_hide) } }, args =>
                 {
-                    if (args.Result == ButtonResult.OK)
+                    if (args.Result == ButtonResult.Yes)
                     {
                         string result = args.Parameters.GetValue<string>("request");
                         string? Content = IFHandle.Analyze<string>(result, out CodeMsgModel codeMsgModel);
@@ -81,7 +81,7 @@ class HiddenFilesViewModel : BindableBase, INavigationAware, IRegionMemberLifeti
                 // selection.
                 _dialog.ShowDialog(PrismManager.LoadingView, new DialogParameters() { { "task", FbInterface.File_hide_deleteAsync(new int[] { file.hide_fid }) } }, args =>
                 {
-                    if (args.Result == ButtonResult.OK)
+                    if (args.Result == ButtonResult.Yes)
                     {
                         string result = args.Parameters.GetValue<string>("request");
                         string? Content = IFHandle.Analyze<string>(result, out CodeMsgModel codeMsgModel);

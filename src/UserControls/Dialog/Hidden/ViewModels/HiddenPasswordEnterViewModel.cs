@@ -31,7 +31,7 @@ class HiddenPasswordEnterViewModel : BindableBase, INavigationAware, IRegionMemb
             {
                 _dialog.ShowDialog(PrismManager.LoadingView, new DialogParameters() { { "task", FbInterface.User_private_dir_password_verifyAsync(password) } }, args =>
                 {
-                    if (args.Result == ButtonResult.OK)
+                    if (args.Result == ButtonResult.Yes)
                     {
                         string result = args.Parameters.GetValue<string>("request");
                         string? Content = IFHandle.Analyze<string>(result, out CodeMsgModel codeMsgModel);
@@ -58,7 +58,7 @@ class HiddenPasswordEnterViewModel : BindableBase, INavigationAware, IRegionMemb
         {
             _dialog.ShowDialog(PrismManager.LoadingView, new DialogParameters() { { "task", FbInterface.User_private_dir_send_emailAsync() } }, args =>
             {
-                if (args.Result == ButtonResult.OK)
+                if (args.Result == ButtonResult.Yes)
                 {
                     string result = args.Parameters.GetValue<string>("request");
                     string? Content = IFHandle.Analyze<string>(result, out CodeMsgModel codeMsgModel, "email");

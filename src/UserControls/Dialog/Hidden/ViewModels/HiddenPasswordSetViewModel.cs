@@ -29,7 +29,7 @@ class HiddenPasswordSetViewModel : BindableBase, INavigationAware, IRegionMember
             {
                 _dialog.ShowDialog(PrismManager.LoadingView,new DialogParameters() { { "task", FbInterface.User_private_dir_password_setAsync(password) } },args=>
                 {
-                    if (args.Result == ButtonResult.OK)
+                    if (args.Result == ButtonResult.Yes)
                     {
                         string result = args.Parameters.GetValue<string>("request");
                         string? Content = IFHandle.Analyze<string>(result, out CodeMsgModel codeMsgModel);

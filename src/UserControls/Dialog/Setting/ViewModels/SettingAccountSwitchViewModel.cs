@@ -45,7 +45,7 @@ namespace ObroLio.Resources.UserControls.Dialog.Setting.ViewModels
                 }
                 _dialog.ShowDialog(PrismManager.LoginView, arg =>
                 {
-                    if (arg.Result == ButtonResult.OK)
+                    if (arg.Result == ButtonResult.Yes)
                     {
                         var userInfo = arg.Parameters.GetValue<UserInfoModel>("value");
                         // The new account is only shown in the list here; this command does not

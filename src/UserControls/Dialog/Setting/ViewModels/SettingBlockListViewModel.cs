@@ -43,7 +43,7 @@ namespace ObroLio.Resources.UserControls.Dialog.Setting.ViewModels
                             { "task", FbInterface.File_comment_blockAsync(userInfo.uid, "delete") }
                         }, args =>
                         {
-                            if (args.Result == ButtonResult.OK)
+                            if (args.Result == ButtonResult.Yes)
                             {
                                 IFHandle.Analyze<CodeMsgModel>(args.Parameters.GetValue<string>("request"), out var msgModel, "");
                                 // msgModel is dereferenced before the null-conditional check

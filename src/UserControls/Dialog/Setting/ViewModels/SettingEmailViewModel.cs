@@ -41,7 +41,7 @@ namespace ObroLio.Resources.UserControls.Dialog.Setting.ViewModels
                             { "task", FbInterface.User_email_unbindAsync() }
                         }, args =>
                         {
-                            if (args.Result == ButtonResult.OK)
+                            if (args.Result == ButtonResult.Yes)
                             {
                                 IFHandle.Analyze<CodeMsgModel>(args.Parameters.GetValue<string>("request"), out var msgModel, "");
                                 // msgModel is dereferenced before the null-conditional check
@@ -69,7 +69,7 @@ namespace ObroLio.Resources.UserControls.Dialog.Setting.ViewModels
                             { "task", FbInterface.User_send_active_emailAsync(UserInfo.email) }
                         }, args =>
                         {
-                            if (args.Result == ButtonResult.OK)
+                            if (args.Result == ButtonResult.Yes)
                             {
                                 IFHandle.Analyze<CodeMsgModel>(args.Parameters.GetValue<string>("request"), out var msgModel, "");
                                 if (msgModel.code == 1)

@@ -180,7 +180,7 @@ namespace ObroLio.Resources.UserControls.Dialog.Setting.ViewModels
                 { "Session", session }
             }, (args) =>
             {
-                if (args.Result != ButtonResult.OK)
+                if (args.Result != ButtonResult.Yes)
                 {
                     return;
                 }
@@ -436,7 +436,7 @@ namespace ObroLio.Resources.UserControls.Dialog.Setting.ViewModels
             _dialog.ShowDialog(PrismManager.AskAboutView, new DialogParameters
             {
                 { "value", message }
-            }, args => tcs.TrySetResult(args.Result == ButtonResult.OK));
+            }, args => tcs.TrySetResult(args.Result == ButtonResult.Yes));
             return tcs.Task;
         }
 

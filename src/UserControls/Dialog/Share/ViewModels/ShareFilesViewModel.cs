@@ -33,7 +33,7 @@ namespace ObroLio.Resources.UserControls.Dialog.Share.ViewModels
                     _dialog.ShowDialog(PrismManager.LoadingView, new DialogParameters() {
                         { "task", FbInterface.My_share_file_listAsync(++Loading.IndexPage, 20) }
                     }, args => {
-                            if (args.Result == ButtonResult.OK)
+                            if (args.Result == ButtonResult.Yes)
                             {
                                 var data = IFHandle.Analyze<List<FileInfoModel>>(args.Parameters.GetValue<string>("request"),out _, "file_list");
                                 // An empty or unparsable page marks the list finished so scrolling
@@ -99,7 +99,7 @@ namespace ObroLio.Resources.UserControls.Dialog.Share.ViewModels
                 _dialog.ShowDialog(PrismManager.LoadingView, new DialogParameters() {
                         { "task", FbInterface.My_share_file_listAsync(++Loading.IndexPage, 100) }
                 }, args => {
-                    if (args.Result == ButtonResult.OK)
+                    if (args.Result == ButtonResult.Yes)
                     {
                         var data = IFHandle.Analyze<List<FileInfoModel>>(args.Parameters.GetValue<string>("request"), out _, "file_list");
                         // A null result leaves Files null, so the next visit retries the load with

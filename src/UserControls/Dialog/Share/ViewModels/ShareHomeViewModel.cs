@@ -70,7 +70,7 @@ namespace ObroLio.Resources.UserControls.Dialog.Share.ViewModels
                         }
                     }, delegate (IDialogResult args)
                     {
-                        if (args.Result == ButtonResult.OK)
+                        if (args.Result == ButtonResult.Yes)
                         {
                             IFHandle.Analyze<object>(args.Parameters.GetValue<string>("request"), out var codeMsg);
                             if (codeMsg.code == 1)
@@ -103,9 +103,9 @@ namespace ObroLio.Resources.UserControls.Dialog.Share.ViewModels
                     }
                 }, delegate (IDialogResult args)
                 {
-                    // A result other than OK means the loading dialog did not complete the
+                    // A result other than Yes means the loading dialog did not complete the
                     // request, so nothing else happens.
-                    if (args.Result == ButtonResult.OK)
+                    if (args.Result == ButtonResult.Yes)
                     {
                         _eventAggregator.GetEvent<MessageSentEvent>().Publish(new KeyDictionary(PrismManager.ShareViewModel, new Dictionary<string, object> {
                             { "RequestClose", null },

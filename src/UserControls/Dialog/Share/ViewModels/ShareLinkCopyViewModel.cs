@@ -49,7 +49,7 @@ namespace ObroLio.Resources.UserControls.Dialog.Share.ViewModels
                         }
                     }, delegate (IDialogResult args)
                     {
-                        if (args.Result == ButtonResult.OK)
+                        if (args.Result == ButtonResult.Yes)
                         {
                             // A null model means the request failed. That branch shows the
                             // returned code in a confirm-style tooltip.

@@ -54,9 +54,9 @@ namespace ObroLio.Resources.UserControls.Dialog.Share.ViewModels
                         }
                     }, args =>
                     {
-                        // Abort is the result the loading dialog uses when its task has finished,
+                        // Yes is the result the loading dialog uses when its task has finished,
                         // not a cancel, so only a finished request is analysed.
-                        if (args.Result == ButtonResult.Abort)
+                        if (args.Result == ButtonResult.Yes)
                         {
                             ShareLinkModel _result = IFHandle.Analyze<ShareLinkModel>(
                                     args.Parameters.GetValue<string>("request"), out CodeMsgModel msg,

@@ -71,7 +71,7 @@ namespace ObroLio.Resources.UserControls.Dialog.Share.ViewModels
                         }
                     }, args =>
                     {
-                        if (args.Result == ButtonResult.Abort)
+                        if (args.Result == ButtonResult.Yes)
                         {
                             IFHandle.Analyze<object>(args.Parameters.GetValue<string>("request"), out CodeMsgModel msg, "");
                             if (msg.code == 1)
@@ -102,14 +102,14 @@ namespace ObroLio.Resources.UserControls.Dialog.Share.ViewModels
             {
                 if (FileInfo != null && p.Equals("ClearAll"))
                 {
-                    // Abort from the confirmation dialog means the user agreed, and only then does
+                    // Yes from the confirmation dialog means the user agreed, and only then does
                     // the service call start.
                     _dialog.ShowDialog(PrismManager.AskAboutView, new DialogParameters
                     {
                         { "value", "Are you sure clear all links ?" }
                     }, args =>
                     {
-                        if (args.Result == ButtonResult.Abort)
+                        if (args.Result == ButtonResult.Yes)
                         {
                             _dialog.ShowDialog(PrismManager.LoadingView, new DialogParameters
                             {
@@ -119,7 +119,7 @@ namespace ObroLio.Resources.UserControls.Dialog.Share.ViewModels
                                 }
                             }, d =>
                             {
-                                if (d.Result == ButtonResult.Abort)
+                                if (d.Result == ButtonResult.Yes)
                                 {
                                     IFHandle.Analyze<object>(d.Parameters.GetValue<string>("request"),
                                         out CodeMsgModel msg, "");
@@ -258,7 +258,7 @@ namespace ObroLio.Resources.UserControls.Dialog.Share.ViewModels
                         }
                     }, args =>
                     {
-                        if (args.Result == ButtonResult.Abort)
+                        if (args.Result == ButtonResult.Yes)
                         {
                             string[] msg = args.Parameters.GetValue<string[]>("requests");
                             var f1 = IFHandle.Analyze<List<ShareLinkModel>>(msg[0], out _, "share_list");

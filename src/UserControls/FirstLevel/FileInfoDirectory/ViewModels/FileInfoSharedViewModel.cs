@@ -128,7 +128,7 @@ namespace ObroLio.Resources.UserControls.FirstLevel.FileInfoDirectory.ViewModels
                                 { "value", "This file does not support online preview. Would you like to view it offline?"}
                             }, args =>
                             {
-                                if (args.Result == ButtonResult.OK)
+                                if (args.Result == ButtonResult.Yes)
                                 {
                                     App.GlobalVariable.TransferFile.DownLoadFiles(new List<FileInfoModel>() { fileInfo });
                                 }
@@ -188,7 +188,7 @@ namespace ObroLio.Resources.UserControls.FirstLevel.FileInfoDirectory.ViewModels
                             },
                             args =>
                             {
-                                if (args.Result == ButtonResult.OK)
+                                if (args.Result == ButtonResult.Yes)
                                 {
                                     string path = IFHandle.Analyze<string>(args.Parameters.GetValue<string>("request"), out CodeMsgModel msg, "path");
 
@@ -247,12 +247,12 @@ namespace ObroLio.Resources.UserControls.FirstLevel.FileInfoDirectory.ViewModels
                 else
                 {
                     // Unless the default download folder is set in the settings, the user picks a
-                    // folder first, and the download starts only on OK.
+                    // folder first, and the download starts only on Yes.
                     if (!App.GlobalVariable.SettingConstant.IsDefault)
                     {
                         _dialog.ShowDialog(PrismManager.TransferDownloadFolderView, args =>
                         {
-                            if (args.Result == ButtonResult.OK)
+                            if (args.Result == ButtonResult.Yes)
                             {
                                 App.GlobalVariable.TransferFile.DownLoadFiles(files);
                             }
@@ -557,7 +557,7 @@ namespace ObroLio.Resources.UserControls.FirstLevel.FileInfoDirectory.ViewModels
                                 },
                                 args =>
                                 {
-                                    if (args.Result == ButtonResult.OK)
+                                    if (args.Result == ButtonResult.Yes)
                                     {
                                         string path = IFHandle.Analyze<string>(args.Parameters.GetValue<string>("request"), out CodeMsgModel msg, "path");
 
@@ -636,7 +636,7 @@ namespace ObroLio.Resources.UserControls.FirstLevel.FileInfoDirectory.ViewModels
                                 },
                                 args =>
                                 {
-                                    if (args.Result == ButtonResult.OK)
+                                    if (args.Result == ButtonResult.Yes)
                                     {
                                         IFHandle.Analyze<CodeMsgModel>(args.Parameters.GetValue<string>("request"), out CodeMsgModel msg);
 
@@ -674,7 +674,7 @@ namespace ObroLio.Resources.UserControls.FirstLevel.FileInfoDirectory.ViewModels
                                 },
                                 args =>
                                 {
-                                    if (args.Result == ButtonResult.OK)
+                                    if (args.Result == ButtonResult.Yes)
                                     {
                                         IFHandle.Analyze<CodeMsgModel>(args.Parameters.GetValue<string>("request"), out CodeMsgModel msg);
 
@@ -709,7 +709,7 @@ namespace ObroLio.Resources.UserControls.FirstLevel.FileInfoDirectory.ViewModels
                                 },
                                 args =>
                                 {
-                                    if (args.Result == ButtonResult.OK)
+                                    if (args.Result == ButtonResult.Yes)
                                     {
                                         IFHandle.Analyze<CodeMsgModel>(args.Parameters.GetValue<string>("request"), out CodeMsgModel msg);
 
@@ -759,7 +759,7 @@ namespace ObroLio.Resources.UserControls.FirstLevel.FileInfoDirectory.ViewModels
                             },
                             args =>
                             {
-                                if (args.Result == ButtonResult.OK)
+                                if (args.Result == ButtonResult.Yes)
                                 {
                                     IFHandle.Analyze<CodeMsgModel>(args.Parameters.GetValue<string>("request"), out CodeMsgModel msg);
 
@@ -805,7 +805,7 @@ namespace ObroLio.Resources.UserControls.FirstLevel.FileInfoDirectory.ViewModels
                             },
                             args =>
                             {
-                                if (args.Result == ButtonResult.OK)
+                                if (args.Result == ButtonResult.Yes)
                                 {
                                     var file = args.Parameters.GetValue<FileInfoModel>("value");
                                     // Move sends fid while copy sends fid_original. The source
@@ -826,7 +826,7 @@ namespace ObroLio.Resources.UserControls.FirstLevel.FileInfoDirectory.ViewModels
                                         },
                                     args =>
                                     {
-                                        if (args.Result == ButtonResult.OK)
+                                        if (args.Result == ButtonResult.Yes)
                                         {
                                             IFHandle.Analyze<CodeMsgModel>(args.Parameters.GetValue<string>("request"), out CodeMsgModel msg);
 
@@ -868,7 +868,7 @@ namespace ObroLio.Resources.UserControls.FirstLevel.FileInfoDirectory.ViewModels
                             },
                             args =>
                             {
-                                if (args.Result == ButtonResult.OK)
+                                if (args.Result == ButtonResult.Yes)
                                 {
                                     var file = args.Parameters.GetValue<FileInfoModel>("value");
                                     var fids = files.Cast<FileInfoModel>().Select(hdr => hdr.fid_original).ToArray();
@@ -886,7 +886,7 @@ namespace ObroLio.Resources.UserControls.FirstLevel.FileInfoDirectory.ViewModels
                                         },
                                     args =>
                                     {
-                                        if (args.Result == ButtonResult.OK)
+                                        if (args.Result == ButtonResult.Yes)
                                         {
                                             IFHandle.Analyze<CodeMsgModel>(args.Parameters.GetValue<string>("request"), out CodeMsgModel msg);
 
@@ -963,7 +963,7 @@ namespace ObroLio.Resources.UserControls.FirstLevel.FileInfoDirectory.ViewModels
                         },
                             args =>
                             {
-                                if (args.Result == ButtonResult.OK)
+                                if (args.Result == ButtonResult.Yes)
                                 {
                                     Task<string> task = null;
 
@@ -986,7 +986,7 @@ namespace ObroLio.Resources.UserControls.FirstLevel.FileInfoDirectory.ViewModels
                                         },
                                     args =>
                                     {
-                                        if (args.Result == ButtonResult.OK)
+                                        if (args.Result == ButtonResult.Yes)
                                         {
                                             IFHandle.Analyze<dynamic>(args.Parameters.GetValue<string>("request"), out CodeMsgModel codeMsg);
 
