@@ -32,7 +32,6 @@ namespace ObroLio.Resources.Helper
         private readonly CancellationTokenSource _cts = new();
         private volatile bool _cancelledByUser;
         private volatile bool _stopped;
-        private string? _outputPath;
 
         public event EventHandler<HLSDownloadProgressEventArgs>? ProgressChanged;
         public event EventHandler<HLSDownloadCompletedEventArgs>? Completed;
@@ -63,7 +62,6 @@ namespace ObroLio.Resources.Helper
         /// </summary>
         public async Task<HLSDownloadResult> StartDownloadAsync(string m3u8Url, string outputPath, string? audioM3u8Url, List<string>? audioPriority)
         {
-            _outputPath = outputPath;
             var result = new HLSDownloadResult();
             var token = _cts.Token;
             try
@@ -191,14 +189,13 @@ namespace ObroLio.Resources.Helper
         }
 
         /// <summary>
-        /// Cancels the run and drops its progress file.
+        /// Cancels a running download and drops its progress file. A run that has already ended
+        /// keeps it, so the restart after an expired link resumes.
         /// </summary>
         public void Stop()
         {
             _stopped = true;
             Pause();
-            if (_outputPath != null)
-                File.Delete(StatePath(_outputPath));
         }
 
         public void Dispose()

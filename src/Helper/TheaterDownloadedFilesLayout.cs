@@ -1,30 +1,26 @@
 namespace ObroLio.Resources.Helper;
 
-/// <summary>已下载文件页的 300-400 自适应多列策略（列间距 16）。</summary>
+/// <summary>已下载文件页的 300 宽多列策略（列间距 16）。</summary>
 internal static class TheaterDownloadedFilesLayout
 {
     public const double Gap = 16;
-    public const double MinItemWidth = 300;
-    public const double MaxItemWidth = 400;
+    public const double ItemWidth = 300;
 
     public static int CalculateColumnCount(double availableWidth)
     {
         if (!IsFinitePositive(availableWidth)) return 1;
 
         // Width 900 gives floor(916 / 316) = 2 columns.
-        return (int)Math.Max(1, Math.Floor((availableWidth + Gap) / (MinItemWidth + Gap)));
+        return (int)Math.Max(1, Math.Floor((availableWidth + Gap) / (ItemWidth + Gap)));
     }
 
     public static double CalculateItemWidth(double availableWidth)
     {
-        if (!IsFinitePositive(availableWidth)) return MinItemWidth;
-        if (availableWidth <= MinItemWidth) return availableWidth;
+        if (!IsFinitePositive(availableWidth)) return ItemWidth;
 
-        // Width 900 with 2 columns gives (900 - 16) / 2 = 442, capped at 400, so a short row
-        // leaves room on the right.
-        int columnCount = CalculateColumnCount(availableWidth);
-        double width = (availableWidth - (columnCount - 1) * Gap) / columnCount;
-        return Math.Min(MaxItemWidth, width);
+        // Cards keep 300, so 2 cards in a 900 panel span 616 and leave room on the right; a
+        // narrower panel gives its one card the whole width.
+        return Math.Min(ItemWidth, availableWidth);
     }
 
     private static bool IsFinitePositive(double value)

@@ -5,6 +5,7 @@ using ObroLio.Resources.Models;
 using Newtonsoft.Json.Linq;
 using Prism.Events;
 using Prism.Ioc;
+using Prism.Regions;
 using Prism.Services.Dialogs;
 using System;
 using System.Diagnostics;
@@ -575,6 +576,15 @@ namespace ObroLio.Resources.Helper
 
                         try
                         {
+                            // A kick found at start comes before the main window opened its views,
+                            // so they are opened here before they are told the user.
+                            var regionManager = app.Container.Resolve<IRegionManager>();
+                            if (!regionManager.Regions[PrismManager.FileInfoMenuViewRegionName].Views.Any())
+                            {
+                                regionManager.RequestNavigate(PrismManager.FileInfoMenuViewRegionName, PrismManager.FileInfoMenuView);
+                                regionManager.RequestNavigate(PrismManager.FileInfoHeaderViewRegionName, PrismManager.FileInfoHeaderView);
+                                regionManager.RequestNavigate(PrismManager.FileInfoContentViewRegionName, PrismManager.FileInfoRecentView);
+                            }
                             var eventAggregator = app.Container.Resolve<IEventAggregator>();
                             string[] viewModules =
                             {

@@ -5,7 +5,7 @@ using System.Collections.ObjectModel;
 using System.Diagnostics;
 using System.IO;
 using System.Security.Cryptography.X509Certificates;
-using System.Text.Json.Serialization;
+using Newtonsoft.Json;
 using static ObroLio.Resources.Models.SettingModel;
 
 namespace ObroLio.Resources.Models;

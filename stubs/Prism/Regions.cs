@@ -342,8 +342,8 @@ namespace Prism.Regions
             try
             {
                 var name = target.OriginalString;
-                var view = FindTarget(name, context) ?? CreateView(name);
                 foreach (var old in Region.ActiveViews) ForViewAndViewModel(old, a => a.OnNavigatedFrom(context));
+                var view = FindTarget(name, context) ?? CreateView(name);
                 if (!Region.Views.Contains(view)) Region.Add(view);
                 Region.Activate(view);
                 recordJournal(new RegionNavigationJournalEntry(target, context.Parameters));

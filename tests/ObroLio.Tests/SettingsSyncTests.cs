@@ -154,4 +154,13 @@ public class SettingsSyncTests : IDisposable
         Assert.Empty(setting.AudioDownloadLanguagePriority);
         Assert.Empty(setting.SyncFoldersByUser);
     }
+
+    [Fact]
+    public void SettingModel_SavedSettingsLeaveTheLanguageListAsBuilt()
+    {
+        var loaded = Newtonsoft.Json.JsonConvert.DeserializeObject<SettingModel>("{\"Country\":[{\"Key\":\"English\",\"Value\":\"en\"}],\"CountryIndex\":5}")!;
+
+        Assert.Equal(new SettingModel().Country, loaded.Country);
+        Assert.Equal(new KeyValuePair<string, string>("Arabic", "ar"), loaded.Country[loaded.CountryIndex]);
+    }
 }

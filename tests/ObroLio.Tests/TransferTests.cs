@@ -115,10 +115,13 @@ public class TransferTests
         server.Routes["gone.m3u8"] = () => Task.FromResult((410, Array.Empty<byte>()));
         var target = TempTarget();
 
-        var (_, expired, _) = await RunAsync(new HLSDownloadService(), server.Root + "v.m3u8", target);
+        var expiredService = new HLSDownloadService();
+        var (_, expired, _) = await RunAsync(expiredService, server.Root + "v.m3u8", target);
         Assert.False(expired.Success);
         Assert.True(expired.IsLinkExpired);
         Assert.False(expired.IsCancelledByUser);
+        // The model stops the expired service before restarting; the ended run keeps its progress.
+        expiredService.Stop();
         Assert.True(HLSDownloadService.TryReadPersistedProgress(target, out var percent, out var bytes));
         Assert.Equal(100 / 3.0, percent, 3);
         Assert.Equal(s1.Length, bytes);

@@ -318,7 +318,7 @@ internal class CommentViewModel : BindableBase, IDialogAware
                 {
                     IsCover = true;
                     _dialog.ShowDialog(PrismManager.CommentWriteView,
-                        new DialogParameters { { "Detail", FileInfo }, { "Comment", comment } }, args =>
+                        new DialogParameters { { "Detail", (object)FileInfo ?? ArticleDetail }, { "Comment", comment } }, args =>
                         {
                             if (args.Result == ButtonResult.Yes)
                                 CommentLoad(comment);

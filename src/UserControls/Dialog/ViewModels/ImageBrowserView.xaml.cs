@@ -379,9 +379,7 @@ namespace ObroLio.Resources.UserControls.Dialog.ViewModels
                             fileInfoUri.PathOriginal = service.Package.FileName;
                             if (fileInfoUri.IsSelected)
                             {
-                                // The "new:" prefix makes the Uri differ from any earlier value
-                                // for the same file, so setting it still counts as a change.
-                                Uri = new Uri("new:" + fileInfoUri.PathOriginal);
+                                Uri = new Uri(fileInfoUri.PathOriginal);
                             }
                         }
 

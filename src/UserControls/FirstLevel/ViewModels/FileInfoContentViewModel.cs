@@ -1105,6 +1105,12 @@ namespace ObroLio.Resources.UserControls.FirstLevel.ViewModels
 										Header = Lang.Details
 									},
 									new MenuItemModel() {
+										Header = Lang.Activity
+									},
+									new MenuItemModel() {
+										Header = Lang.Comments
+									},
+									new MenuItemModel() {
 										Header = Lang.PlayAsAudio,
 										Visibility = fileInfo.Extension == FileExtension.Video ? Visibility.Visible : Visibility.Collapsed
 									},

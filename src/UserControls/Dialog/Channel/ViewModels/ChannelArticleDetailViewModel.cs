@@ -149,8 +149,8 @@ namespace ObroLio.Resources.UserControls.Dialog.Channel.ViewModels {
                     }));
                     return;
                 }
-                // Only the owner gets the jump confirmation. For others the link just takes the
-                // author's avatar, which needs User to have been passed in.
+                // Only the owner gets the jump confirmation. For others the link takes the author's
+                // avatar, which needs User to have been passed in, and opens in the receive dialog.
                 if (p is ShareLinkModel link) {
                     if (IsMy) {
                         _dialog.ShowDialog(PrismManager.AskAboutView, new DialogParameters {
@@ -176,6 +176,7 @@ namespace ObroLio.Resources.UserControls.Dialog.Channel.ViewModels {
                     }
                     else {
                         link.avatar = User.avatar;
+                        _dialog.ShowDialog(PrismManager.FilesReceiveView, new DialogParameters { { "value", link } }, null);
                     }
                     return;
                 }

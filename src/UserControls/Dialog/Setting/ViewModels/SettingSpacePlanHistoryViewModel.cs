@@ -61,9 +61,9 @@ namespace ObroLio.Resources.UserControls.Dialog.Setting.ViewModels
                         if (histories?.Count > 0)
                         {
                             // PlanHistoryLst is null when the first load failed to parse, so
-                            // AddRange would then run on null. The update happens on the
-                            // continuation thread.
-                            PlanHistoryLst.AddRange(histories);
+                            // AddRange would then run on null. The bound collection is changed on
+                            // the dispatcher, as ContinueWith runs off the UI thread.
+                            System.Windows.Application.Current.Dispatcher.Invoke(() => PlanHistoryLst.AddRange(histories));
                         }
                         else
                         {

@@ -15,7 +15,8 @@ namespace ObroLio.Resources.UserControls.Dialog.Share.ViewModels
     /// </summary>
     class ShareLimitCopyViewModel : BindableBase, IDialogAware
     {
-        public string Title { get; set; } = string.Empty;
+        private string _title = string.Empty;
+        public string Title { get => _title; set => SetProperty(ref _title, value); }
 
         public ShareLimitCopyViewModel()
         {

@@ -14,7 +14,8 @@ namespace ObroLio.Resources.UserControls.Dialog.Share.ViewModels
     /// </summary>
     class ShareLimitInviteViewModel : BindableBase, IDialogAware
     {
-        public string Title { get; set; } = string.Empty;
+        private string _title = string.Empty;
+        public string Title { get => _title; set => SetProperty(ref _title, value); }
 
         public ShareLimitInviteViewModel()
         {
@@ -66,8 +67,7 @@ namespace ObroLio.Resources.UserControls.Dialog.Share.ViewModels
         }
 
         /// <summary>
-        /// Expects "value" as a FileInfoModel and "title" as a string. Title has no change
-        /// notification, so it must be set before the view reads it.
+        /// Expects "value" as a FileInfoModel and "title" as a string.
         /// </summary>
         public void OnDialogOpened(IDialogParameters parameters)
         {
