@@ -1,3 +1,4 @@
+// Plain stand-in: the packaged startup task is a Windows host service this build cannot reach.
 using System.Threading.Tasks;
 
 namespace ObroLio.Resources.Helper
