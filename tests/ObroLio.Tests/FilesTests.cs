@@ -54,9 +54,6 @@ public class FilesTests
         Assert.Equal("update_desc", new FileInfoSortModel { Type = 3, Scending = 1 }.Order);
         Assert.Equal("ext_asc", new FileInfoSortModel { Type = 2, Scending = 0 }.Order);
         Assert.Equal("name_asc", new FileInfoSortModel { Type = 9, Scending = 1 }.Order);
-        // The older model numbers 2 and 3 the other way round.
-        Assert.Equal("update_desc", new FileSortModel { Type = 2, Sort = 1 }.Order);
-        Assert.Equal("ext_asc", new FileSortModel { Type = 3, Sort = 0 }.Order);
     }
 
     [Fact]

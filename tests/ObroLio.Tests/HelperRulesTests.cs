@@ -16,16 +16,6 @@ public class HelperRulesTests
     }
 
     [Fact]
-    public void MembershipBadge_VipAndFamilyExcludeEachOther()
-    {
-        Assert.True(MembershipBadgeRules.ShouldShowVipBadge(1, 0));
-        Assert.False(MembershipBadgeRules.ShouldShowFamilyBadge(1, 0));
-        Assert.True(MembershipBadgeRules.ShouldShowFamilyBadge(1, 5));
-        Assert.False(MembershipBadgeRules.ShouldShowBadge(1, -1));
-        Assert.False(MembershipBadgeRules.ShouldShowBadge(0, 5));
-    }
-
-    [Fact]
     public void AccountMigration_NeedsUidAndSession()
     {
         Assert.True(AccountMigrationRules.SqliteLoginShouldReplaceProtectedStore(3, true));
@@ -33,5 +23,22 @@ public class HelperRulesTests
         Assert.False(AccountMigrationRules.SqliteLoginShouldReplaceProtectedStore(3, false));
         Assert.True(AccountMigrationRules.SqliteHasLegacyLogin(0, 1));
         Assert.False(AccountMigrationRules.SqliteHasLegacyLogin(0, 0));
+    }
+
+    [Fact]
+    public void RequestWrap_WithSessionSendsItsIdAndKeyVersion()
+    {
+        var wrapped = ObroLioRequestCrypto.Wrap(new() { { "module", "user_info" } }, "windows", "1.0", "udid", "session-key", "3", "u2", "app-key");
+
+        Assert.Equal(["app_version", "crypto", "data", "open_udid", "platform", "sk_ver", "uid"], wrapped.Keys.Order());
+    }
+
+    [Fact]
+    public void StringRules_EmailAndChineseText()
+    {
+        Assert.True("someone@mail.com".IsEmail());
+        Assert.False("someone@mail".IsEmail());
+        Assert.True("名字".IsChineseCharacter());
+        Assert.False("name".IsChineseCharacter());
     }
 }

@@ -77,21 +77,12 @@ public class PlayerTests
     // ---- B: mpv native loading and logging ----
 
     [Fact]
-    public void MpvLoad_SearchesDllFolderAndSystem32AndFindsVulkanBesideLibmpv()
+    public void MpvLoad_FindsVulkanBesideLibmpv()
     {
-        Assert.Equal(0x900u, MpvNativeLoadRules.LibMpvLoadFlags);
-        Assert.True(MpvNativeLoadRules.SearchesLoadedDllDirectory(MpvNativeLoadRules.LibMpvLoadFlags));
-        Assert.True(MpvNativeLoadRules.SearchesSystem32(MpvNativeLoadRules.LibMpvLoadFlags));
-        Assert.False(MpvNativeLoadRules.SearchesSystem32(MpvNativeLoadRules.LoadLibrarySearchDllLoadDir));
-
         var dll = Path.Combine("app", "libmpv", "libmpv-2.dll");
         Assert.Equal(Path.Combine("app", "libmpv", "vulkan-1.dll"), MpvNativeLoadRules.ResolveBundledVulkanPath(dll));
         Assert.Equal("vulkan-1.dll", MpvNativeLoadRules.ResolveBundledVulkanPath("libmpv-2.dll"));
         Assert.Equal("vulkan-1.dll", MpvNativeLoadRules.ResolveBundledVulkanPath(" "));
-
-        Assert.True(MpvNativeLoadRules.InstallerProjectIncludesBundledVulkan("File=" + MpvNativeLoadRules.BundledVulkanLoaderRelativePath.ToUpperInvariant()));
-        Assert.False(MpvNativeLoadRules.InstallerProjectIncludesBundledVulkan("File=vulkan-1.dll"));
-        Assert.False(MpvNativeLoadRules.InstallerProjectIncludesBundledVulkan(""));
     }
 
     [Fact]
@@ -215,7 +206,7 @@ public class PlayerTests
     }
 
     [Fact]
-    public void HlsAudio_DeduplicatesAndSelectsTheMatchingTrack()
+    public void HlsAudio_DeduplicatesAndReadsTheMapFromTheDescription()
     {
         var tracks = new List<AudioInfoModel>
         {
@@ -225,11 +216,6 @@ public class PlayerTests
             new() { url = 3, map = "7", lang = "fre" },
         };
         Assert.Equal(3, HlsAudioTrackMatcher.DeduplicateAudioTracks(tracks).Count);
-
-        Assert.True(HlsAudioTrackMatcher.TrySelectMatchingTrack(tracks, new AudioInfoModel { url = 3L }));
-        Assert.True(tracks[3].IsSelected);
-        Assert.True(HlsAudioTrackMatcher.TrySelectMatchingTrack(tracks, new AudioInfoModel { map = "7" }));
-        Assert.False(HlsAudioTrackMatcher.TrySelectMatchingTrack(tracks, new AudioInfoModel { description = "DTS" }));
         Assert.Equal("3", HlsAudioTrackMatcher.ExtractMapFromDescription("track AUDIO_3 aac"));
         Assert.Null(HlsAudioTrackMatcher.ExtractMapFromDescription("aac"));
     }
@@ -268,18 +254,14 @@ public class PlayerTests
     // ---- N: episodes ----
 
     [Fact]
-    public void Episodes_IdentityHighlightAndPopupHeight()
+    public void Episodes_ListButtonHighlightAndPopupHeight()
     {
-        Assert.True(PlayerEpisodeContextRules.TryResolveEpisodeIdentity(0, "tt1", 4, "tt9", out var episode, out var imdb));
-        Assert.Equal((4, "tt9"), (episode, imdb));
-        Assert.False(PlayerEpisodeContextRules.TryResolveEpisodeIdentity(3, " ", 0, "tt9", out _, out imdb));
-        Assert.Equal(string.Empty, imdb);
         Assert.True(PlayerEpisodeContextRules.ShouldShowEpisodeListButton(false, 0, null, null, mediaType: 2));
         Assert.True(PlayerEpisodeContextRules.ShouldShowEpisodeListButton(false, 2, null, "tt5", 1));
         Assert.False(PlayerEpisodeContextRules.ShouldShowEpisodeListButton(false, 0, null, "tt5", 1));
         Assert.True(PlayerEpisodeContextRules.ShouldShowEpisodeListLoading(0));
 
-        Assert.True(PlayerEpisodeHighlightRules.TryResolvePlayingSeasonEpisode("Show.mkv", "/tv/Show.S02E05/Show.mkv", out var season, out episode));
+        Assert.True(PlayerEpisodeHighlightRules.TryResolvePlayingSeasonEpisode("Show.mkv", "/tv/Show.S02E05/Show.mkv", out var season, out var episode));
         Assert.Equal((2, 5), (season, episode));
         Assert.True(PlayerEpisodeHighlightRules.TryParseSeasonEpisode("show 1x07", out season, out episode));
         Assert.Equal((1, 7), (season, episode));

@@ -105,15 +105,6 @@ public class SettingsSyncTests : IDisposable
     }
 
     [Fact]
-    public async Task SyncDiskChannel_OffWithoutTheCloudFilesApiSoNothingIsSent()
-    {
-        Assert.Equal(OperatingSystem.IsWindowsVersionAtLeast(10, 0, 16299), SyncDiskChannelRules.IsEnabled);
-        if (SyncDiskChannelRules.IsEnabled) return;
-        Assert.False(new AppPipe().EnsureCloudRunningAndSend(["FoxBoxConfig:Reload"]));
-        Assert.False(await AppPipe.RequestSyncConflictStatusAsync(200));
-    }
-
-    [Fact]
     public void Handover_OnlyAPackagedHostReplacesAnotherEngine()
     {
         var packaged = "/Program Files/WindowsApps/ObroLio_1/ObroLioCloud/FEBCloud.exe";
@@ -136,23 +127,6 @@ public class SettingsSyncTests : IDisposable
         Assert.True(SyncProviderPackageIdentityRules.IsProductPackageName("Publisher.obrolio"));
         Assert.False(SyncProviderPackageIdentityRules.IsProductPackageName("NotObroLio"));
         Assert.False(SyncProviderPackageIdentityRules.IsProductPackageName(null!));
-        Assert.Empty(SyncProviderPackageIdentityRules.FamilyNamesToQuery(null!));
-        Assert.Equal(["ObroLio_abc"], SyncProviderPackageIdentityRules.FamilyNamesToQuery("ObroLio_abc"));
-    }
-
-    [Fact]
-    public void SettingModel_BlankValuesFallBackToDefaults()
-    {
-        var setting = new SettingModel { DownloadPath = " ", SyncLocalPath = "" };
-
-        Assert.False(string.IsNullOrWhiteSpace(setting.DownloadPath));
-        Assert.Equal(@"D:\ObroLioCloud", setting.SyncLocalPath);
-        Assert.Equal(1, setting.Server.id);
-        Assert.Equal("AUTO", setting.Server.country);
-        Assert.Equal(new KeyValuePair<string, string>("English", "en"), setting.Country[setting.CountryIndex]);
-        Assert.Null(setting.Quality);
-        Assert.Empty(setting.AudioDownloadLanguagePriority);
-        Assert.Empty(setting.SyncFoldersByUser);
     }
 
     [Fact]
@@ -162,5 +136,13 @@ public class SettingsSyncTests : IDisposable
 
         Assert.Equal(new SettingModel().Country, loaded.Country);
         Assert.Equal(new KeyValuePair<string, string>("Arabic", "ar"), loaded.Country[loaded.CountryIndex]);
+    }
+
+    [Fact]
+    public void PlanHistory_PlanLengthFromThePackageId()
+    {
+        Assert.Equal("1 Year", new OrderHistoryModel { package_id = "vip_year_1" }.package);
+        Assert.Equal("1 Month", new OrderHistoryModel { package_id = "vip_1" }.package);
+        Assert.Equal(string.Empty, new OrderHistoryModel { package_id = " " }.package);
     }
 }

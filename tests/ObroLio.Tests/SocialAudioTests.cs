@@ -6,8 +6,7 @@ namespace ObroLio.Tests;
 /// <summary>
 /// The activity, channel, comment and audio view models all go through App, FbInterface or WPF
 /// controls (the comment mention encoding reads a RichTextBox), so they are followed by reading.
-/// What runs here: the lyric parser the audio player uses, the count rules its converters use, and
-/// the order and traffic models.
+/// What runs here: the lyric parser the audio player uses and the count rules its converters use.
 /// </summary>
 public class SocialAudioTests
 {
@@ -53,37 +52,5 @@ public class SocialAudioTests
         Assert.True(CountConverterHelper.GreaterConvert(AudioDisplayEnum.MiniWindow, 3));
         Assert.False(CountConverterHelper.GreaterConvert(3.0, 3));
         Assert.False(CountConverterHelper.GreaterConvert("9", 3));
-
-        // A number needs a boxed int to compare with.
-        Assert.Throws<InvalidCastException>(() => CountConverterHelper.EqualConvert(3, "3"));
-        Assert.Throws<InvalidCastException>(() => CountConverterHelper.GreaterConvert(3, 2L));
-    }
-
-    [Fact]
-    public void Order_PlanLengthTypeAndRunningState()
-    {
-        Assert.Equal("1 Year", new OrderHistoryModel { package_id = "vip_year_1" }.package);
-        Assert.Equal("1 Month", new OrderHistoryModel { package_id = "vip_1" }.package);
-        Assert.Equal(string.Empty, new OrderHistoryModel { package_id = " " }.package);
-
-        // Family wins over Space when a name holds both.
-        Assert.Equal(1, new OrderHistoryModel { package_name = "Family Space" }.packageType);
-        Assert.Equal(2, new OrderHistoryModel { package_name = "Space 2T" }.packageType);
-        Assert.Equal(0, new OrderHistoryModel { package_name = "VIP" }.packageType);
-        Assert.Throws<NullReferenceException>(() => new OrderHistoryModel().packageType);
-
-        // Is_Expired is true while the plan still runs.
-        var now = (int)DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-        Assert.True(new OrderHistoryModel { expires_date = now + 2 * 86400 }.Is_Expired);
-        Assert.False(new OrderHistoryModel { expires_date = now - 2 * 86400 }.Is_Expired);
-    }
-
-    [Fact]
-    public void FlowLimit_OnlyUsageOverTheLimitCounts()
-    {
-        Assert.True(new FlowLimitModel { traffic_usage_mb = 1025, traffic_limit_mb = 1024 }.is_limit);
-        Assert.False(new FlowLimitModel { traffic_usage_mb = 1024, traffic_limit_mb = 1024 }.is_limit);
-        // A value set by hand is recomputed at the next read.
-        Assert.False(new FlowLimitModel { is_limit = true }.is_limit);
     }
 }

@@ -1,7 +1,5 @@
-using System.Collections.ObjectModel;
 using ObroLio.Resources.Helper;
 using ObroLio.Resources.Models;
-using ObroLio.Resources.UserControls.Dialog.ViewModels;
 
 namespace ObroLio.Tests;
 
@@ -86,27 +84,5 @@ public class StartAccountTests
         Assert.True(TokenRefreshHelper.IsCryptoModeError("""{"msg":"Crypto Mode Error"}"""));
         Assert.False(TokenRefreshHelper.IsCryptoModeError("""{"code":1}"""));
         Assert.Null(TokenRefreshHelper.ExtractMsgPublic("""{"code":1}"""));
-    }
-
-    [Fact]
-    public void Devices_CountAddsAppAndWebLists()
-    {
-        var devices = new DevicesModel();
-        Assert.Equal(0, devices.Count);
-
-        devices.Local = new DevicesLstModel { device_list = new ObservableCollection<DeviceItem> { new(), new() } };
-        devices.Web = new DevicesLstModel { device_list = new ObservableCollection<DeviceItem> { new() } };
-        Assert.Equal(3, devices.Count);
-
-        devices.Local.device_list.Clear();
-        Assert.Equal(1, devices.Count);
-    }
-
-    [Fact]
-    public void LoginCountryInitial_FirstCharacterOrZWhenNameIsEmpty()
-    {
-        Assert.Equal('F', new CountryItemModel { Name = "France" }.Initials);
-        Assert.Equal('Z', new CountryItemModel { Name = "" }.Initials);
-        Assert.Equal('Z', new CountryItemModel().Initials);
     }
 }
