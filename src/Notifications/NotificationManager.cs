@@ -32,16 +32,11 @@ namespace ObroLio.Resources.Notifications
 
         private void OnNotificationInvoked(AppNotificationManager sender, AppNotificationActivatedEventArgs args)
         {
-            NotifyUser.NotificationReceived();
             // The server's toasts carry their payload under "content"; any other toast did not
             // come from this app.
             if (args.Arguments.ContainsKey(Common.contentTag))
             {
                 ToastWithText.NotificationReceived(args);
-            }
-            else
-            {
-                NotifyUser.UnrecognizedToastOriginator();
             }
         }
     }

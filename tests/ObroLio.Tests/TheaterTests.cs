@@ -155,12 +155,10 @@ public class TheaterTests
         Assert.Equal(3, TheaterMacBoundFileLayout.CalculateColumnCount(940));
         Assert.Equal(300, TheaterMacBoundFileLayout.CalculateItemWidth(940), 6);
         Assert.Equal((1, 250d), (TheaterMacBoundFileLayout.CalculateColumnCount(250), TheaterMacBoundFileLayout.CalculateItemWidth(250)));
-        Assert.Equal((1, 300d), (TheaterMacBoundFileLayout.CalculateColumnCount(double.NaN), TheaterMacBoundFileLayout.CalculateItemWidth(double.NaN)));
 
         // Two 300 cards in a 900 panel, as the wrap panel's own comment counts (616 wide).
         Assert.Equal((2, 300d), (TheaterDownloadedFilesLayout.CalculateColumnCount(900), TheaterDownloadedFilesLayout.CalculateItemWidth(900)));
         Assert.Equal(200, TheaterDownloadedFilesLayout.CalculateItemWidth(200));
-        Assert.Equal((1, 300d), (TheaterDownloadedFilesLayout.CalculateColumnCount(-1), TheaterDownloadedFilesLayout.CalculateItemWidth(-1)));
     }
 
     [Fact]

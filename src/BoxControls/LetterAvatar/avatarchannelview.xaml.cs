@@ -94,9 +94,19 @@ public partial class AvatarChannelView : UserControl
     private void BorderArticle_MouseLeftButtonDown(object sender, System.Windows.Input.MouseButtonEventArgs e)
     {
         if (sender is Border border && border.DataContext is ArticleModel article && Application.Current.MainWindow is FebMainWindow window && window.DataContext is FebMainWindowViewModel model)
+            // As in the channel's article list, the detail closes with Yes and "Delete" or "Edit".
             model.DialogWindowOpen(PrismManager.ChannelArticleDetailView, new DialogParameters {
                 { "value", article },
                 { "User", Detail?.channel_user }
+            }, args =>
+            {
+                if (args.Result == ButtonResult.Yes && args.Parameters.GetValue<string>("value") is "Delete")
+                {
+                    Detail?.article_list?.Remove(article);
+                    FbInterface.Channel_article_deleteAsync(article.id);
+                }
+                else if (args.Result == ButtonResult.Yes && args.Parameters.GetValue<string>("value") is "Edit")
+                    model.DialogWindowOpen(PrismManager.ChannelArticleEditView, new DialogParameters { { "value", article } });
             });
     }
 }

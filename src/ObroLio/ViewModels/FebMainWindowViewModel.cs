@@ -621,17 +621,17 @@ namespace ObroLio.ViewModels
                 }));
         }
 
-        public void DialogWindowOpen(string view, DialogParameters parameters)
+        public void DialogWindowOpen(string view, DialogParameters parameters, Action<IDialogResult>? callback = null)
         {
             if (view.Equals(PrismManager.ChannelMessageView) || view.Equals(PrismManager.ChannelArticleListView) || view.Equals(PrismManager.ChannelArticleDetailView))
             {
-                _dialog.Show(view, parameters, null);
+                _dialog.Show(view, parameters, callback);
                 return;
             }
 
-            if (view.Equals(PrismManager.TransferUploadReplaceView))
+            if (view.Equals(PrismManager.TransferUploadReplaceView) || view.Equals(PrismManager.ChannelArticleEditView))
             {
-                _dialog.ShowDialog(view, parameters, null);
+                _dialog.ShowDialog(view, parameters, callback);
             }
         }
 

@@ -261,8 +261,13 @@ internal static class TheaterDownloadHelper
     public static void ShowNoFilesSearch(TheaterMediaModel media, IDialogService dialog, IRegionManager regionManager, IEventAggregator eventAggregator)
     {
         var searchTitle = media.EnglishSearchTitle;
-        // The dialog runs each search itself and closes with No on every path.
-        dialog.ShowDialog(PrismManager.TheaterNoFilesSearchView, new DialogParameters { { "SearchTitle", searchTitle } }, _ => { });
+        dialog.ShowDialog(PrismManager.TheaterNoFilesSearchView, new DialogParameters { { "SearchTitle", searchTitle } }, result =>
+        {
+            if (result.Result == ButtonResult.Yes)
+            {
+                SearchOnFeb(searchTitle, regionManager, eventAggregator);
+            }
+        });
     }
 
     public static void SearchOnFeb(string title, IRegionManager regionManager, IEventAggregator eventAggregator)

@@ -614,22 +614,18 @@ namespace ObroLio.Resources.UserControls.Theater.ViewModels
             }
             else
             {
-                // The next page is asked for; a failure steps back so the same page is retried.
-                _folderState.CurrentPage++;
                 _folderState.IsLoadingMore = true;
             }
 
+            // Load-more asks for the page after the last one loaded; CurrentPage moves only on success.
+            int page = resetPage ? 1 : _folderState.CurrentPage + 1;
             BeginFolderLoad(loadMode, notifyUi);
             try
             {
-                string response = await FbInterface.Movie_dir_listAsync("video", folderId, _folderState.CurrentPage, GridPageLimit);
+                string response = await FbInterface.Movie_dir_listAsync("video", folderId, page, GridPageLimit);
                 if (!TheaterFolderListParser.TryParseResponse(response, out CodeMsgModel error, out List<FileInfoModel> files))
                 {
                     _folderState.ErrorMessage = string.IsNullOrWhiteSpace(error.msg) ? Lang.TheaterLoadFailed : error.msg;
-                    if (!resetPage)
-                    {
-                        _folderState.CurrentPage--;
-                    }
                     if (loadMode == TheaterTabLoadMode.Initial)
                     {
                         // On an Initial failure the folder list is cleared only for a fresh
@@ -651,6 +647,7 @@ namespace ObroLio.Resources.UserControls.Theater.ViewModels
                     return;
                 }
 
+                _folderState.CurrentPage = page;
                 // A short page is the last one, as in the media grids.
                 _folderState.IsLastPage = files.Count < GridPageLimit;
                 if (resetPage)
@@ -675,10 +672,6 @@ namespace ObroLio.Resources.UserControls.Theater.ViewModels
                 // The finally block still runs after this return, so the folder loading flag is
                 // reset and the UI is notified.
                 _folderState.ErrorMessage = ex.Message;
-                if (!resetPage)
-                {
-                    _folderState.CurrentPage--;
-                }
                 if (loadMode == TheaterTabLoadMode.Initial)
                 {
                     if (resetPage || !_folderState.IsLoaded)
@@ -1708,8 +1701,8 @@ namespace ObroLio.Resources.UserControls.Theater.ViewModels
 
         private void HandleItemClick(TheaterDisplayItemModel item)
         {
-            // Genre cards open the genre list, and compilation cards open the compilation detail.
-            // Any other card without media does nothing.
+            // Genre cards open the genre list, and compilation cards show a notice. Any other card
+            // without media does nothing.
             if (item.Kind == TheaterDisplayItemKind.Genre && item.Genre != null)
             {
                 NavigateToGenreMediaList(item.Genre.name);
@@ -1718,10 +1711,9 @@ namespace ObroLio.Resources.UserControls.Theater.ViewModels
 
             if (item.Kind != TheaterDisplayItemKind.Media || item.Media == null)
             {
-                if (item.Kind == TheaterDisplayItemKind.Compilation && item.Compilation != null)
+                if (item.Kind == TheaterDisplayItemKind.Compilation)
                 {
-                    TheaterMovieListNavigationHelper.NavigateToCompilationDetail(
-                        _regionManager, _eventAggregator, item.SourceSectionType, item.Compilation);
+                    ShowComingSoon(Lang.TheaterMoreComingSoon);
                 }
 
                 return;
@@ -1790,13 +1782,13 @@ namespace ObroLio.Resources.UserControls.Theater.ViewModels
 
         private void NavigateToSectionList(TheaterSectionModel section)
         {
-            // Festival and streaming sections open their compilation list. Offline and favorite
-            // sections open their own views, and every other type opens the generic media list.
+            // Festival and streaming sections only show a notice. Offline and favorite sections
+            // open their own views, and every other type opens the generic media list.
             switch (section.SectionType)
             {
                 case TheaterSectionType.Festival:
                 case TheaterSectionType.Streaming:
-                    TheaterMovieListNavigationHelper.NavigateToCompilationList(_regionManager, _eventAggregator, section);
+                    ShowComingSoon(Lang.TheaterMoreComingSoon);
                     return;
                 case TheaterSectionType.Offline:
                     NavigateToOfflineList();

@@ -48,7 +48,6 @@ internal sealed class TheaterMovieListDetailViewModel : BindableBase, INavigatio
         // prevents double toggling.
         CollectCommand = new DelegateCommand(() => _ = ToggleCollectAsync(), () => !IsCollectLoading);
         EditCommand = new DelegateCommand(OpenEdit);
-        QuickEditCommand = new DelegateCommand(OpenEditDialog);
         DeleteCommand = new DelegateCommand(ConfirmDelete);
         SortCommand = new DelegateCommand<object>(sort =>
         {
@@ -70,7 +69,6 @@ internal sealed class TheaterMovieListDetailViewModel : BindableBase, INavigatio
     public DelegateCommand<object> ItemClickCommand { get; }
     public DelegateCommand CollectCommand { get; }
     public DelegateCommand EditCommand { get; }
-    public DelegateCommand QuickEditCommand { get; }
     public DelegateCommand DeleteCommand { get; }
     public DelegateCommand<object> SortCommand { get; }
 
@@ -311,26 +309,6 @@ internal sealed class TheaterMovieListDetailViewModel : BindableBase, INavigatio
     private void OpenEdit()
     {
         TheaterMovieListNavigationHelper.NavigateToMovieListEditor(_regionManager, _eventAggregator, _movieList);
-    }
-
-    /// <summary>
-    /// The edit dialog renames the list and drops titles in the order shown here; a save is
-    /// announced like an editor save, so this page and the theater tab reload.
-    /// </summary>
-    private void OpenEditDialog()
-    {
-        _dialog.ShowDialog(PrismManager.TheaterMovieListEditView, new DialogParameters
-        {
-            { "MovieList", _movieList },
-            { "Sort", ListSort }
-        }, args =>
-        {
-            if (args.Result != ButtonResult.Yes)
-                return;
-            _eventAggregator.GetEvent<MessageSentEvent>().Publish(new KeyDictionary(
-                PrismManager.TheaterMovieListEditorViewModel,
-                new System.Collections.Generic.Dictionary<string, object> { { "TheaterMovieListChanged", _movieList.id } }));
-        });
     }
 
     private void OnMovieListChanged(KeyDictionary message)

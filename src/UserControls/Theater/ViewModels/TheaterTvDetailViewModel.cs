@@ -210,7 +210,7 @@ internal sealed class TheaterTvDetailViewModel : TheaterDetailViewModelBase
         try
         {
             // Requests page 1 with a limit of 1000 so the whole season is searched for the
-            // progress episode in one call, unlike the paged list, which passes 0.
+            // progress episode in one call, unlike the paged list, which passes EpisodePageLimit.
             var json = await FbInterface.Imdb_episode_listAsync(0, imdbId, season, 1, 0, 0, GetDetailLanguage(), 1000);
             if (!TheaterMediaDetailParser.TryParseEpisodeList(json, out _, out var items) || items == null)
                 return 0;

@@ -11,8 +11,8 @@ public partial class TheaterMovieListMediaPickerView : UserControl
     }
 
     /// <summary>
-    /// Passes the ScrollChangedEventArgs to the command, so the command must expect that argument
-    /// type.
+    /// Unlike the list view, this passes the ScrollChangedEventArgs to the command, so the command
+    /// must expect that argument type.
     /// </summary>
     private void MediaPickerScrollViewer_OnScrollChanged(object sender, ScrollChangedEventArgs e)
     {

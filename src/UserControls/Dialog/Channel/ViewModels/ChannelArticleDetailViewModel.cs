@@ -220,9 +220,9 @@ namespace ObroLio.Resources.UserControls.Dialog.Channel.ViewModels {
                         var data = IFHandle.Analyze<List<CommentModel>>(t.Result, out var code,"list");
                         if (data != null) {
                             if (data.Count > 0) {
-                                // Runs on a pool thread; the collection is changed outside the
-                                // dispatcher here.
-                                CommentLst.AddRange(data);
+                                // Runs on a pool thread, so the page is added through the
+                                // dispatcher.
+                                Application.Current.Dispatcher.Invoke(() => CommentLst.AddRange(data));
                             }
                             // A page shorter than 20 marks the end. With exactly 20 left, one more
                             // empty request is made before IsLastPage is set.

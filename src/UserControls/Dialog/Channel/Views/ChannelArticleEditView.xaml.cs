@@ -54,6 +54,7 @@ public partial class ChannelArticleEditView : System.Windows.Controls.UserContro
                     // The script's result comes back as JSON. A "Selection" script gets the selected
                     // text in place of 0000_0000, still escaped for its JavaScript string literal;
                     // "Publish" hands the editor's text back to the view model.
+                    await webView.EnsureCoreWebView2Async();
                     var result = await webView.ExecuteScriptAsync((string)dic["value"]);
                     if (dic.GetValueOrDefault("Selection") is string selection)
                         await webView.ExecuteScriptAsync(selection.Replace("0000_0000", result[1..^1]));
