@@ -1,5 +1,5 @@
-// Plain stand-in: the packaged startup task is a Windows host service this build cannot reach.
 using System.Threading.Tasks;
+using Windows.ApplicationModel;
 
 namespace ObroLio.Resources.Helper
 {
@@ -9,13 +9,18 @@ namespace ObroLio.Resources.Helper
     /// </summary>
     internal static class SyncStartupTaskHelper
     {
+        // The id of the startup task declared in the package manifest.
+        private const string TaskId = "ObroLioStartupTask";
+
         /// <summary>
         /// True when the startup task is enabled.
         /// </summary>
-        public static Task<bool> EnsureEnabledAsync()
+        public static async Task<bool> EnsureEnabledAsync()
         {
-            // Windows.ApplicationModel.StartupTask is not in this build's Windows Runtime surface, so nothing can be enabled: reports false.
-            return Task.FromResult(false);
+            var task = await StartupTask.GetAsync(TaskId);
+            // Only a task that is merely off can be asked for; one turned off by the user or a policy stays off.
+            var state = task.State == StartupTaskState.Disabled ? await task.RequestEnableAsync() : task.State;
+            return state is StartupTaskState.Enabled or StartupTaskState.EnabledByPolicy;
         }
     }
 }

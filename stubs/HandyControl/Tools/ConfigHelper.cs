@@ -1,5 +1,5 @@
-// Stand-in for HandyControl.Tools.ConfigHelper (not the real library): keeps the UI language and
-// makes it the current UI culture.
+// Stand-in for HandyControl.Tools.ConfigHelper (not the real library): keeps HandyControl's own UI
+// language; the process culture, which App.OnStartup chose, is left as it is.
 using System.Globalization;
 
 namespace HandyControl.Tools;
@@ -10,11 +10,5 @@ public class ConfigHelper
 
     public string Lang { get; private set; } = CultureInfo.CurrentUICulture.Name;
 
-    public void SetLang(string lang)
-    {
-        var culture = CultureInfo.GetCultureInfo(lang);
-        Lang = lang;
-        CultureInfo.CurrentUICulture = culture;
-        CultureInfo.DefaultThreadCurrentUICulture = culture;
-    }
+    public void SetLang(string lang) => Lang = lang;
 }
