@@ -6,15 +6,15 @@ using System.Collections.Generic;
 namespace CookComputing.XmlRpc;
 
 [AttributeUsage(AttributeTargets.Interface | AttributeTargets.Class)]
-public sealed class XmlRpcUrlAttribute(string uri) : Attribute
+public sealed class XmlRpcUrlAttribute : Attribute
 {
-    public string Uri { get; } = uri;
+    public XmlRpcUrlAttribute(string uri) { }
 }
 
 [AttributeUsage(AttributeTargets.Method)]
-public sealed class XmlRpcMethodAttribute(string method) : Attribute
+public sealed class XmlRpcMethodAttribute : Attribute
 {
-    public string Method { get; } = method;
+    public XmlRpcMethodAttribute(string method) { }
 }
 
 public interface IXmlRpcProxy

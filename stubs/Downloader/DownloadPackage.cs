@@ -18,7 +18,6 @@ public class DownloadConfiguration
 /// <summary>A byte range of the file; Position counts the bytes of it already written to disk.</summary>
 public class Chunk
 {
-    public string Id { get; set; } = "";
     public long Start { get; set; }
     public long End { get; set; } // -1: size unknown, read until the stream ends
     public long Position { get; set; }

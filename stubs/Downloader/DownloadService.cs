@@ -151,7 +151,6 @@ public class DownloadService(DownloadConfiguration options)
         long part = size / count;
         pkg.Chunks = Enumerable.Range(0, count).Select(i => new Chunk
         {
-            Id = i.ToString(),
             Start = i * part,
             End = !pkg.IsSupportDownloadInRange ? -1 : i == count - 1 ? size - 1 : (i + 1) * part - 1,
         }).ToArray();

@@ -43,17 +43,8 @@ namespace Prism.Events
     {
         private readonly List<Subscription> _subscriptions = new();
 
-        public SubscriptionToken Subscribe(Action<TPayload> action) =>
-            Subscribe(action, ThreadOption.PublisherThread, false, null);
-
         public SubscriptionToken Subscribe(Action<TPayload> action, Predicate<TPayload>? filter) =>
             Subscribe(action, ThreadOption.PublisherThread, false, filter);
-
-        public SubscriptionToken Subscribe(Action<TPayload> action, ThreadOption option) =>
-            Subscribe(action, option, false, null);
-
-        public SubscriptionToken Subscribe(Action<TPayload> action, ThreadOption option, bool keepSubscriberReferenceAlive) =>
-            Subscribe(action, option, keepSubscriberReferenceAlive, null);
 
         public virtual SubscriptionToken Subscribe(Action<TPayload> action, ThreadOption option, bool keepSubscriberReferenceAlive, Predicate<TPayload>? filter)
         {
@@ -106,19 +97,9 @@ namespace Prism.Events
             }
         }
 
-        public virtual void Unsubscribe(SubscriptionToken token)
-        {
-            lock (_subscriptions) _subscriptions.RemoveAll(s => s.Token == token);
-        }
-
         public virtual bool Contains(Action<TPayload> subscriber)
         {
             lock (_subscriptions) return _subscriptions.Any(s => Equals(s.Action.Target, subscriber));
-        }
-
-        public virtual bool Contains(SubscriptionToken token)
-        {
-            lock (_subscriptions) return _subscriptions.Any(s => s.Token == token);
         }
 
         private void PostToUI(Action action)

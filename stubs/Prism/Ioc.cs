@@ -18,13 +18,9 @@ namespace Prism.Ioc
         IContainerRegistry Register(Type from, Type to, string? name = null);
         IContainerRegistry RegisterSingleton(Type from, Type to);
         IContainerRegistry RegisterInstance(Type type, object instance);
-        bool IsRegistered(Type type);
 
-        IContainerRegistry Register<TFrom, TTo>() where TTo : TFrom => Register(typeof(TFrom), typeof(TTo));
         IContainerRegistry RegisterSingleton<TFrom, TTo>() where TTo : TFrom => RegisterSingleton(typeof(TFrom), typeof(TTo));
-        IContainerRegistry RegisterSingleton<T>() => RegisterSingleton(typeof(T), typeof(T));
         IContainerRegistry RegisterInstance<T>(T instance) => RegisterInstance(typeof(T), instance!);
-        bool IsRegistered<T>() => IsRegistered(typeof(T));
 
         // A view for navigation is resolved as object under its name (the class name unless one is given).
         IContainerRegistry RegisterForNavigation<TView>(string? name = null) =>
@@ -67,11 +63,6 @@ namespace Prism.Ioc
         {
             lock (_lock) _factories[(type, null)] = () => instance;
             return this;
-        }
-
-        public bool IsRegistered(Type type)
-        {
-            lock (_lock) return _factories.ContainsKey((type, null));
         }
 
         public object Resolve(Type type) => Resolve(type, null);

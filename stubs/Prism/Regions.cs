@@ -29,11 +29,8 @@ namespace Prism.Regions
 
     public class NavigationResult
     {
-        public NavigationResult(NavigationContext context, bool? result) { Context = context; Result = result; }
-        public NavigationResult(NavigationContext context, Exception error) { Context = context; Error = error; Result = false; }
+        public NavigationResult(NavigationContext context) => Context = context;
 
-        public bool? Result { get; }
-        public Exception? Error { get; }
         public NavigationContext Context { get; }
     }
 
@@ -69,7 +66,6 @@ namespace Prism.Regions
         IRegionNavigationJournalEntry? CurrentEntry { get; }
         void GoBack();
         void GoForward();
-        void Clear();
     }
 
     public interface IRegionNavigationService
@@ -90,7 +86,6 @@ namespace Prism.Regions
         void Remove(object view);
         void RemoveAll();
         void Activate(object view);
-        void Deactivate(object view);
         object? GetView(string viewName);
         void RequestNavigate(string target, Action<NavigationResult> navigationCallback, NavigationParameters? navigationParameters = null);
     }
@@ -293,13 +288,6 @@ namespace Prism.Regions
             left.ForEach(DropIfNotKeptAlive);
         }
 
-        public void Deactivate(object view)
-        {
-            if (!_active.Remove(view)) return;
-            UpdateHost();
-            DropIfNotKeptAlive(view);
-        }
-
         public object? GetView(string viewName) => _named.GetValueOrDefault(viewName);
 
         public void RequestNavigate(string target, Action<NavigationResult> navigationCallback, NavigationParameters? navigationParameters = null) =>
@@ -338,7 +326,6 @@ namespace Prism.Regions
         internal void Navigate(Uri target, Action<NavigationResult>? callback, NavigationParameters? parameters, Action<IRegionNavigationJournalEntry> recordJournal)
         {
             var context = new NavigationContext(this, target, parameters);
-            NavigationResult result;
             try
             {
                 var name = target.OriginalString;
@@ -348,14 +335,12 @@ namespace Prism.Regions
                 Region.Activate(view);
                 recordJournal(new RegionNavigationJournalEntry(target, context.Parameters));
                 ForViewAndViewModel(view, a => a.OnNavigatedTo(context));
-                result = new NavigationResult(context, true);
             }
             catch (Exception e)
             {
                 Trace.WriteLine($"Navigation of region '{Region.Name}' to '{target}' failed: {e}");
-                result = new NavigationResult(context, e);
             }
-            callback?.Invoke(result);
+            callback?.Invoke(new NavigationResult(context));
         }
 
         // An existing view of that name is reused when it (or its view model) agrees to be the target.
@@ -427,13 +412,6 @@ namespace Prism.Regions
                 if (CurrentEntry != null) _back.Push(CurrentEntry);
                 CurrentEntry = entry;
             });
-        }
-
-        public void Clear()
-        {
-            _back.Clear();
-            _forward.Clear();
-            CurrentEntry = null;
         }
     }
 }

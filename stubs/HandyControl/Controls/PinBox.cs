@@ -1,4 +1,4 @@
-// Stand-in for HandyControl's PinBox (not the real library): a row of one-digit masked boxes whose
+// Stand-in for HandyControl's PinBox (not the real library): a row of four one-digit masked boxes whose
 // digits make up Password; typing a digit moves on to the next box, and Completed is raised (with
 // the PinBox as Source) once every box holds a digit.
 using System.Windows;
@@ -9,9 +9,6 @@ namespace HandyControl.Controls;
 
 public class PinBox : UserControl
 {
-    public static readonly DependencyProperty LengthProperty = DependencyProperty.Register(
-        nameof(Length), typeof(int), typeof(PinBox), new PropertyMetadata(4, (d, _) => ((PinBox)d).Build()));
-
     public static readonly RoutedEvent CompletedEvent = EventManager.RegisterRoutedEvent(
         nameof(Completed), RoutingStrategy.Bubble, typeof(RoutedEventHandler), typeof(PinBox));
 
@@ -24,12 +21,6 @@ public class PinBox : UserControl
         Build();
     }
 
-    public int Length
-    {
-        get => (int)GetValue(LengthProperty);
-        set => SetValue(LengthProperty, value);
-    }
-
     public string Password => string.Concat(_boxes.Select(b => b.Password));
 
     public event RoutedEventHandler Completed
@@ -40,9 +31,7 @@ public class PinBox : UserControl
 
     private void Build()
     {
-        _panel.Children.Clear();
-        _boxes.Clear();
-        for (int i = 0; i < Math.Max(1, Length); i++)
+        for (int i = 0; i < 4; i++)
         {
             var box = new System.Windows.Controls.PasswordBox
             {
