@@ -7,7 +7,6 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.IO;
 using System.Linq;
-using System.Net.Http;
 using System.Threading.Tasks;
 
 namespace ObroLio.Resources.Helper;
@@ -19,7 +18,6 @@ namespace ObroLio.Resources.Helper;
 /// </summary>
 internal static class DownloadSubtitleHelper
 {
-    private static readonly HttpClient Http = new();
     private static readonly string[] SubtitleExtensions = { ".srt", ".ass", ".ssa", ".vtt", ".sub" };
 
     public static string NormalizeLangCode(string? lang) =>
@@ -67,10 +65,10 @@ internal static class DownloadSubtitleHelper
         Directory.CreateDirectory(Path.GetDirectoryName(download.PathFileInfo)!);
         foreach (var subtitle in subtitles.Where(x => !string.IsNullOrWhiteSpace(x.url)))
         {
-            // A subtitle that cannot be fetched is skipped, so one bad link does not stop the rest.
+            // A subtitle that cannot be saved is skipped, so one bad file does not stop the rest.
             try
             {
-                await File.WriteAllBytesAsync(BuildSubtitleFilePath(download, subtitle), await Http.GetByteArrayAsync(subtitle.url));
+                await File.WriteAllTextAsync(BuildSubtitleFilePath(download, subtitle), await IFHandle.ApiGetRequestAsync(subtitle.url));
             }
             catch (Exception) { }
         }
@@ -130,10 +128,17 @@ internal static class DownloadSubtitleHelper
                 Type = SubtitleType.LocalSubtitle,
                 url = x,
                 name = Path.GetFileName(x),
-                lang = Path.GetFileNameWithoutExtension(x).Split('.').Reverse().Skip(1).FirstOrDefault()
+                lang = GetOfflineSubtitleLang(download.PathFileInfo, x)
             }))
         });
     }
+
+    /// <summary>
+    /// The part of a subtitle's name right after the video's own name: "Movie.en.srt" and
+    /// "Movie.en.7.srt" beside "Movie.mp4" give "en".
+    /// </summary>
+    public static string? GetOfflineSubtitleLang(string videoPath, string subtitlePath) =>
+        Path.GetFileNameWithoutExtension(subtitlePath)[Path.GetFileNameWithoutExtension(videoPath).Length..].Split('.', StringSplitOptions.RemoveEmptyEntries).FirstOrDefault();
 
     /// <summary>
     /// Marks the stored offline choice (its file name, else its language) in the "Offline" group.

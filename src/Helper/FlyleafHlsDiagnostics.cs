@@ -2,7 +2,6 @@ using FlyleafLib.MediaPlayer;
 using System;
 using System.Collections.Concurrent;
 using System.IO;
-using System.Linq;
 using System.Net.Http;
 using System.Text;
 using System.Threading;
@@ -106,8 +105,7 @@ namespace ObroLio.Resources.Helper
         }
 
         /// <summary>
-        /// Fetches the playlist and logs status, size and what it holds; for a master the first
-        /// variant is probed too.
+        /// Requests the playlist and logs one line with its status.
         /// </summary>
         public static async Task ProbeM3u8Async(string session, string url, string label)
         {
@@ -119,27 +117,8 @@ namespace ObroLio.Resources.Helper
                 if (!string.IsNullOrEmpty(userAgent))
                     request.Headers.TryAddWithoutValidation("User-Agent", userAgent);
                 using var response = await Http.SendAsync(request).ConfigureAwait(false);
-                string text = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
-                var lines = text.Split('\n').Select(x => x.Trim()).ToList();
-
-                int variants = lines.Count(x => x.StartsWith("#EXT-X-STREAM-INF", StringComparison.OrdinalIgnoreCase));
-                int audios = lines.Count(x => x.StartsWith("#EXT-X-MEDIA:", StringComparison.OrdinalIgnoreCase) && x.Contains("TYPE=AUDIO", StringComparison.OrdinalIgnoreCase));
-                int segments = lines.Count(x => x.StartsWith("#EXTINF", StringComparison.OrdinalIgnoreCase));
-                string targetDuration = lines.FirstOrDefault(x => x.StartsWith("#EXT-X-TARGETDURATION:", StringComparison.OrdinalIgnoreCase))?.Split(':')[1];
                 Log(session, "PROBE_" + label.ToUpperInvariant(),
-                    $"Status={(int)response.StatusCode} {response.StatusCode}, ContentType={response.Content.Headers.ContentType?.MediaType ?? "null"}, " +
-                    $"Bytes={text.Length}, ExtM3u={text.TrimStart().StartsWith("#EXTM3U", StringComparison.Ordinal)}, Variants={variants}, Audios={audios}, " +
-                    $"Segments={segments}, TargetDuration={targetDuration ?? "null"}, EndList={lines.Contains("#EXT-X-ENDLIST")}, " +
-                    $"Elapsed={(DateTime.UtcNow - started).TotalMilliseconds:0}ms, Url={url}");
-
-                if (label == "master" && variants > 0 && response.IsSuccessStatusCode)
-                {
-                    // The URI line follows its #EXT-X-STREAM-INF tag.
-                    int tag = lines.FindIndex(x => x.StartsWith("#EXT-X-STREAM-INF", StringComparison.OrdinalIgnoreCase));
-                    string variant = lines.Skip(tag + 1).FirstOrDefault(x => x.Length > 0 && !x.StartsWith("#"));
-                    if (variant != null)
-                        await ProbeM3u8Async(session, new Uri(response.RequestMessage?.RequestUri ?? new Uri(url), variant).ToString(), "variant").ConfigureAwait(false);
-                }
+                    $"Status={(int)response.StatusCode} {response.StatusCode}, Elapsed={(DateTime.UtcNow - started).TotalMilliseconds:0}ms, Url={url}");
             }
             catch (Exception ex)
             {

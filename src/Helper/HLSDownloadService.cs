@@ -129,29 +129,29 @@ namespace ObroLio.Resources.Helper
         }
 
         /// <summary>
-        /// A master playlist is followed to its first variant; its audio rendition is the first of
-        /// the variant's AUDIO group matching the priority (by LANGUAGE or NAME), else the DEFAULT
-        /// one, else the first.
+        /// A master playlist is followed to the variant HlsPlaybackUrlResolver picks (the height the
+        /// URL's ?quality= names, else the tallest); its audio rendition is the first of the variant's
+        /// AUDIO group matching the priority (by LANGUAGE or NAME), else the DEFAULT one, else the
+        /// first.
         /// </summary>
         private async Task<(List<Uri> Segments, Uri? Audio, string? AudioLanguage)> ReadPlaylistAsync(Uri uri, List<string>? audioPriority, CancellationToken token)
         {
-            var lines = (await _http.GetStringAsync(uri, token)).Split('\n').Select(x => x.Trim()).Where(x => x.Length > 0).ToList();
-            var variant = lines.FindIndex(x => x.StartsWith("#EXT-X-STREAM-INF"));
-            if (variant >= 0)
+            var text = await _http.GetStringAsync(uri, token);
+            HlsPlaybackUrlResolver.ParseMaster(text, uri.AbsoluteUri, out var variants, out var audios);
+            if (variants.Count > 0)
             {
-                var group = Attribute(lines[variant], "AUDIO");
-                var renditions = lines.Where(x => x.StartsWith("#EXT-X-MEDIA:") && Attribute(x, "TYPE") == "AUDIO"
-                    && (group is null || Attribute(x, "GROUP-ID") == group) && Attribute(x, "URI") is not null).ToList();
+                var variant = HlsPlaybackUrlResolver.PickVariant(variants, uri.AbsoluteUri);
+                var renditions = audios.Where(x => x.Uri is not null && (variant.AudioGroupId is null || x.GroupId == variant.AudioGroupId)).ToList();
                 var rendition = (audioPriority ?? new List<string>()).Select(p => renditions.FirstOrDefault(x =>
-                        Attribute(x, "LANGUAGE") is { } lang && (lang.Equals(p, StringComparison.OrdinalIgnoreCase) || lang.StartsWith(p + "-", StringComparison.OrdinalIgnoreCase))
-                        || string.Equals(Attribute(x, "NAME"), p, StringComparison.OrdinalIgnoreCase)))
+                        x.Language is { } lang && (lang.Equals(p, StringComparison.OrdinalIgnoreCase) || lang.StartsWith(p + "-", StringComparison.OrdinalIgnoreCase)))
+                        ?? HlsPlaybackUrlResolver.FindPreferredAudio(renditions, new() { Name = p }))
                     .FirstOrDefault(x => x != null)
-                    ?? renditions.FirstOrDefault(x => Attribute(x, "DEFAULT") == "YES") ?? renditions.FirstOrDefault();
-                var media = await ReadPlaylistAsync(new Uri(uri, lines.Skip(variant + 1).First(x => !x.StartsWith('#'))), null, token);
-                return (media.Segments, rendition is null ? null : new Uri(uri, Attribute(rendition, "URI")!),
-                    rendition is null ? null : Attribute(rendition, "LANGUAGE") ?? Attribute(rendition, "NAME"));
+                    ?? renditions.FirstOrDefault(x => x.Default) ?? renditions.FirstOrDefault();
+                var media = await ReadPlaylistAsync(new Uri(variant.Url!), null, token);
+                return (media.Segments, rendition is null ? null : new Uri(rendition.Uri!), rendition?.Language ?? rendition?.Name);
             }
 
+            var lines = text.Split('\n').Select(x => x.Trim()).Where(x => x.Length > 0).ToList();
             var segments = lines.Where(x => x.StartsWith("#EXT-X-MAP:")).Select(x => Attribute(x, "URI")).Take(1)
                 .Concat(lines.Where(x => !x.StartsWith('#'))).Select(x => new Uri(uri, x)).ToList();
             return (segments, null, null);

@@ -216,7 +216,7 @@ namespace ObroLio.Resources.Helper
         /// <summary>
         /// Parse EXT-X-STREAM-INF and EXT-X-MEDIA:TYPE=AUDIO from a master playlist.
         /// </summary>
-        private static void ParseMaster(string text, string baseUrl, out List<StreamInf> variants, out List<MediaInfo> audios)
+        internal static void ParseMaster(string text, string baseUrl, out List<StreamInf> variants, out List<MediaInfo> audios)
         {
             variants = new List<StreamInf>();
             audios = new List<MediaInfo>();
@@ -285,7 +285,7 @@ namespace ObroLio.Resources.Helper
         /// <summary>
         /// Prefer variant matching ?quality=1080p style query, else tallest resolution, then largest BANDWIDTH.
         /// </summary>
-        private static StreamInf PickVariant(List<StreamInf> variants, string masterUrl)
+        internal static StreamInf PickVariant(List<StreamInf> variants, string masterUrl)
         {
             int? targetHeight = TryGetQualityHeight(masterUrl);
             if (targetHeight.HasValue)
@@ -314,7 +314,7 @@ namespace ObroLio.Resources.Helper
         /// <summary>
         /// Select an audio MEDIA rendition for the given remembered/preferred language.
         /// </summary>
-        private static MediaInfo? FindPreferredAudio(List<MediaInfo> audios, PreferredAudioSpec? preferredAudio)
+        internal static MediaInfo? FindPreferredAudio(List<MediaInfo> audios, PreferredAudioSpec? preferredAudio)
         {
             if (preferredAudio == null || audios.Count == 0)
                 return null;
@@ -527,7 +527,7 @@ namespace ObroLio.Resources.Helper
             return dict;
         }
 
-        private sealed class StreamInf
+        internal sealed class StreamInf
         {
             public long Bandwidth;
             public string? Codecs;
@@ -537,7 +537,7 @@ namespace ObroLio.Resources.Helper
             public string? Url;
         }
 
-        private sealed class MediaInfo
+        internal sealed class MediaInfo
         {
             public string? Type;
             public string? GroupId;

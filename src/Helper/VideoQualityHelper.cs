@@ -395,6 +395,19 @@ public static class VideoQualityHelper
     }
 
     /// <summary>
+    /// The audio rendition an HLS download saved beside the local file being played, as
+    /// "name.lang.ext"; null when the file is no such download or it saved no audio.
+    /// </summary>
+    public static string? FindOfflineAudioFile(string playbackUrl)
+    {
+        var download = File.Exists(playbackUrl) ? FindCompletedDownloadByPath(playbackUrl) : null;
+        if (download?.AudioSizeBytes is not > 0)
+            return null;
+        var stem = Path.GetFileName(Path.ChangeExtension(download.PathFileInfo, download.AudioLanguage ?? "audio"));
+        return Directory.EnumerateFiles(Path.GetDirectoryName(download.PathFileInfo)!, stem + ".*").FirstOrDefault(x => Path.GetFileNameWithoutExtension(x) == stem);
+    }
+
+    /// <summary>
     /// 将下载记录中的 TMDB 剧集上下文绑定到播放列表项/搜索行（IPTV 离线等无 bind_imdb_info 的场景）。
     /// </summary>
     public static void ApplyOfflineEpisodeBind(FileInfoModel fileInfo, DownloadModel download = null)

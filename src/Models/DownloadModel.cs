@@ -1306,6 +1306,15 @@ namespace ObroLio.Resources.Models
                         DownloadSubtitleHelper.DeleteSubtitleCache(this);
                         ClearPersistedDownloadPackage();
                         DownloadStatusChanged?.Invoke(this, Status);
+                        if (IsM3u8Download)
+                        {
+                            _ = Task.Run(() =>
+                            {
+                                HLSDownloader?.Stop();
+                                HLSDownloader?.Dispose();
+                                HLSDownloader = null;
+                            });
+                        }
                         _ = Task.Run(() => Downloader?.Clear());
                         break;
                     case DownloadStatus.Running:

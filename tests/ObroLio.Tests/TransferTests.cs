@@ -163,6 +163,28 @@ public class TransferTests
     }
 
     [Fact]
+    public async Task HlsDownload_SavesTheVariantOfTheAskedQuality()
+    {
+        using var server = new Server();
+        byte[] low = Bytes(800, 1), high = Bytes(2000, 2);
+        server.Serve("master.m3u8", "#EXTM3U\n#EXT-X-STREAM-INF:BANDWIDTH=800000,RESOLUTION=640x360\n360.m3u8\n" +
+            "#EXT-X-STREAM-INF:BANDWIDTH=5000000,RESOLUTION=1920x1080\n1080.m3u8\n");
+        server.Serve("360.m3u8", "#EXTM3U\n#EXTINF:4,\n360.ts\n");
+        server.Serve("1080.m3u8", "#EXTM3U\n#EXTINF:4,\n1080.ts\n");
+        server.Serve("360.ts", low);
+        server.Serve("1080.ts", high);
+        string target = TempTarget(), lowTarget = TempTarget();
+
+        var (_, completed, _) = await RunAsync(new HLSDownloadService(), server.Root + "master.m3u8?quality=1080p", target);
+        Assert.True(completed.Success);
+        Assert.Equal(high, File.ReadAllBytes(target));
+        Assert.False(server.Hits.ContainsKey("360.ts"));
+
+        await RunAsync(new HLSDownloadService(), server.Root + "master.m3u8?quality=360p", lowTarget);
+        Assert.Equal(low, File.ReadAllBytes(lowTarget));
+    }
+
+    [Fact]
     public void UploadHashes_FollowMd5AndSampledRules()
     {
         var dir = Directory.CreateTempSubdirectory().FullName;
@@ -264,5 +286,13 @@ public class TransferTests
         Assert.Equal("share expired", failure.msg);
         Assert.Null(IFHandle.Analyze<ShareLinkModel>("<html>bad gateway</html>", out var garbage));
         Assert.Equal(-1, garbage.code);
+    }
+
+    [Fact]
+    public void OfflineSubtitles_LanguageIsTheNameAfterTheVideos()
+    {
+        Assert.Equal("en", DownloadSubtitleHelper.GetOfflineSubtitleLang("Movie.mp4", "Movie.en.srt"));
+        // The helper's own saves add the subtitle id: "video.lang.sid.ext".
+        Assert.Equal("fr", DownloadSubtitleHelper.GetOfflineSubtitleLang("Movie.mp4", "Movie.fr.7.srt"));
     }
 }

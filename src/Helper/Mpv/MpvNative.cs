@@ -76,13 +76,9 @@ internal static class MpvNative
 
     public enum MpvFormat
     {
-        None = 0,
-        String = 1,
-        OsdString = 2,
         Flag = 3,
         Int64 = 4,
         Double = 5,
-        Node = 6,
     }
 
     public enum MpvEventId
@@ -98,10 +94,7 @@ internal static class MpvNative
     public enum MpvEndFileReason
     {
         Eof = 0,
-        Stop = 2,
-        Quit = 3,
         Error = 4,
-        Redirect = 5,
     }
 
     [StructLayout(LayoutKind.Sequential)]

@@ -370,7 +370,7 @@ class PlayerVlcWindowViewModel : BindableBase
         else if (parameters["MediaPlayer"]?.Equals("AddSlave") == true)
         {
             if (parameters.GetValueOrDefault("Uri") is string uri)
-                MediaPlayer.AddSlave(MediaSlaveType.Audio, uri, true);
+                MediaPlayer.AddSlave(MediaSlaveType.Audio, PlayerLocalPlaybackRules.ShouldUseFilesystemPath(uri) ? new Uri(uri).AbsoluteUri : uri, true);
         }
         else if (parameters["MediaPlayer"]?.Equals("SetAudioTrack") == true)
         {

@@ -796,9 +796,6 @@ internal class PlayerViewModel : BindableBase
                                     _eventAggregator.GetEvent<MessageSentEvent>().Unsubscribe(OnMessageReceived);
                                     var window = VideoQualityHelper.ResolvePlayerWindow(_container, qualityLst);
                                     RegionManager.SetRegionManager(window, _regionManager);
-                                    // A freshly resolved window is hidden; it is shown as OpenPlayer does.
-                                    if (!window.IsVisible)
-                                        window.Show();
                                     WindowHelper.SetWindowToForeground(window);
                                     VideoQualityHelper.PublishMediaPlayWhenReady(window, _eventAggregator, fileInfo, qualityLst);
                                 });
@@ -1219,6 +1216,7 @@ internal class PlayerViewModel : BindableBase
                 {
                     VideoInfo = videoInfo;
                     var playUrl = VideoQualityHelper.ResolvePlaybackUrl(videoInfo);
+                    _offlineAudioFile = VideoQualityHelper.FindOfflineAudioFile(playUrl);
                     MediaPlayerSwitch.IsBuffering = true;
                     WindowViewModelPublish(new Dictionary<string, object>
                     {
@@ -1743,6 +1741,7 @@ internal class PlayerViewModel : BindableBase
         /// <param name="videoRatio">视频宽高比</param>
         /// <param name="builtinTracks">内嵌音轨列表</param>
         int _loadedAudioTrackCount;
+        string? _offlineAudioFile;
         void HandleTracksLoaded(double? videoRatio, List<AudioInfoModel> builtinTracks)
         {
             // The first track report also counts as playback start for engines that send tracks
@@ -1796,6 +1795,16 @@ internal class PlayerViewModel : BindableBase
         /// <param name="internalTracks">媒体模块解析到的内嵌音轨</param>
         void LoadAudioTracks(List<AudioInfoModel> internalTracks)
         {
+            // The audio an HLS download saved beside its video is added once the video has loaded.
+            if (_offlineAudioFile is { } audioFile)
+            {
+                _offlineAudioFile = null;
+                WindowViewModelPublish(new Dictionary<string, object>
+                {
+                    {"MediaPlayer","AddSlave" },
+                    {"Uri",audioFile }
+                });
+            }
             if (_qualityLst?.IsHls ?? false)
             {
                 internalTracks.ForEach(x =>
@@ -2946,6 +2955,7 @@ internal class PlayerViewModel : BindableBase
             if (record > 0)
                 MediaPlayerSwitch.HasTip = TipType.Opening;
             var playbackUrl = VideoQualityHelper.ResolvePlaybackUrl(VideoInfo);
+            _offlineAudioFile = VideoQualityHelper.FindOfflineAudioFile(playbackUrl);
             IsSwitchingEpisode = false;
             WindowViewModelPublish(new Dictionary<string, object>
             {
