@@ -6,8 +6,6 @@ namespace ObroLio.Resources.Helper
     [Flags]
     public enum MouseEvent
     {
-        MOUSEEVENTF_LEFTDOWN = 0x0002,
-        MOUSEEVENTF_LEFTUP = 0x0004,
         MOUSEEVENTF_RIGHTDOWN = 0x0008,
         MOUSEEVENTF_RIGHTUP = 0x0010
     }

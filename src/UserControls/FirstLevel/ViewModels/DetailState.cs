@@ -9,5 +9,6 @@ public enum DetailState
     BaseFile,
     OrdinaryFile,
     ShareFile,
-    SubFile
+    SubFile,
+    ShareSubscribe
 }

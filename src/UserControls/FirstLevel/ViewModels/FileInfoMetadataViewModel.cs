@@ -161,10 +161,10 @@ namespace ObroLio.Resources.UserControls.FirstLevel.ViewModels
                                 UserLst = null;
                                 CommentCount = 0;
                                 CommentLst = null;
-                                // A shared or subscribed file counts as ShareFile. Otherwise, a file
-                                // inside a shared parent, or one with a fid_share, counts as SubFile,
-                                // and anything else counts as OrdinaryFile.
-                                DetailState = file.IsShareSubscribe ? DetailState.ShareFile : (file.is_shared_sub != 0 || file.fid_share != 0 ? DetailState.SubFile : DetailState.OrdinaryFile);
+                                // A share subscription wins. Otherwise, a file inside a shared
+                                // parent, or one with a fid_share, counts as SubFile, and anything
+                                // else counts as ShareFile.
+                                DetailState = file.IsShareSubscribe ? DetailState.ShareSubscribe : (file.is_shared_sub != 0 || file.fid_share != 0 ? DetailState.SubFile : DetailState.ShareFile);
 
                                 // Runs twice, first for the cached JSON and then for the fresh
                                 // response. The reference checks drop results that arrive after
