@@ -47,17 +47,17 @@ namespace ObroLio.Resources.Helper
         public static IDataObject GetFileDataObject(string path)
         {
             // WPF's own data object refuses formats it does not know, such as the drag image the
-            // shell helper stores, so a shell data object holds the data underneath.
-            Guid iid = typeof(IDataObject).GUID;
-            var data = SHCreateDataObject(IntPtr.Zero, 0, IntPtr.Zero, null, ref iid, out IDataObject shellData) >= 0
-                ? new DataObject(shellData)
-                : new DataObject();
+            // shell helper stores, and takes no SetData once it wraps an OLE object. So the file
+            // list goes on a plain data object, which a shell data object wraps to hold the rest.
+            var inner = new DataObject();
             if (!string.IsNullOrEmpty(path))
             {
-                data.SetData(DataFormats.FileDrop, new[] { path });
+                inner.SetData(DataFormats.FileDrop, new[] { path });
             }
-
-            return data;
+            Guid iid = typeof(IDataObject).GUID;
+            return SHCreateDataObject(IntPtr.Zero, 0, IntPtr.Zero, inner, ref iid, out IDataObject shellData) >= 0
+                ? new DataObject(shellData)
+                : inner;
         }
 
         /// <summary>
