@@ -583,8 +583,13 @@ namespace ObroLio.Resources.Helper
                             {
                                 regionManager.RequestNavigate(PrismManager.FileInfoMenuViewRegionName, PrismManager.FileInfoMenuView);
                                 regionManager.RequestNavigate(PrismManager.FileInfoHeaderViewRegionName, PrismManager.FileInfoHeaderView);
-                                regionManager.RequestNavigate(PrismManager.FileInfoContentViewRegionName, PrismManager.FileInfoRecentView);
                             }
+                            // As after a fresh login: the main window takes the new account's state
+                            // and cloud, and its journal starts again at the recent view.
+                            var main = (ObroLio.ViewModels.FebMainWindowViewModel)app.MainWindow.DataContext;
+                            main.ApplyLogin();
+                            main.Journal?.Clear();
+                            regionManager.RequestNavigate(PrismManager.FileInfoContentViewRegionName, PrismManager.FileInfoRecentView, args => main.Journal = args.Context.NavigationService.Journal);
                             var eventAggregator = app.Container.Resolve<IEventAggregator>();
                             string[] viewModules =
                             {

@@ -103,12 +103,9 @@ namespace ObroLio.ViewModels
                                     App.GlobalVariable.UserInfo.region.Equals("snowtop");
                                 App.GlobalVariable.SettingConstant.Sync_uid = App.GlobalVariable.UserInfo.uid_v2;
                                 App.GlobalVariable.SettingConstant.Sync_uid_org = App.GlobalVariable.UserInfo.uid_org.ToString();
-                                IsVip = App.GlobalVariable.UserInfo.is_vip == 1;
-                                IsSyncStop = App.GlobalVariable.SettingConstant.IsSyncStop;
-                                IsSyncStart = !IsSyncStop;
                                 UserInfoDatabase.SetItem("UserInfo",
                                     ObroLio.Resources.Interface.IFHandle.Standard(App.GlobalVariable.UserInfo));
-                                AppPipe.EnsureCloudForCurrentAccount();
+                                ApplyLogin();
                             });
                         };
 
@@ -396,6 +393,15 @@ namespace ObroLio.ViewModels
                     ddHelper.Drop((IDataObject)e.Data, ref pt, (int)e.Effects);
                 }
             });
+        }
+
+        // After a login, fresh or forced (TokenRefreshHelper): the account's VIP and sync state, and its cloud.
+        internal void ApplyLogin()
+        {
+            IsVip = App.GlobalVariable.UserInfo.is_vip == 1;
+            IsSyncStop = App.GlobalVariable.SettingConstant.IsSyncStop;
+            IsSyncStart = !IsSyncStop;
+            AppPipe.EnsureCloudForCurrentAccount();
         }
 
         public IRegionNavigationJournal Journal
