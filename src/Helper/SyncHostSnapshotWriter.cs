@@ -28,7 +28,6 @@ internal static class SyncHostSnapshotWriter
     /// </summary>
     public static bool TryWrite()
     {
-        string tempPath = SnapshotPath + ".tmp";
         try
         {
             Directory.CreateDirectory(Path.GetDirectoryName(SnapshotPath)!);
@@ -39,21 +38,11 @@ internal static class SyncHostSnapshotWriter
                 user = App.GlobalVariable.UserInfo,
                 setting = App.GlobalVariable.SettingConstant,
             });
-            // A temp file in the same directory keeps replacement atomic, so the engine never
-            // reads half a snapshot.
-            File.WriteAllText(tempPath, LocalDataProtector.ProtectString(plain, LocalDataProtector.HostSnapshotPurpose), Encoding.UTF8);
-            File.Move(tempPath, SnapshotPath, overwrite: true);
+            File.WriteAllText(SnapshotPath, LocalDataProtector.ProtectString(plain, LocalDataProtector.HostSnapshotPurpose), Encoding.UTF8);
             return true;
         }
         catch
         {
-            try
-            {
-                File.Delete(tempPath);
-            }
-            catch
-            {
-            }
             return false;
         }
     }

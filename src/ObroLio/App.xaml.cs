@@ -217,7 +217,7 @@ namespace ObroLio
             containerRegistry.RegisterDialog<PropertiesImdbBindView, PropertiesImdbBindViewModel>();
             containerRegistry.RegisterDialog<PropertiesScreenshotView, PropertiesScreenshotViewModel>();
             containerRegistry.RegisterDialog<PropertiesView, PropertiesViewModel>();
-            containerRegistry.RegisterDialog<Resources.UserControls.Dialog.Properties.Views.SyncLogView, Resources.UserControls.Dialog.Properties.ViewModels.SyncLogViewModel>();
+            containerRegistry.RegisterDialog<SyncLogView, SyncLogViewModel>();
             #endregion
 
             #region 设置
