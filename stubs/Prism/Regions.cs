@@ -66,6 +66,7 @@ namespace Prism.Regions
         IRegionNavigationJournalEntry? CurrentEntry { get; }
         void GoBack();
         void GoForward();
+        void Clear();
     }
 
     public interface IRegionNavigationService
@@ -412,6 +413,13 @@ namespace Prism.Regions
                 if (CurrentEntry != null) _back.Push(CurrentEntry);
                 CurrentEntry = entry;
             });
+        }
+
+        public void Clear()
+        {
+            _back.Clear();
+            _forward.Clear();
+            CurrentEntry = null;
         }
     }
 }

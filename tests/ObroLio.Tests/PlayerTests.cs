@@ -1,5 +1,3 @@
-using System.Collections;
-using System.Reflection;
 using ObroLio.Resources.Helper;
 using ObroLio.Resources.Models;
 
@@ -125,27 +123,27 @@ public class PlayerTests
             "https://cdn.example/720/index.m3u8\r\n" +
             "stray.m3u8\r\n";
 
-        var (variants, audios) = ParseMaster(master, "https://host/movie/master.m3u8?sign=1");
+        HlsPlaybackUrlResolver.ParseMaster(master, "https://host/movie/master.m3u8?sign=1", out var variants, out var audios);
 
         Assert.Equal(2, variants.Count);
-        Assert.Equal("https://host/movie/1080/index.m3u8", Field<string>(variants[0], "Url"));
-        Assert.Equal(5000000L, Field<long>(variants[0], "Bandwidth"));
-        Assert.Equal(1080, Field<int>(variants[0], "ResolutionHeight"));
-        Assert.Equal("avc1,mp4a", Field<string>(variants[0], "Codecs"));
-        Assert.Equal("aud", Field<string>(variants[0], "AudioGroupId"));
+        Assert.Equal("https://host/movie/1080/index.m3u8", variants[0].Url);
+        Assert.Equal(5000000L, variants[0].Bandwidth);
+        Assert.Equal(1080, variants[0].ResolutionHeight);
+        Assert.Equal("avc1,mp4a", variants[0].Codecs);
+        Assert.Equal("aud", variants[0].AudioGroupId);
         // A malformed bandwidth or resolution falls back to zero; absolute URIs are kept.
-        Assert.Equal(0L, Field<long>(variants[1], "Bandwidth"));
-        Assert.Equal(0, Field<int>(variants[1], "ResolutionHeight"));
-        Assert.Equal("https://cdn.example/720/index.m3u8", Field<string>(variants[1], "Url"));
+        Assert.Equal(0L, variants[1].Bandwidth);
+        Assert.Equal(0, variants[1].ResolutionHeight);
+        Assert.Equal("https://cdn.example/720/index.m3u8", variants[1].Url);
 
         // Only AUDIO renditions are kept; one without a URI has a null Uri.
         Assert.Equal(2, audios.Count);
-        Assert.Equal("English, 5.1", Field<string>(audios[0], "Name"));
-        Assert.Equal("https://host/movie/audio_1/index.m3u8", Field<string>(audios[0], "Uri"));
-        Assert.True(Field<bool>(audios[0], "Default"));
-        Assert.Null(Field<string>(audios[1], "Uri"));
+        Assert.Equal("English, 5.1", audios[0].Name);
+        Assert.Equal("https://host/movie/audio_1/index.m3u8", audios[0].Uri);
+        Assert.True(audios[0].Default);
+        Assert.Null(audios[1].Uri);
 
-        var (none, noAudio) = ParseMaster("#EXTM3U\n#EXTINF:4,\nseg0.ts\n", "https://host/a.m3u8");
+        HlsPlaybackUrlResolver.ParseMaster("#EXTM3U\n#EXTINF:4,\nseg0.ts\n", "https://host/a.m3u8", out var none, out var noAudio);
         Assert.Empty(none);
         Assert.Empty(noAudio);
     }
@@ -345,19 +343,4 @@ public class PlayerTests
         Assert.True(SubtitleAppearanceRules.ShouldShowSubtitleSurface("", isPositioning: true));
         Assert.False(SubtitleAppearanceRules.ShouldShowSubtitleSurface(null!, isPositioning: false));
     }
-
-    /// <summary>
-    /// Runs the resolver's private master-playlist parser; its public entry points fetch over HTTP
-    /// with App's user agent, which cannot load here.
-    /// </summary>
-    private static (IList Variants, IList Audios) ParseMaster(string text, string baseUrl)
-    {
-        var method = typeof(HlsPlaybackUrlResolver).GetMethod("ParseMaster", BindingFlags.NonPublic | BindingFlags.Static)!;
-        var args = new object?[] { text, baseUrl, null, null };
-        method.Invoke(null, args);
-        return ((IList)args[2]!, (IList)args[3]!);
-    }
-
-    private static T Field<T>(object item, string name) =>
-        (T)item.GetType().GetField(name)!.GetValue(item)!;
 }
