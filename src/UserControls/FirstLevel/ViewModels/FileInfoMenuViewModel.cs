@@ -220,27 +220,30 @@ internal class FileInfoMenuViewModel : BindableBase, INavigationAware
                     break;
                 //拖动结束
                 case DragEventArgs dragMouse:
-                    //拖动到Mini如果检测到临时文件被拖动就释放窗口
-                    // A list's file drag allows only Copy, so the placeholder is checked before the Move test.
-                    if (dragMouse.Data.GetData(DataFormats.FileDrop) is string[] files &&
-                        files.ToList().Count == 1 && files.First().Equals(Path.Combine(Path.GetTempPath(), "ObroLio", "febboxtemp.febboxdownload")))
+                    // A file list's drag allows only Copy; reordering the starred list drags with Move.
+                    if (dragMouse.Effects is DragDropEffects.Move or DragDropEffects.Copy)
                     {
-                        App.GlobalVariable.IsDropCollect = true;
-                    }
-                    else if (dragMouse.Effects == DragDropEffects.Move && ItemDrag != null)
-                    {
-                        if (dragMouse.OriginalSource is FrameworkElement e)
+                        //拖动到Mini如果检测到临时文件被拖动就释放窗口
+                        if (dragMouse.Data.GetData(DataFormats.FileDrop) is string[] files &&
+                            files.ToList().Count == 1 && files.First().Equals(Path.Combine(Path.GetTempPath(), "ObroLio", "febboxtemp.febboxdownload")))
                         {
-                            if (e.DataContext is FileInfoModel f && FilesCollected.Contains(ItemDrag))
+                            App.GlobalVariable.IsDropCollect = true;
+                        }
+                        else if (ItemDrag != null)
+                        {
+                            if (dragMouse.OriginalSource is FrameworkElement e)
                             {
-                                // Remove comes before IndexOf, so the target index is computed
-                                // on the list without the dragged item; the item lands right
-                                // after the drop target. Dropping onto itself gives IndexOf of
-                                // -1, so the item goes to the front. The full new order of
-                                // collect_ids is then sent to the server.
-                                FilesCollected.Remove(ItemDrag);
-                                FilesCollected.Insert(FilesCollected.IndexOf(f) + 1, ItemDrag);
-                                _ = FbInterface.File_collect_custom_sortAsync(FilesCollected.Select(file => file.collect_id).ToArray());
+                                if (e.DataContext is FileInfoModel f && FilesCollected.Contains(ItemDrag))
+                                {
+                                    // Remove comes before IndexOf, so the target index is computed
+                                    // on the list without the dragged item; the item lands right
+                                    // after the drop target. Dropping onto itself gives IndexOf of
+                                    // -1, so the item goes to the front. The full new order of
+                                    // collect_ids is then sent to the server.
+                                    FilesCollected.Remove(ItemDrag);
+                                    FilesCollected.Insert(FilesCollected.IndexOf(f) + 1, ItemDrag);
+                                    _ = FbInterface.File_collect_custom_sortAsync(FilesCollected.Select(file => file.collect_id).ToArray());
+                                }
                             }
                         }
                     }
