@@ -27,18 +27,7 @@ namespace ObroLio.Resources.Helper
 
         private static readonly HttpClient Http = new HttpClient { Timeout = TimeSpan.FromSeconds(15) };
 
-        public static string LogPath
-        {
-            get
-            {
-                if (_logPath != null) return _logPath;
-
-                string dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ObroLio", "logs");
-                Directory.CreateDirectory(dir);
-                _logPath = Path.Combine(dir, "flyleaf_hls.log");
-                return _logPath;
-            }
-        }
+        public static string LogPath => _logPath ??= Path.Combine(Path.GetDirectoryName(ApiV2Diagnostics.LogPath)!, "flyleaf_hls.log");
 
         /// <summary>
         /// One line: local time, thread, session id ("-" when none), area and message.

@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
-using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -152,15 +151,9 @@ namespace ObroLio.Resources.Helper
             }
 
             var lines = text.Split('\n').Select(x => x.Trim()).Where(x => x.Length > 0).ToList();
-            var segments = lines.Where(x => x.StartsWith("#EXT-X-MAP:")).Select(x => Attribute(x, "URI")).Take(1)
+            var segments = lines.Where(x => x.StartsWith("#EXT-X-MAP:")).Select(x => HlsPlaybackUrlResolver.ParseAttributes(x["#EXT-X-MAP:".Length..]).GetValueOrDefault("URI")).Take(1)
                 .Concat(lines.Where(x => !x.StartsWith('#'))).Select(x => new Uri(uri, x)).ToList();
             return (segments, null, null);
-        }
-
-        private static string? Attribute(string line, string key)
-        {
-            var match = Regex.Match(line, $"[:,]{Regex.Escape(key)}=(?:\"(?<v>[^\"]*)\"|(?<v>[^,]*))");
-            return match.Success ? match.Groups["v"].Value : null;
         }
 
         private static PersistedProgress? ReadState(string path)

@@ -487,7 +487,7 @@ namespace ObroLio.Resources.Helper
         /// <summary>
         /// Parse an M3U attribute list. Values may be quoted and contain commas.
         /// </summary>
-        private static Dictionary<string, string> ParseAttributes(string input)
+        internal static Dictionary<string, string> ParseAttributes(string input)
         {
             var dict = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             int i = 0;
