@@ -857,7 +857,7 @@ namespace ObroLio.Resources.Commands
                 }
                 else
                 {
-                    runTarget = $"{cloudExecutablePath} {WatchdogEnsureArgument}";
+                    runTarget = $"\"{cloudExecutablePath}\" {WatchdogEnsureArgument}";
                 }
 
                 // The whole run target is wrapped in quotes and inner quotes are
