@@ -207,8 +207,8 @@ namespace ObroLio.Resources.Commands
                         {
                             panel = pl;
                             // Re-raises the wheel as a bubbling MouseWheel on the panel itself.
-                            // The preview event is not marked handled, so children still receive
-                            // it as well.
+                            // The preview event is marked handled, so children do not receive it
+                            // as well.
                             panel.PreviewMouseWheel += (sender, e) =>
                             {
                                 var eventBubble = new MouseWheelEventArgs(e.MouseDevice, e.Timestamp, e.Delta)
@@ -217,6 +217,7 @@ namespace ObroLio.Resources.Commands
                                     Source = sender,
                                 };
                                 panel.RaiseEvent(eventBubble);
+                                e.Handled = true;
                             };
                         }
 
