@@ -414,9 +414,9 @@ namespace ObroLio.Resources.Helper
         /// <returns></returns>
         public static int DateTimeNowToUnix()
         {
-            // DateTime.Now is local time, so the result is offset from true Unix time by the local
-            // UTC offset.
-            return (int)(DateTime.Now - new DateTime(1970, 1, 1)).TotalSeconds;
+            // DateTime.UtcNow is used, so the result is true Unix time whatever the local time
+            // zone.
+            return (int)(DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalSeconds;
         }
 
         /// <summary>
