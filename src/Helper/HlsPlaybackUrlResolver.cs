@@ -365,8 +365,7 @@ namespace ObroLio.Resources.Helper
             if (string.IsNullOrWhiteSpace(url))
                 return string.Empty;
             var path = url.Split('?', '#')[0];
-            var slash = path.LastIndexOf('/');
-            return slash >= 0 ? path[(slash + 1)..] : path;
+            return path;
         }
 
         private static string BuildSyntheticMaster(StreamInf variant, List<MediaInfo> audios, string? variantAudioGroup, MediaInfo? preferredAudio)

@@ -153,12 +153,13 @@ public class PlayerTests
     {
         var tracks = new List<HlsPlaybackUrlResolver.MasterAudioTrack>
         {
-            new() { Uri = "https://a/audio_10/fr.m3u8?t=1", Name = "French" },
-            new() { Uri = "https://a/audio_2/en.m3u8", Name = "English" },
+            new() { Uri = "https://a/audio_10/index.m3u8?t=1", Name = "French" },
+            new() { Uri = "https://a/audio_2/index.m3u8", Name = "English" },
             new() { Uri = "", Name = "Muxed" },
         };
-        // URLs match on their last path segment, so a re-signed CDN address still finds the track.
-        Assert.Equal(tracks[1].Uri, HlsPlaybackUrlResolver.FindMasterAudioUri(tracks, new() { Url = "https://cdn/y/en.m3u8?sig=2" }));
+        // URLs match on their whole path without the query, so a re-signed address still finds
+        // the track, and renditions that share a file name are told apart by their folder.
+        Assert.Equal(tracks[1].Uri, HlsPlaybackUrlResolver.FindMasterAudioUri(tracks, new() { Url = "https://a/audio_2/index.m3u8?sig=2" }));
         // The map is a substring test: map 1 also finds "audio_10".
         Assert.Equal(tracks[0].Uri, HlsPlaybackUrlResolver.FindMasterAudioUri(tracks, new() { Map = 1 }));
         Assert.Equal(tracks[1].Uri, HlsPlaybackUrlResolver.FindMasterAudioUri(tracks, new() { Name = "english" }));
