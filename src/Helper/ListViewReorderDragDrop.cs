@@ -103,6 +103,13 @@ internal static class ListViewReorderDragDrop
         {
             DockPanel.SetDock(layerHost, dock);
         }
+        if (parent is Grid)
+        {
+            Grid.SetRow(layerHost, Grid.GetRow(listView));
+            Grid.SetColumn(layerHost, Grid.GetColumn(listView));
+            Grid.SetRowSpan(layerHost, Grid.GetRowSpan(listView));
+            Grid.SetColumnSpan(layerHost, Grid.GetColumnSpan(listView));
+        }
 
         _dragLayer = layer;
         _listView = listView;
@@ -122,7 +129,7 @@ internal static class ListViewReorderDragDrop
         _startPoint = e.GetPosition(null);
         _dragStarted = false;
         // Null when the press is not on a row container, so no capture and no drag follow.
-        _draggedItem = (FindListViewItem(listView, e.GetPosition(listView)) as ListViewItem)?.Content;
+        _draggedItem = FindAncestor<ListViewItem>(VisualTreeHelper.HitTest(listView, e.GetPosition(listView))?.VisualHit)?.Content;
         if (_draggedItem != null)
         {
             // Capture keeps move and button-up events coming here after the pointer leaves the
@@ -206,7 +213,7 @@ internal static class ListViewReorderDragDrop
     /// </summary>
     private static void TryLiveReorder(Point position)
     {
-        if (_listView?.ItemsSource is not System.Collections.IList list || _draggedItem == null)
+        if (_listView?.ItemsSource is not System.Collections.IList list || list.IsFixedSize || list.IsReadOnly || _draggedItem == null)
         {
             return;
         }
@@ -572,13 +579,13 @@ internal static class ListViewReorderDragDrop
     }
 
     /// <summary>
-    /// Removes every child of the layer, not only the ghost.
+    /// Removes only the ghost from the layer.
     /// </summary>
     private static void CloseDragGhost()
     {
-        if (_dragLayer != null)
+        if (_dragLayer != null && _dragGhost != null)
         {
-            _dragLayer.Children.Clear();
+            _dragLayer.Children.Remove(_dragGhost);
         }
 
         _dragGhost = null;
