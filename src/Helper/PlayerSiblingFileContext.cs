@@ -18,6 +18,8 @@ internal sealed class PlayerSiblingFileContext
 
     private FileInfoModel? _lastFile;
     private bool _lastLoaded;
+    private Task _preloadTask = Task.CompletedTask;
+    private int _generation;
 
     /// <summary>
     /// There is still a next file when the current one is last in the list, as long as more entries
@@ -33,6 +35,7 @@ internal sealed class PlayerSiblingFileContext
 
     public void Reset()
     {
+        Interlocked.Increment(ref _generation);
         _fileList.Clear();
         _lastFile = null;
         _lastLoaded = false;
@@ -40,6 +43,7 @@ internal sealed class PlayerSiblingFileContext
 
     public async Task InitializeAsync(FileInfoModel? currentFile)
     {
+        await WaitForPreloadAsync().ConfigureAwait(false);
         Reset();
         if (currentFile is null)
             return;
@@ -57,6 +61,7 @@ internal sealed class PlayerSiblingFileContext
         if (currentFile is null)
             return null;
 
+        await WaitForPreloadAsync().ConfigureAwait(false);
         var index = FindCurrentIndex(currentFile);
         if (index < 0)
         {
@@ -107,9 +112,21 @@ internal sealed class PlayerSiblingFileContext
             return;
 
         // Same threshold as episode preloading: fewer than four entries left past the next one
-        // starts an unawaited forward load.
+        // starts a forward load in the background, which the next resolve or initialise waits for.
         if (nextIndex + 3 >= _fileList.Count - 1)
-            _ = LoadAsync(_lastFile, "forward");
+            _preloadTask = LoadAsync(_lastFile, "forward");
+    }
+
+    private async Task WaitForPreloadAsync()
+    {
+        try
+        {
+            await _preloadTask.ConfigureAwait(false);
+        }
+        catch
+        {
+            // A failed background load leaves the list as it was.
+        }
     }
 
     private async Task LoadAsync(FileInfoModel file, string slideType)
@@ -119,11 +136,14 @@ internal sealed class PlayerSiblingFileContext
         if (fid <= 0)
             return;
 
+        var generation = Volatile.Read(ref _generation);
         await _loadLock.WaitAsync().ConfigureAwait(false);
         try
         {
             var result = await FbInterface.File_video_listAsync(fid, slideType, file.fid_share, file.from_uid,
                                                                 "update_desc", 9).ConfigureAwait(false);
+            if (generation != Volatile.Read(ref _generation))
+                return;
             if (!TryParseVideoList(result, out var files))
             {
                 // A failed or empty forward load is treated as reaching the end of the folder, so
