@@ -20,10 +20,10 @@ namespace ObroLio.Resources.Helper
                 RegistryKey? key = Registry.CurrentUser.OpenSubKey("SOFTWARE\\APP\\Series\\Part", true);
                 if (key == null)
                 {
-                    // Create builds the browser-emulation path, not this key, so the second open
-                    // can still return null and end the method silently.
+                    // Create builds the browser-emulation path, not this key, so this key is
+                    // created here when missing.
                     Create();
-                    key = Registry.CurrentUser.OpenSubKey("SOFTWARE\\APP\\Series\\Part", true);
+                    key = Registry.CurrentUser.CreateSubKey("SOFTWARE\\APP\\Series\\Part");
                 }
 
                 if (key == null)
