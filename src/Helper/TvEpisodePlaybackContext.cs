@@ -20,8 +20,8 @@ internal sealed class TvEpisodePlaybackContext
     /// </summary>
     private readonly List<Episode_listItem> _episodeList = new();
     /// <summary>
-    /// Serialises list loads so a background preload and a foreground load never mutate the list at
-    /// the same time.
+    /// Serialises list loads so loads started from different paths never mutate the list at the
+    /// same time.
     /// </summary>
     private readonly SemaphoreSlim _loadLock = new(1, 1);
 
@@ -174,7 +174,7 @@ internal sealed class TvEpisodePlaybackContext
         // Current episode advances only once the file resolved, so a failed lookup leaves the
         // position unchanged.
         _currentEpisode = nextEpisode;
-        PreloadMoreEpisodesIfNeeded(currentIndex + 1);
+        await PreloadMoreEpisodesIfNeededAsync(currentIndex + 1).ConfigureAwait(false);
         return resolvedFile;
     }
 
@@ -261,15 +261,16 @@ internal sealed class TvEpisodePlaybackContext
     private static bool HasPlayableFile(Episode_listItem episode) =>
         PlayerNextPlaybackRules.EpisodeHasPlayableFile(episode.file_list?.Count ?? 0);
 
-    private void PreloadMoreEpisodesIfNeeded(int nextIndex)
+    private async Task PreloadMoreEpisodesIfNeededAsync(int nextIndex)
     {
         if (_lastLoaded || _lastEpisode is null)
             return;
 
-        // Starts a background load when three or fewer entries remain past the next one, e.g. next
-        // index 6 in a list of 10 triggers it; the task is not awaited.
+        // Loads more when three or fewer entries remain past the next one, e.g. next index 6 in a
+        // list of 10 triggers it. The load is awaited, so the list does not change while callers
+        // read it.
         if (nextIndex + 3 >= _episodeList.Count - 1)
-            _ = LoadEpisodeListAsync(_lastEpisode, "next");
+            await LoadEpisodeListAsync(_lastEpisode, "next").ConfigureAwait(false);
     }
 
     private async Task LoadEpisodeListAsync(Episode_listItem episode, string slideType)
