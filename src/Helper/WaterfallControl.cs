@@ -198,6 +198,13 @@ public class WaterfallControl : ItemsControl
                 AddChildNOUpdate(enumer.Current);
             }
         }
+        else
+        {
+            foreach (var item in Items)
+            {
+                AddChildNOUpdate(item);
+            }
+        }
 
 
         foreach (var lv in ItemsContorls)
@@ -220,5 +227,7 @@ public class WaterfallControl : ItemsControl
         var height = ItemsHeight.OrderBy(x => x).FirstOrDefault();
         var index = ItemsHeight.FindIndex((x) => x == height);
         ItemsContorls[index].Items.Add(value);
+        ItemsContorls[index].UpdateLayout();
+        ItemsHeight[index] = ItemsContorls[index].DesiredSize.Height;
     }
 }
