@@ -1286,6 +1286,7 @@ public static class FbInterface
             {
                 //将流转化为图片保存, 按时间戳创建文件
                 var path = $"{Path.Combine(App.GlobalVariable.RoamingPath, "Image", DateTime.UtcNow.ToString("yyMM"))}\\{DateTime.Now.ToFileTimeUtc()}";
+                Directory.CreateDirectory(Path.GetDirectoryName(path)!);
                 await File.WriteAllBytesAsync(path, file);
                 return path;
             }
