@@ -85,6 +85,12 @@ namespace ObroLio.Resources.Models
         /// </summary>
         private void Downloader_DownloadFileCompleted(object? sender, AsyncCompletedEventArgs e)
         {
+            if (Application.Current?.Dispatcher is { } dispatcher && !dispatcher.CheckAccess())
+            {
+                dispatcher.InvokeAsync(() => Downloader_DownloadFileCompleted(sender, e));
+                return;
+            }
+
             if (Status != DownloadStatus.Stopped)
             {
                 var downloader = sender as DownloadService;
@@ -1253,12 +1259,19 @@ namespace ObroLio.Resources.Models
                     Status = DownloadStatus.Paused;
                     if (IsM3u8Download)
                     {
+                        var pausedHls = HLSDownloader;
                         _ = Task.Run(() =>
                         {
-                            HLSDownloader?.Pause();
+                            pausedHls?.Pause();
                             // The paused HLS service is released; resume builds a new one from
                             // saved progress.
-                            HLSDownloader = null;
+                            Application.Current?.Dispatcher.InvokeAsync(() =>
+                            {
+                                if (ReferenceEquals(HLSDownloader, pausedHls))
+                                {
+                                    HLSDownloader = null;
+                                }
+                            });
                         });
                     }
                     else if (Downloader?.IsBusy == true)
@@ -1354,10 +1367,17 @@ namespace ObroLio.Resources.Models
                         DownloadStatusChanged?.Invoke(this, Status);
                         if (IsM3u8Download)
                         {
+                            var pausedHls = HLSDownloader;
                             _ = Task.Run(() =>
                             {
-                                HLSDownloader?.Pause();
-                                HLSDownloader = null;
+                                pausedHls?.Pause();
+                                Application.Current?.Dispatcher.InvokeAsync(() =>
+                                {
+                                    if (ReferenceEquals(HLSDownloader, pausedHls))
+                                    {
+                                        HLSDownloader = null;
+                                    }
+                                });
                             });
                         }
                         else if (Downloader?.Status == DownloadStatus.Running)
