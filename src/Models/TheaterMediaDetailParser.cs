@@ -336,16 +336,24 @@ namespace ObroLio.Resources.Models
                 return false;
             }
 
-            var root = NormalizeDataToken(code.data);
-            var actorList = root?["actor_list"]?.ToObject<List<TheaterDetailActorItem>>();
-            if (actorList != null)
+            try
             {
-                // The null check is needed because ToObject can produce null elements for JSON
-                // nulls in the array.
-                actors.AddRange(actorList.Where(actor => actor != null && !actor.IsMoreItem && !string.IsNullOrWhiteSpace(actor.name)));
-            }
+                var root = NormalizeDataToken(code.data);
+                var actorList = root?["actor_list"]?.ToObject<List<TheaterDetailActorItem>>();
+                if (actorList != null)
+                {
+                    // The null check is needed because ToObject can produce null elements for JSON
+                    // nulls in the array.
+                    actors.AddRange(actorList.Where(actor => actor != null && !actor.IsMoreItem && !string.IsNullOrWhiteSpace(actor.name)));
+                }
 
-            return true;
+                return true;
+            }
+            catch (Exception ex)
+            {
+                code.msg = ex.Message;
+                return false;
+            }
         }
 
         /// <summary>
@@ -371,8 +379,17 @@ namespace ObroLio.Resources.Models
                 return false;
             }
 
-            var root = NormalizeDataToken(code.data);
-            var actorToken = root?["actor"];
+            JToken? actorToken;
+            try
+            {
+                var root = NormalizeDataToken(code.data);
+                actorToken = root?["actor"];
+            }
+            catch (Exception ex)
+            {
+                code.msg = ex.Message;
+                return false;
+            }
             if (actorToken == null || actorToken.Type != JTokenType.Object)
             {
                 return false;
@@ -425,23 +442,31 @@ namespace ObroLio.Resources.Models
                 return false;
             }
 
-            var root = NormalizeDataToken(code.data);
-            if (root?["episode_list"] is JArray episodeArray)
+            try
             {
-                // Each item's numeric fields are coerced in place before ToObject, so values like
-                // "12" or 12.0 do not make deserialization throw.
-                foreach (var item in episodeArray.OfType<JObject>())
+                var root = NormalizeDataToken(code.data);
+                if (root?["episode_list"] is JArray episodeArray)
                 {
-                    NormalizeEpisodeListItemToken(item);
-                    var episode = item.ToObject<Episode_listItem>();
-                    if (episode != null)
+                    // Each item's numeric fields are coerced in place before ToObject, so values like
+                    // "12" or 12.0 do not make deserialization throw.
+                    foreach (var item in episodeArray.OfType<JObject>())
                     {
-                        episodes.Add(episode);
+                        NormalizeEpisodeListItemToken(item);
+                        var episode = item.ToObject<Episode_listItem>();
+                        if (episode != null)
+                        {
+                            episodes.Add(episode);
+                        }
                     }
                 }
-            }
 
-            return true;
+                return true;
+            }
+            catch (Exception ex)
+            {
+                code.msg = ex.Message;
+                return false;
+            }
         }
 
         private static void NormalizeEpisodeListItemToken(JObject item)
