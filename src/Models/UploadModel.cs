@@ -45,7 +45,7 @@ namespace ObroLio.Resources.Models
         public DownloadStatus Status
         {
             get { return _status; }
-            set { SetProperty(ref _status, value); }
+            set { if (SetProperty(ref _status, value)) RaisePropertyChanged(nameof(StatusString)); }
         }
         /// <summary>
         /// Every status other than Completed, including Paused, Failed and Stopped, is shown as
