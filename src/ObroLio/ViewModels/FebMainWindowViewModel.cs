@@ -670,7 +670,7 @@ namespace ObroLio.ViewModels
                     }, null);
                 }
 
-                if (values.TryGetValue("shareid", out var shareId))
+                else if (values.TryGetValue("shareid", out var shareId))
                 {
                     values.TryGetValue("pwd", out var pwd);
 
@@ -896,7 +896,7 @@ namespace ObroLio.ViewModels
                 // p.txt is resolved against the current working directory. A missing file throws
                 // here.
                 var logText = File.ReadAllText("p.txt");
-                _dialog.ShowDialog(PrismManager.SyncLogView, new DialogParameters($"message={logText}"),
+                _dialog.ShowDialog(PrismManager.SyncLogView, new DialogParameters { { "message", logText } },
                     (args) => { });
             }
         });
