@@ -34,6 +34,7 @@ namespace ObroLio.ViewModels
         private DateTime _openStartedAt;
         private bool _pendingIsHls;
         private bool _hlsOpenResultHandled;
+        private bool _hlsOpenSucceeded;
         private string? _currentHlsTempMasterPath;
         private string? _hlsSourceMasterUrl;
         private IReadOnlyList<HlsPlaybackUrlResolver.MasterAudioTrack> _hlsCachedMasterAudios = Array.Empty<HlsPlaybackUrlResolver.MasterAudioTrack>();
@@ -294,6 +295,7 @@ namespace ObroLio.ViewModels
                             // OpenCompleted or a failure from the previous media is ignored until
                             // this request reaches its own OpenAsync.
                             _hlsOpenResultHandled = true;
+                            _hlsOpenSucceeded = false;
                             // Deletes the synthesized temp master from the previous HLS open
                             // before a new one may create another.
                             CleanupHlsTempMasterIfAny();
@@ -748,6 +750,7 @@ namespace ObroLio.ViewModels
                     return;
                 }
                 _hlsOpenResultHandled = true;
+                _hlsOpenSucceeded = true;
                 // The saved resume position is consumed once. It is zeroed here so that a later
                 // open without "seconds" starts from the beginning.
                 var resumeSeconds = seconds;
@@ -1236,6 +1239,13 @@ namespace ObroLio.ViewModels
                         if (!ShouldSuppressPlaybackError
                         )
                         {
+                            // A failure after a successful open is a new playback error, so it
+                            // may be reported once.
+                            if (_hlsOpenSucceeded)
+                            {
+                                _hlsOpenSucceeded = false;
+                                _hlsOpenResultHandled = false;
+                            }
                             var playRequestId = _playRequestSequence;
                             var openCallId = _openCallId;
                             _ = PublishEncounteredErrorIfStillRelevantAsync(playRequestId, openCallId);
