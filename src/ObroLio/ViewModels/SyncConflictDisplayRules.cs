@@ -123,10 +123,13 @@ public static class SyncConflictDisplayRules
 
         try
         {
-            // Trailing separators are trimmed so "C:\Sync\" and "C:\Sync" compare equal. Paths
-            // that cannot be resolved fail instead of throwing.
-            normalizedPath = Path.GetFullPath(path)
-                .TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+            // Trailing separators are trimmed, except on a bare root such as "C:\", so "C:\Sync\"
+            // and "C:\Sync" compare equal. Paths that cannot be resolved fail instead of throwing.
+            var fullPath = Path.GetFullPath(path);
+            var pathRoot = Path.GetPathRoot(fullPath) ?? string.Empty;
+            normalizedPath = fullPath.Length > pathRoot.Length
+                ? fullPath.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar)
+                : fullPath;
             return true;
         }
         catch
