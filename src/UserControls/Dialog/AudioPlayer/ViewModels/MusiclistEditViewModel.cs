@@ -203,7 +203,7 @@ namespace ObroLio.Resources.UserControls.Dialog.AudioPlayer.ViewModels
                         {
                             if (path.DataContext is FileInfoModel item && item != null)
                             {
-                                if (FileInfoML.file_list != null)
+                                if (FileInfoML.file_list != null && !ReferenceEquals(item0, item))
                                 {
                                     // The dragged item is removed before the target's index is
                                     // looked up, so the index reflects the shortened list.
