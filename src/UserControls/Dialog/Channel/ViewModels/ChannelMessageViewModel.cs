@@ -76,7 +76,7 @@ namespace ObroLio.Resources.UserControls.Dialog.Channel.ViewModels
             // the "backward" cursor, 10 per request.
             LstScrollChangedCommand = new DelegateCommand<object>(p =>
             {
-                if (!hasMore && UIHelper.IsScrollToTop(p)) 
+                if (!hasMore && MessageLst.Count > 0 && UIHelper.IsScrollToTop(p)) 
                 {
                     _dialog.ShowDialog(PrismManager.LoadingView, new DialogParameters { { "task", FbInterface.Channel_message_listAsync(Uid, MessageLst.First().id, "backward", 10) } }, (args) =>
                     {
@@ -196,6 +196,7 @@ namespace ObroLio.Resources.UserControls.Dialog.Channel.ViewModels
                                 Padding = 0,
                                 ChatRoleType = ChatRoleType.Sender,
                                 ChatMessageType = ChatMessageType.Image,
+                                message = filepath,
                                 ChatContent = new BitmapImage(new Uri(filepath))
                             };
                             MessageLst.Add(model);
@@ -321,9 +322,9 @@ namespace ObroLio.Resources.UserControls.Dialog.Channel.ViewModels
                 if (!IsRefresh)
                 {
                     IsRefresh = true;
-                    // The newest listed message is the "forward" cursor; with an empty list there
-                    // is nothing to poll from.
-                    var message = MessageLst.LastOrDefault();
+                    // The newest message that came from the server is the "forward" cursor; with
+                    // an empty list there is nothing to poll from.
+                    var message = MessageLst.LastOrDefault(x => x.id != 0) ?? MessageLst.LastOrDefault();
                     if (message != null) 
                     {
                         _ = FbInterface.Channel_message_listAsync(Uid, message.id, "forward", 10).ContinueWith(t =>
@@ -355,6 +356,7 @@ namespace ObroLio.Resources.UserControls.Dialog.Channel.ViewModels
                                 // thread.
                                 Application.Current.Dispatcher.Invoke(() =>
                                 {
+                                    foreach (var local in MessageLst.Where(x => x.id == 0).ToList()) { MessageLst.Remove(local); }
                                     MessageLst.AddRange(lst);
                                 });
                             }
