@@ -208,9 +208,9 @@ namespace ObroLio.Resources.UserControls.Dialog.CloudDownload.ViewModels
                 }
                 else if (p is DragEventArgs e)
                 {
-                    // The cast assumes the drop carries FileDrop data. A drop of anything else
-                    // gives null here and throws before the count check.
-                    List<string> files = ((string[])e.Data.GetData(DataFormats.FileDrop)).Cast<string>().Select(ob => { return ob; }).ToList();
+                    // A drop that carries no FileDrop data gives an empty list here and is
+                    // ignored by the count check.
+                    List<string> files = (e.Data.GetData(DataFormats.FileDrop) as string[] ?? new string[0]).Cast<string>().Select(ob => { return ob; }).ToList();
                     // Multi-file drops are ignored, as is any file that is missing or whose
                     // extension is not exactly ".torrent". The comparison is case-sensitive, so
                     // ".TORRENT" is rejected.
