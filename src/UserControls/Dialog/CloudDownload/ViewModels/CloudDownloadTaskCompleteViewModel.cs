@@ -107,12 +107,14 @@ namespace ObroLio.Resources.UserControls.Dialog.CloudDownload.ViewModels
         {
             // The first page is loaded here. Loading is created lazily, so IndexPage goes from its
             // initial value to the first page.
+            Loading.IsLoadingMore = true;
             _ = FbInterface.Task_listAsync("complate", ++Loading.IndexPage, Loading.Pagelimit).ContinueWith(t =>
             {
                 if (t.Result.Analyze<TorrentTaskLstModel>(out var rec) is TorrentTaskLstModel res)
                 {
                     TorrentTaskLst = res;
                 }
+                Loading.IsLoadingMore = false;
             });
         }
     }
