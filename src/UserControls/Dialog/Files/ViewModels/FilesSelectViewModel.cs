@@ -109,6 +109,8 @@ namespace ObroLio.Resources.UserControls.Dialog.Files.ViewModels
                 if (FileInfo is not null && Loading.CanUpdateData && UIHelper.IsScrollNearBottomOrHasSpace(p))
                 {
                     Loading.IsLoadingMore = true;
+                    var loading = Loading;
+                    var isSearch = IsSeach;
                     Task<string> task;
                     if (IsSeach)
                     {
@@ -134,9 +136,10 @@ namespace ObroLio.Resources.UserControls.Dialog.Files.ViewModels
 
                     task.ContinueWith((t) =>
                     {
+                        if (!ReferenceEquals(loading, Loading)) return;
                         // The search and list endpoints return their arrays under different JSON
                         // keys.
-                        var jsonKey = IsSeach ? "list" : "file_list";
+                        var jsonKey = isSearch ? "list" : "file_list";
                         var lst = IFHandle.Analyze<List<FileInfoModel>>(t.Result, out CodeMsgModel msg, jsonKey);
                         if (lst?.Count > 0)
                         {
@@ -146,12 +149,12 @@ namespace ObroLio.Resources.UserControls.Dialog.Files.ViewModels
                             lst.ForEach(x => { x.IsEnabled = (x.Extension == 0 || x.Extension == Extension) && (x.rules is not null && x.rules.allow_download == 1);});
                             // The continuation runs off the UI thread, so the bound collection is
                             // changed through the dispatcher.
-                            Application.Current.Dispatcher.Invoke(() => { Files.AddRange(lst); });
+                            Application.Current.Dispatcher.Invoke(() => { if (ReferenceEquals(loading, Loading)) Files.AddRange(lst); });
                         }
                         else
-                            Loading.IsLastPage = true;
+                            loading.IsLastPage = true;
 
-                        Loading.IsLoadingMore = false;
+                        loading.IsLoadingMore = false;
                     });
 
                 }
