@@ -112,10 +112,12 @@ namespace ObroLio.Resources.UserControls.Dialog.Files.ViewModels
                 if (FileInfo != null && Loading.CanUpdateData && UIHelper.IsScrollToBottom(p))
                 {
                     Loading.IsLoadingMore = true;
+                    var loading = Loading;
                     // The page index is incremented before the call, so pages are fetched
                     // sequentially with 20 items each.
                     FbInterface.File_listAsync(FileInfo.fid_original, FileInfo.fid_share, FileInfo.uid_original, ++Loading.IndexPage, 20, "update_desc", 1).ContinueWith(t =>
                     {
+                        if (!ReferenceEquals(loading, Loading)) return;
                         var lst = IFHandle.Analyze<List<FileInfoModel>>(t.Result, out var codeMsg, "file_list");
 
                         if (lst?.Count > 0)
@@ -136,17 +138,17 @@ namespace ObroLio.Resources.UserControls.Dialog.Files.ViewModels
                             // collection are marshalled to the dispatcher.
                             Application.Current.Dispatcher.Invoke(() =>
                             {
-                                Files.AddRange(lst);
+                                if (ReferenceEquals(loading, Loading)) Files.AddRange(lst);
                             });
                         }
                         else
                         {
                             // An empty or failed page is treated as the end, so no further scroll
                             // loads are attempted.
-                            Loading.IsLastPage = true;
+                            loading.IsLastPage = true;
                         }
 
-                        Loading.IsLoadingMore = false;
+                        loading.IsLoadingMore = false;
                     });
                 }
             });
