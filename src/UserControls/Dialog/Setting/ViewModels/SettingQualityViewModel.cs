@@ -84,10 +84,11 @@ namespace ObroLio.Resources.UserControls.Dialog.Setting.ViewModels
                         if (ReferenceEquals(order, target))
                             return;
 
-                        // Removed first so IndexOf(target) reflects the shortened list; the item
-                        // then lands just after the target.
+                        // The target's original index is taken before removal, so the item lands
+                        // before the target when moved up and after it when moved down.
+                        var to = Quality.IndexOf(target);
                         Quality.Remove(order);
-                        Quality.Insert(Quality.IndexOf(target) + 1, order);
+                        Quality.Insert(to, order);
                     }
                 }
             });
