@@ -369,14 +369,17 @@ namespace ObroLio.Resources.UserControls.Dialog.Setting.ViewModels
             if (!CanManageSyncFolders) return;
             var selected = SyncFolders.Where(x => x.IsSelected).ToList();
             if (selected.Count == 0) return;
+            var removed = false;
             foreach (var folder in selected)
             {
                 // Stops at the first folder the engine will not release. Folders released before
                 // it are already out of the list.
                 if (!await TrySafeRemoveLocalFolderAsync(folder))
-                    return;
+                    break;
                 SyncFolders.Remove(folder);
+                removed = true;
             }
+            if (!removed) return;
             RaisePropertyChanged(nameof(CanRemove));
             RaisePropertyChanged(nameof(ViewHeight));
             await PersistSyncFoldersAfterSafeRemoveAsync();
