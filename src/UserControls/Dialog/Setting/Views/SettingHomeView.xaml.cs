@@ -19,12 +19,15 @@ namespace ObroLio.Resources.UserControls.Dialog.Setting.Views
             InitializeComponent();
         }
 
+        private bool _syncingFromScroll;
+
         /// <summary>
         /// Each side-list index jumps to a fixed vertical offset; these numbers must match the
         /// thresholds in SV_ScrollChanged or the selection will snap to another entry.
         /// </summary>
         private void Lst_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
+            if (_syncingFromScroll) return;
             switch (Lst.SelectedIndex)
             {
                 case 0: SV.ScrollToVerticalOffset(0); break;
@@ -42,6 +45,7 @@ namespace ObroLio.Resources.UserControls.Dialog.Setting.Views
         private void SV_ScrollChanged(object sender, System.Windows.Controls.ScrollChangedEventArgs e)
         {
             var offset = e.VerticalOffset;
+            _syncingFromScroll = true;
             // Checked from largest to smallest, so the first match wins and any offset at or past
             // 800 selects the last entry.
             if(offset >= 800)
@@ -64,6 +68,7 @@ namespace ObroLio.Resources.UserControls.Dialog.Setting.Views
             {
                 Lst.SelectedIndex = 0;
             }
+            _syncingFromScroll = false;
         }
     }
 }
