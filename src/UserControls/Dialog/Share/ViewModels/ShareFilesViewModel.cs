@@ -26,7 +26,7 @@ namespace ObroLio.Resources.UserControls.Dialog.Share.ViewModels
             LstScrollChangedCommand = new DelegateCommand<object>(p => {
                 // Fetches the next page only at the bottom and while Loading allows updates, so
                 // scrolling never triggers overlapping or past-the-end requests.
-                if (Loading.CanUpdateData && UIHelper.IsScrollToBottom(p))
+                if (Loading.CanUpdateData && Files != null && UIHelper.IsScrollToBottom(p))
                 {
                     // The page index is bumped before the request, even if the dialog later fails,
                     // so a failed page is not fetched again.
@@ -40,9 +40,8 @@ namespace ObroLio.Resources.UserControls.Dialog.Share.ViewModels
                                 // stops requesting.
                                 if (data?.Count > 0)
                                 {
-                                    // Files stays null until the first load succeeds; the
-                                    // null-conditional only makes an empty page a no-op, it does
-                                    // not cover a null list here.
+                                    // Files is not null here: the scroll waits for the first
+                                    // load.
                                     Files.AddRange(data);   //加载数据
                                 }
                                 else
@@ -94,8 +93,8 @@ namespace ObroLio.Resources.UserControls.Dialog.Share.ViewModels
             // visits.
             if (this.Files == null)
             {
-                // The first page asks for 100 items while later pages ask for 20, so with
-                // IndexPage 1 then 2 the page boundaries need not line up.
+                // The first page asks for 100 items while later pages ask for 20, so after it loads
+                // the page index is rescaled to the size-20 page that ends at the same item.
                 _dialog.ShowDialog(PrismManager.LoadingView, new DialogParameters() {
                         { "task", FbInterface.My_share_file_listAsync(++Loading.IndexPage, 100) }
                 }, args => {
@@ -103,11 +102,16 @@ namespace ObroLio.Resources.UserControls.Dialog.Share.ViewModels
                     {
                         var data = IFHandle.Analyze<List<FileInfoModel>>(args.Parameters.GetValue<string>("request"), out _, "file_list");
                         // A null result leaves Files null, so the next visit retries the load with
-                        // the page index already advanced.
+                        // the page index restored.
                         if (data != null)
                         {
                             this.Files = new ObservableCollection<FileInfoModel>(data);
+                            Loading.IndexPage = Loading.IndexPage * 100 / 20;
                         }
+                    }
+                    if (this.Files == null)
+                    {
+                        Loading.IndexPage--;
                     }
                 });
             }
