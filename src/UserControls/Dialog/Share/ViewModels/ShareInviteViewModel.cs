@@ -85,9 +85,8 @@ namespace ObroLio.Resources.UserControls.Dialog.Share.ViewModels
                 {
                     if (!string.IsNullOrWhiteSpace(model.email) && EmailAddress.Split(',').Last() != "")
                     {
-                        // Replace swaps every occurrence of the last entry's text, not only the
-                        // tail, so a matching earlier entry would also change.
-                        EmailAddress = EmailAddress.Replace(EmailAddress.Split(',').Last(), model.email + ",");
+                        // Only the tail after the last comma is replaced; earlier entries stay.
+                        EmailAddress = EmailAddress.Substring(0, EmailAddress.LastIndexOf(',') + 1) + model.email + ",";
                     }
                 }
                 // Clears the suggestions even when nothing was written.
