@@ -115,7 +115,7 @@ namespace ObroLio.Resources.UserControls.Dialog.Share.ViewModels
                             {
                                 {
                                     "task", FbInterface.User_share_link_delete_by_fidAsync(
-                                        FileInfo.fid, FileInfo.uid, Index)
+                                        FileInfo.fid_original, FileInfo.uid_original, Index)
                                 }
                             }, d =>
                             {
