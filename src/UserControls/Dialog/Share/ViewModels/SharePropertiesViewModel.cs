@@ -97,8 +97,8 @@ internal class SharePropertiesViewModel : BindableBase, INavigationAware, IRegio
 									UserLst.user_list = new(lst);
 								}
 								// Search results are treated as a single page, so paging by scroll
-								// stops after a search.
-								Loading.IsLastPage = true;
+								// stops after a search; a blank term pages as the full list does.
+								Loading.IsLastPage = !string.IsNullOrWhiteSpace(txt);
 								Loading.IsLoading = false;
 							});
 						}
