@@ -196,7 +196,7 @@ internal class ActivityLstViewModel : BindableBase, INavigationAware, IRegionMem
         {
             // CanUpdateData is expected to block overlapping loads and loads after the last page,
             // so the index is not advanced twice for one scroll.
-            if (!Loading.CanUpdateData || !UIHelper.IsScrollNearBottomOrHasSpace(p))
+            if (ActivityUserLst is null || !Loading.CanUpdateData || !UIHelper.IsScrollNearBottomOrHasSpace(p))
                 return;
             
             Loading.IsLoadingMore = true;
