@@ -410,9 +410,10 @@ namespace ObroLio.Resources.UserControls.Dialog.ViewModels
                 }
                 else if (p is string str)
                 {
-                    // This search only reads FileInfo. It expects the dialog to have been opened
-                    // with a FileInfoModel, because an article never sets FileInfo. The first page
+                    // This search only reads FileInfo. An article never sets FileInfo, so in
+                    // article mode the default list is kept. The first page
                     // of up to 20 receivers matching str is requested.
+                    if (FileInfo is null) return;
                     FbInterface.User_file_receive_listAsync(FileInfo.uid_original, FileInfo.fid_original, 1, 20, str)
                       .ContinueWith(t =>
                       {
