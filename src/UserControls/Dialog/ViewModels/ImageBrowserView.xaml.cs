@@ -94,11 +94,12 @@ namespace ObroLio.Resources.UserControls.Dialog.ViewModels
                             //加载图片
                             IsLoading = null;
                             //停止未完成的下载
+                            var previousDownloader = Downloader;
                             Task.Run(() =>
                             {
                                 // Any earlier download is stopped so its completion does not
                                 // replace the newly chosen image.
-                                Downloader?.Stop();
+                                previousDownloader?.Stop();
                             });
 
                             //调整图片选择状态
@@ -114,7 +115,7 @@ namespace ObroLio.Resources.UserControls.Dialog.ViewModels
                             else
                             {
                                 //将预览图设置为当前图片
-                                Uri = new Uri(fileInfoUri.Path);
+                                Uri = string.IsNullOrEmpty(fileInfoUri.Path) ? null : new Uri(fileInfoUri.Path);
                                 //获取本地图片真实地址
                                 if (fileInfoUri.FileInfo != null)
                                 {
@@ -260,7 +261,8 @@ namespace ObroLio.Resources.UserControls.Dialog.ViewModels
             value = parameters.GetValue<object>("value");
             if (value is Models.FileInfoModel fileInfo)
             {
-                Uri = new Uri(GetFileInfoThumb(fileInfo));
+                var thumb = GetFileInfoThumb(fileInfo);
+                Uri = string.IsNullOrEmpty(thumb) ? null : new Uri(thumb);
 
                 //判断是否存在图片集索引
                 if (parameters.GetValue<object>("Files") is List<Models.FileInfoModel> list)
