@@ -84,7 +84,9 @@ namespace ObroLio.Resources.UserControls.Dialog.ViewModels
                     {
                         Application.Current.Dispatcher.Invoke(() =>
                         {
-                            this.RequestClose?.Invoke(new DialogResult(ButtonResult.Yes, new DialogParameters { { "requests", t.Result } }));
+                            this.RequestClose?.Invoke(t.Status == TaskStatus.RanToCompletion
+                                ? new DialogResult(ButtonResult.Yes, new DialogParameters { { "requests", t.Result } })
+                                : new DialogResult(ButtonResult.No));
                         });
                     });
                     return;
@@ -94,7 +96,9 @@ namespace ObroLio.Resources.UserControls.Dialog.ViewModels
                     {
                         Application.Current.Dispatcher.Invoke(() =>
                         {
-                            this.RequestClose?.Invoke(new DialogResult(ButtonResult.Yes, new DialogParameters { { "request", t.Result } }));
+                            this.RequestClose?.Invoke(t.Status == TaskStatus.RanToCompletion
+                                ? new DialogResult(ButtonResult.Yes, new DialogParameters { { "request", t.Result } })
+                                : new DialogResult(ButtonResult.No));
                         });
                     });
                     return;
