@@ -211,7 +211,8 @@ namespace ObroLio.Resources.UserControls.Dialog.ViewModels
             {
                 // Any call that is not a list selection fills the country from the IP lookup,
                 // using its Chinese or English name to match the current server.
-                CountryText = IsChina ? IpInfo.location.country.names.zh_CN : IpInfo.location.country.names.en;
+                if (IpInfo != null)
+                    CountryText = IsChina ? IpInfo.location.country.names.zh_CN : IpInfo.location.country.names.en;
             }
         }
         void RegionTextChanged(object p)
