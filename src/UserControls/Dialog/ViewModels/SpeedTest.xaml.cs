@@ -305,6 +305,15 @@ namespace ObroLio.Resources.UserControls.Dialog.ViewModels
                     if (item != null)
                     {
                         item.Status = service.Status;
+                        int index = Test_network.third.IndexOf(item);
+                        if (Test_network.third.Count > index + 1)
+                        {
+                            var oher = Test_network.third[index + 1];
+                            if (oher != null && oher.Status == DownloadStatus.None)
+                            {
+                                SpeedTest(oher);
+                            }
+                        }
                     }
                 }
             }
