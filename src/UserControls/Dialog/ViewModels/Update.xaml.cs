@@ -106,15 +106,23 @@ namespace ObroLio.Resources.UserControls.Dialog.ViewModels
                 else
                 {
                     IsDownloading = true;
-                    using (HttpClient httpClient = new HttpClient())
+                    try
                     {
-                        using (HttpResponseMessage response = await httpClient.GetAsync("https://www.obrolio.example/win64", HttpCompletionOption.ResponseHeadersRead))
+                        using (HttpClient httpClient = new HttpClient())
                         {
-                            Downloader = DownloadBuilder.New().WithUrl(response.RequestMessage?.RequestUri).WithDirectory(Path.Combine(App.GlobalVariable.RoamingPath, "App")).WithFileName(Path.Combine(App.GlobalVariable.RoamingPath, "App", "ObroLio.msi")).Build();
-                            Downloader.DownloadProgressChanged += Downloader_DownloadProgressChanged;
-                            Downloader.DownloadFileCompleted += Downloader_DownloadFileCompleted;
-                            Downloader?.StartAsync();
+                            using (HttpResponseMessage response = await httpClient.GetAsync("https://www.obrolio.example/win64", HttpCompletionOption.ResponseHeadersRead))
+                            {
+                                Downloader = DownloadBuilder.New().WithUrl(response.RequestMessage?.RequestUri).WithDirectory(Path.Combine(App.GlobalVariable.RoamingPath, "App")).WithFileName(Path.Combine(App.GlobalVariable.RoamingPath, "App", "ObroLio.msi")).Build();
+                                Downloader.DownloadProgressChanged += Downloader_DownloadProgressChanged;
+                                Downloader.DownloadFileCompleted += Downloader_DownloadFileCompleted;
+                                Downloader?.StartAsync();
+                            }
                         }
+                    }
+                    catch (Exception ex)
+                    {
+                        IsDownloading = false;
+                        MessageBox.Show(ex.Message);
                     }
                 }
             });
