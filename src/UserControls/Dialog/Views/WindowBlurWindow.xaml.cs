@@ -14,6 +14,11 @@ namespace ObroLio.Resources.UserControls.Dialog.Views
         internal static extern int SetWindowCompositionAttribute(IntPtr hwnd, ref WindowCompositionAttributeData data);
 
         
+        public WindowBlurWindow()
+        {
+            this.Loaded += Window_Loaded;
+        }
+
         private void Window_Loaded(object sender, RoutedEventArgs e)
         {
             this.EnableBlur();
