@@ -456,7 +456,8 @@ namespace ObroLio.Resources.UserControls.FirstLevel.FileInfoDirectory.ViewModels
                 && !string.IsNullOrEmpty(_fileInfo.path)
                 && !string.IsNullOrEmpty(path)
                 && string.Equals(_fileInfo.path, path, StringComparison.OrdinalIgnoreCase)
-                && _files is { Count: > 0 })
+                && _files is { Count: > 0 }
+                && !_reloadOnReturn)
             {
                 FileActionCommand.Execute("SelectionChanged");
                 return;
@@ -489,6 +490,7 @@ namespace ObroLio.Resources.UserControls.FirstLevel.FileInfoDirectory.ViewModels
 
         private int _navEpoch;
         private int _pageLoadGeneration;
+        private bool _reloadOnReturn;
 
         /// <summary>
         /// 页面数据获取处理
@@ -504,6 +506,7 @@ namespace ObroLio.Resources.UserControls.FirstLevel.FileInfoDirectory.ViewModels
             // Each call takes a new generation number; the background scan checks it before
             // publishing, so only the most recent load updates Files or clears the loading flag.
             var generation = ++_pageLoadGeneration;
+            _reloadOnReturn = false;
 
             _ = Task.Run(() =>
             {
@@ -568,8 +571,13 @@ namespace ObroLio.Resources.UserControls.FirstLevel.FileInfoDirectory.ViewModels
 
                 Application.Current.Dispatcher.InvokeAsync(() =>
                 {
-                    if (generation != _pageLoadGeneration || !IsActive || FileInfo != fileInfo)
+                    if (generation != _pageLoadGeneration || FileInfo != fileInfo)
                         return;
+                    if (!IsActive)
+                    {
+                        _reloadOnReturn = true;
+                        return;
+                    }
                     Files = new ObservableCollection<FileInfoModel>(offlineList);
                     var viewValue = FileInfo?.show_type switch
                     {
