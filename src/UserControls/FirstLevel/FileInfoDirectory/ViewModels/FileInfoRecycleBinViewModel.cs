@@ -243,7 +243,7 @@ namespace ObroLio.Resources.UserControls.FirstLevel.FileInfoDirectory.ViewModels
                                 // The raw response is cached under the bin's name, so the next
                                 // first visit can show it before the network answers.
                                 FileListDatabase.SetItem(FileInfo?.file_name??"", t.Result);
-                                PageLoad(file);
+                                App.Current.Dispatcher.Invoke(() => PageLoad(file));
                             }
                             Loading.IsLoading = false;
                         });
@@ -439,9 +439,10 @@ namespace ObroLio.Resources.UserControls.FirstLevel.FileInfoDirectory.ViewModels
             {
                 contextMenu.DataContext = this;
             }
-            // FileInfo is only set here, so a null value marks the first visit. Later visits keep
-            // the list and refresh it instead.
-            bool firstVisit = FileInfo == null;
+            // FileInfo is only set here, and the journal only once a page has been shown, so a
+            // null value in either marks the first visit. Later visits keep the list and refresh
+            // it instead.
+            bool firstVisit = FileInfo == null || _journal == null;
             if (firstVisit)
             {
                 FileInfo = new FileInfoModel { is_dir = 1, file_name = Lang.FileRecycle };
