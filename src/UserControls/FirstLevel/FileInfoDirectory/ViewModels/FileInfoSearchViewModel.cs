@@ -985,6 +985,7 @@ namespace ObroLio.Resources.UserControls.FirstLevel.FileInfoDirectory.ViewModels
                     // open or left press ignore it.
                     if (downHandled && buttonArgs.Source is FrameworkElement element && element.DataContext is FileInfoModel)
                     {
+                        downHandled = false;
                         upHandled = true;
                         User32Class.mouse_event(6, 0, 0, 0, 0);
                     }
