@@ -967,10 +967,14 @@ namespace ObroLio.Resources.UserControls.FirstLevel.FileInfoDirectory.ViewModels
                                 {
                                     Task<string> task = null;
 
-                                    // The call is chosen from the first file: received items are
-                                    // left through fid_org, and the user's own shared items are
-                                    // deleted by fid.
-                                    if (fileInfo.fid_org != 0)
+                                    // The call is chosen per file: received items are left
+                                    // through fid_org, and the user's own shared items are
+                                    // deleted by fid. Several items are sent one after another.
+                                    if (files.Count > 1)
+                                    {
+                                        task = DeleteFilesAsync(files);
+                                    }
+                                    else if (fileInfo.fid_org != 0)
                                     {
                                         task = FbInterface.User_receive_exitAsync(fileInfo.fid_org);
                                     }
@@ -1216,6 +1220,7 @@ namespace ObroLio.Resources.UserControls.FirstLevel.FileInfoDirectory.ViewModels
                 {
                     if (downHandled)
                     {
+                        downHandled = false;
                         if (((MouseEventArgs)upArg).Source is FrameworkElement frameworkElement)
                         {
                             if (frameworkElement.DataContext is FileInfoModel)
@@ -1483,6 +1488,33 @@ namespace ObroLio.Resources.UserControls.FirstLevel.FileInfoDirectory.ViewModels
                     x.StatusDownload = frt.Status;
                 }
             });
+        }
+
+        private static async Task<string> DeleteFilesAsync(List<FileInfoModel> files)
+        {
+            string request = null;
+            foreach (var x in files)
+            {
+                if (x.fid_org != 0)
+                {
+                    request = await FbInterface.User_receive_exitAsync(x.fid_org);
+                }
+                else if (x.is_shared == 1)
+                {
+                    request = await FbInterface.User_share_file_deleteAsync(1, x.fid);
+                }
+                else
+                {
+                    continue;
+                }
+
+                IFHandle.Analyze<dynamic>(request, out CodeMsgModel msg);
+                if (msg.code != 1)
+                {
+                    break;
+                }
+            }
+            return request;
         }
 
         private void OnMessageReceived(KeyDictionary message)
