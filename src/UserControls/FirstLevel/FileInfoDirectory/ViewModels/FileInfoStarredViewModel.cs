@@ -929,6 +929,7 @@ namespace ObroLio.Resources.UserControls.FirstLevel.FileInfoDirectory.ViewModels
                     // the release turned into a replayed click.
                     if (downHandled)
                     {
+                        downHandled = false;
                         if (e.Source is FrameworkElement t && t.DataContext is FileInfoModel fileInfo)
                         {
                             upHandled = true;
