@@ -1196,6 +1196,7 @@ namespace ObroLio.Resources.UserControls.FirstLevel.ViewModels
 					// upHandled makes the resulting duplicate events be ignored once.
 					if (downHandled)
 					{
+						downHandled = false;
 						if (e.Source is FrameworkElement element && element.DataContext is FileInfoModel)
 						{
 							upHandled = true;
