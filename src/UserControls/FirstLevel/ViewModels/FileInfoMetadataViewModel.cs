@@ -163,8 +163,8 @@ namespace ObroLio.Resources.UserControls.FirstLevel.ViewModels
                                 CommentLst = null;
                                 // A share subscription wins. Otherwise, a file inside a shared
                                 // parent, or one with a fid_share, counts as SubFile, and anything
-                                // else counts as ShareFile.
-                                DetailState = file.IsShareSubscribe ? DetailState.ShareSubscribe : (file.is_shared_sub != 0 || file.fid_share != 0 ? DetailState.SubFile : DetailState.ShareFile);
+                                // else counts as OrdinaryFile.
+                                DetailState = file.IsShareSubscribe ? DetailState.ShareSubscribe : (file.is_shared_sub != 0 || file.fid_share != 0 ? DetailState.SubFile : DetailState.OrdinaryFile);
 
                                 // Runs twice, first for the cached JSON and then for the fresh
                                 // response. The reference checks drop results that arrive after
@@ -824,24 +824,26 @@ namespace ObroLio.Resources.UserControls.FirstLevel.ViewModels
                     //scroll to bottom to load more comment
                     if (p is ScrollChangedEventArgs args && CommentLst?.Count > 0 && FileInfo != null && Loading.CanUpdateData && UIHelper.IsScrollToBottom(args))
                     {
-                        Loading.IsLoadingMore = true;
-                        var commentLst = IFHandle.Analyze<List<CommentModel>>(await FbInterface.File_comment_listAsync(FileInfo.fid_original, FileInfo.uid_original, ++Loading.IndexPage, "update_time_desc"), out CodeMsgModel Msg, "list");
+                        var loading = Loading;
+                        var currentLst = CommentLst;
+                        loading.IsLoadingMore = true;
+                        var commentLst = IFHandle.Analyze<List<CommentModel>>(await FbInterface.File_comment_listAsync(FileInfo.fid_original, FileInfo.uid_original, ++loading.IndexPage, "update_time_desc"), out CodeMsgModel Msg, "list");
                         if (commentLst != null)
                         {
-                            CommentLst.AddRange(commentLst);
+                            currentLst.AddRange(commentLst);
                             // A page shorter than the page limit is the last one. A response that
                             // fails to parse also ends paging.
                             if (commentLst.Count < App.GlobalVariable.Pagelimit)
                             {
-                                Loading.IsLastPage = true;
+                                loading.IsLastPage = true;
                             }
 
                         }
                         else
                         {
-                            Loading.IsLastPage = true;
+                            loading.IsLastPage = true;
                         }
-                        Loading.IsLoadingMore = false;
+                        loading.IsLoadingMore = false;
                     }
                 }
             });
