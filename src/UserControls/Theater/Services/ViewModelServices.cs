@@ -89,7 +89,7 @@ internal static class TheaterFileDownloadState
 
     /// <summary>
     /// With no transfer the button is shown. With a finished or in-progress transfer it is hidden.
-    /// Otherwise it is shown only for None, Stopped or Failed.
+    /// Otherwise it is shown only for None, Stopped, Failed, or Completed with the file missing.
     /// </summary>
     public static bool ShowDownloadButton(DownloadModel download)
     {
@@ -105,7 +105,7 @@ internal static class TheaterFileDownloadState
         {
             return false;
         }
-        return download.Status is DownloadStatus.None or DownloadStatus.Stopped or DownloadStatus.Failed;
+        return download.Status is DownloadStatus.None or DownloadStatus.Stopped or DownloadStatus.Failed or DownloadStatus.Completed;
     }
 
     public static bool ShowPauseIconInProgress(DownloadStatus status)
