@@ -218,8 +218,10 @@ namespace ObroLio.Resources.UserControls.Theater.ViewModels
             try
             {
                 var lang = CultureInfo.CurrentUICulture.TwoLetterISOLanguageName;
+                var requestedMedia = _media;
                 var response = await FbInterface.Imdb_imdb_info_v2Async(_media.imdb_id, lang);
-                if (!TheaterMediaDetailParser.TryParseResponse(response, out _, out var detail) ||
+                if (!ReferenceEquals(requestedMedia, _media) ||
+                    !TheaterMediaDetailParser.TryParseResponse(response, out _, out var detail) ||
                     detail?.Media is not { } remote)
                 {
                     return;
