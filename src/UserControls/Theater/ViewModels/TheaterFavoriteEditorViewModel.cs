@@ -227,6 +227,10 @@ internal sealed class TheaterFavoriteEditorViewModel : BindableBase, INavigation
         if (TheaterFavoriteEditorSession.IsCoverPickerActive)
             return;
 
+        // A session already ended by GoBack or a successful save leaves no draft behind.
+        if (!_sessionActive)
+            return;
+
         SaveDraft();
     }
 
