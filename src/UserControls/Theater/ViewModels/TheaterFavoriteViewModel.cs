@@ -101,6 +101,7 @@ namespace ObroLio.Resources.UserControls.Theater.ViewModels
                 {
                     RaisePropertyChanged(nameof(ShowContent));
                     RaisePropertyChanged(nameof(ShowLoading));
+                    RaisePropertyChanged(nameof(ShowEmpty));
                 }
             }
         }
@@ -213,6 +214,7 @@ namespace ObroLio.Resources.UserControls.Theater.ViewModels
                 Loading.IndexPage = 0;
                 Loading.IsLastPage = false;
                 Items.Clear();
+                TotalCount = 0;
                 ErrorMessage = null;
             }
 
