@@ -178,8 +178,7 @@ internal sealed class TheaterMovieListDetailViewModel : BindableBase, INavigatio
             }
             Loading.IndexPage = page;
             // A short page, e.g. 30 of 50, marks the end so scrolling requests no more.
-            if (items.Count == 0 || items.Count < PageLimit)
-                Loading.IsLastPage = true;
+            Loading.IsLastPage = items.Count == 0 || items.Count < PageLimit;
             foreach (var item in items)
                 Items.Add(item);
         }
@@ -208,7 +207,7 @@ internal sealed class TheaterMovieListDetailViewModel : BindableBase, INavigatio
     {
         // CanUpdateData comes from the paging model and is expected to block new loads while one
         // is running or after the last page.
-        if (!Loading.CanUpdateData || !UIHelper.IsScrollNearBottomOrHasSpace(parameter))
+        if (IsLoading || !Loading.CanUpdateData || !UIHelper.IsScrollNearBottomOrHasSpace(parameter))
             return;
         Loading.IsLoadingMore = true;
         _ = LoadPageAsync(reset: false);
