@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using System.Threading.Tasks;
@@ -26,6 +27,7 @@ namespace ObroLio.Resources.UserControls.Theater.ViewModels
         /// </summary>
         private TheaterMovieListModel _movieList = new TheaterMovieListModel();
         private TheaterMovieListDetailSort _listSort;
+        private bool _mediasLoaded;
 
         /// <summary>片单内影片集合</summary>
         public ObservableCollection<TheaterDisplayItemModel> Items { get; } = new ObservableCollection<TheaterDisplayItemModel>();
@@ -94,8 +96,7 @@ namespace ObroLio.Resources.UserControls.Theater.ViewModels
             }
 
             // Fire-and-forget: the dialog opens right away and Items fills in when the response
-            // arrives. Only the first page of up to 50 titles is fetched, so a save sends back
-            // only what was loaded.
+            // arrives. Pages of up to 50 titles are fetched until the whole list is loaded.
             _ = LoadMediasAsync();
         }
 
@@ -104,20 +105,37 @@ namespace ObroLio.Resources.UserControls.Theater.ViewModels
         {
             try
             {
-                var raw = await FbInterface.Movie_playlist_detailAsync(
-                    _movieList.id,
-                    1,
-                    50,
-                    TheaterMovieListDetailSortHelper.GetSort(_listSort),
-                    TheaterMovieListDetailSortHelper.GetSortBy(_listSort));
-                // On a parse failure Items is left as it was, so the dialog shows an empty list
-                // rather than an error.
-                if (!TheaterMovieListParser.TryParseDetailResponse(raw, out _, out _, out var mediaList))
-                    return;
+                var loaded = new List<TheaterDisplayItemModel>();
+                var page = 1;
+                while (true)
+                {
+                    var raw = await FbInterface.Movie_playlist_detailAsync(
+                        _movieList.id,
+                        page,
+                        50,
+                        TheaterMovieListDetailSortHelper.GetSort(_listSort),
+                        TheaterMovieListDetailSortHelper.GetSortBy(_listSort));
+                    // On a parse failure Items is left as it was, so the dialog shows an empty list
+                    // rather than an error.
+                    if (!TheaterMovieListParser.TryParseDetailResponse(raw, out _, out _, out var mediaList))
+                        return;
+
+                    var count = 0;
+                    foreach (var media in mediaList)
+                    {
+                        loaded.Add(media);
+                        count++;
+                    }
+
+                    if (count < 50)
+                        break;
+                    page++;
+                }
 
                 Items.Clear();
-                foreach (var item in mediaList)
+                foreach (var item in loaded)
                     Items.Add(item);
+                _mediasLoaded = true;
             }
             catch
             {
@@ -131,6 +149,9 @@ namespace ObroLio.Resources.UserControls.Theater.ViewModels
             // A blank or whitespace-only name silently leaves the dialog open with no request
             // sent.
             if (string.IsNullOrWhiteSpace(Name))
+                return;
+
+            if (!_mediasLoaded)
                 return;
 
             try
