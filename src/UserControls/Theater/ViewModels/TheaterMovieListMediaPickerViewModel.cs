@@ -90,6 +90,8 @@ internal sealed class TheaterMovieListMediaPickerViewModel : BindableBase, INavi
         Loading.IsLastPage = false;
         RaisePropertyChanged(nameof(IsCoverPhotoMode));
         RaisePropertyChanged(nameof(ShowMediaPickerGrid));
+        RaisePropertyChanged(nameof(Title));
+        RaisePropertyChanged(nameof(ShowSelectAll));
         _ = LoadPageAsync(true);
     }
 
