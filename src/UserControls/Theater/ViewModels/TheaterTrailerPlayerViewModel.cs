@@ -97,7 +97,7 @@ internal class TheaterTrailerPlayerViewModel : BindableBase
             IsPlaying = false;
             // Length stays 0 when the stream reports no duration, so the bar is only filled to 100
             // when it is known.
-            if (_mediaPlayer.Length > 0)
+            if (_mediaPlayer != null && _mediaPlayer.Length > 0)
             {
                 Position = 100;
                 CurrentTimeText = FormatTime(_mediaPlayer.Length);
