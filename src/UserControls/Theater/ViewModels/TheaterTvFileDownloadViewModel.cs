@@ -27,6 +27,7 @@ namespace ObroLio.Resources.UserControls.Theater.ViewModels
         private int _currentSeason = 1;
         private bool _isYearSeason;
         private bool _isLoading;
+        private int _loadVersion;
         public ObservableCollection<TheaterSeasonTabItem> Seasons { get; } = new ObservableCollection<TheaterSeasonTabItem>();
         public ObservableCollection<TheaterTvDownloadEpisodeGroupModel> EpisodeGroups { get; } = new ObservableCollection<TheaterTvDownloadEpisodeGroupModel>();
         public TheaterTvFileDownloadViewModel(IEventAggregator eventAggregator, IDialogService dialog)
@@ -160,6 +161,7 @@ namespace ObroLio.Resources.UserControls.Theater.ViewModels
                 out _currentSeason);
             RebuildSeasonTabs();
             RaisePropertyChanged(nameof(CanToggleSeasonMode));
+            ToggleSeasonModeCommand.RaiseCanExecuteChanged();
             RaisePropertyChanged(nameof(ShowSeasonModeToggle));
             RaisePropertyChanged(nameof(SeasonModeLabel));
         }
@@ -247,6 +249,7 @@ namespace ObroLio.Resources.UserControls.Theater.ViewModels
         {
             if (_media == null || string.IsNullOrWhiteSpace(_media.imdb_id))
                 return;
+            var version = ++_loadVersion;
             IsLoading = true;
             EpisodeGroups.Clear();
             try
@@ -255,6 +258,8 @@ namespace ObroLio.Resources.UserControls.Theater.ViewModels
                 // _currentSeason holds either a season number or a year, depending on the mode,
                 // and is passed in the same argument slot in both cases.
                 var response = await FbInterface.Imdb_episode_listAsync(0, _media.imdb_id, _currentSeason, 1, 0, 0, lang, 0);
+                if (version != _loadVersion)
+                    return;
                 if (!TheaterMediaDetailParser.TryParseEpisodeList(response, out _, out var episodes))
                     return;
                 for (int i = 0; i < episodes.Count; i++)
@@ -286,7 +291,8 @@ namespace ObroLio.Resources.UserControls.Theater.ViewModels
             }
             finally
             {
-                IsLoading = false;
+                if (version == _loadVersion)
+                    IsLoading = false;
             }
         }
 
