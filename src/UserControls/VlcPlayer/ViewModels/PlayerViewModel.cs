@@ -844,7 +844,7 @@ internal class PlayerViewModel : BindableBase
                                                 {
                                                     { "CtrVideoQuality", qualityLst }
                                                 }));
-                                                VideoInfo = qualityLst.list.First(x => (x.id != 0 && x.id == VideoInfo?.id) || (x.sort != 0 && x.sort == VideoInfo?.sort));
+                                                VideoInfo = qualityLst.list.FirstOrDefault(x => (x.id != 0 && x.id == VideoInfo?.id) || (x.sort != 0 && x.sort == VideoInfo?.sort)) ?? VideoInfo;
                                                 WindowViewModelPublish(new Dictionary<string, object>
                                                 {
                                                     {"MediaPlayer","Play" },
@@ -1167,6 +1167,8 @@ internal class PlayerViewModel : BindableBase
                     {
                         if (dic.GetValueOrDefault("QualityLst") is QualityLstModel qualityLst)
                         {
+                            if (hasSaveBeforeSwitch)
+                                await SaveProgressBeforeSwitchAsync();
                             if (Application.Current?.Dispatcher?.CheckAccess() == true)
                             {
                                 FileInfo = fileInfo;
@@ -1187,9 +1189,9 @@ internal class PlayerViewModel : BindableBase
                                 });
                             }
 
-                            // Window state is set on the UI thread first. Saving the old progress
-                            // and starting playback then continue asynchronously.
-                            _ = HandleMediaPlayAsync(fileInfo, qualityLst, hasSaveBeforeSwitch);
+                            // The old progress is saved first, then window state is set on the UI
+                            // thread. Starting playback then continues asynchronously.
+                            _ = InitializeAndPlayAsync(fileInfo, qualityLst, hasSaveBeforeSwitch);
                         }
                     }
                 }
@@ -2336,13 +2338,6 @@ internal class PlayerViewModel : BindableBase
                     cachePercent = 0;
                     return false;
             }
-        }
-
-        private async Task HandleMediaPlayAsync(FileInfoModel fileInfo, QualityLstModel qualityLst, bool saveBeforeSwitch)
-        {
-            if (saveBeforeSwitch)
-                await SaveProgressBeforeSwitchAsync().ConfigureAwait(false);
-            await InitializeAndPlayAsync(fileInfo, qualityLst, saveBeforeSwitch ).ConfigureAwait(false);
         }
 
         async Task InitializeAndPlayAsync(FileInfoModel fileInfo, QualityLstModel qualityLst, bool isMediaSwitch = false)
