@@ -195,9 +195,9 @@ namespace ObroLio.Resources.UserControls.VlcPlayer.ViewModels
                     // once the scroll viewer exists.
                     if (SVSeconds != null)
                     {
-                        // The offset is added to, not set, so a second property message before
-                        // reset scrolls further than five items.
-                        HorizontalOffsetSeconds += 300;
+                        // The offset is set, not added to, so every property message centres the
+                        // rebuilt list at five items.
+                        HorizontalOffsetSeconds = 300;
 
                         Seconds[10].IsSelected = true;
                         SVSeconds.ScrollToHorizontalOffset(HorizontalOffsetSeconds);
