@@ -97,12 +97,12 @@ namespace ObroLio.Resources.UserControls.VlcPlayer.ViewModels
                 }
                 else if (dictionary.GetValueOrDefault("SubtitleItem") is SubtitleItemModel item)
                 {
+                    // Cancel any preview still downloading, so an earlier selection cannot
+                    // finish later and overwrite the item or the content of this one.
+                    CancelLoad();
                     Property.Item = item;
                     if (Property.Item.Type == SubtitleType.OpenSubtitle)
                     {
-                        // Cancel any preview still downloading, so an earlier selection cannot
-                        // finish later and overwrite the content of this one.
-                        CancelLoad();
                         _ = LoadOpenSubtitlePreviewAsync(_loadCts.Token);
                     }
                     else
