@@ -151,7 +151,11 @@ namespace ObroLio.Resources.UserControls.VlcPlayer.ViewModels
                         {
                             var sourceDownloadFilePath = SubtitleItem.Type == SubtitleType.OpenSubtitle ? FileHelper.CacheSubtitlePathFind(SubtitleItem.url) : SubtitleItem.url;
                             // 调用后端接口将下载的 zip 文件转换为指定编码的字幕内容
+                            var requestItem = SubtitleItem;
                             var convert = TryParseConvert(await FbInterface.Subtitle_convert_encodingAsync(subtitleEncodingItem.language, "zip_file", sourceDownloadFilePath));
+                            // A subtitle selected while the request ran now owns the panel, so this
+                            // result is dropped.
+                            if (!ReferenceEquals(requestItem, SubtitleItem)) return;
                             if (convert is not null)
                             {
                                 // 成功：将返回的字幕文本写入模型（ContentText 与 Content（Srt 模型列表））
