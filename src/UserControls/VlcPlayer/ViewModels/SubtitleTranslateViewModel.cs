@@ -363,6 +363,7 @@ namespace ObroLio.Resources.UserControls.VlcPlayer.ViewModels
             // subtitle rather than the current one.
             if (SubtitleProperty?.Item == null || string.IsNullOrWhiteSpace(To) || _sourceSid <= 0)
             {
+                SubtitleTranslateRules.EndTranslate();
                 return;
             }
             Progress = 0;
