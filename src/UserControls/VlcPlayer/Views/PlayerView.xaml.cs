@@ -83,9 +83,19 @@ public partial class PlayerView
         HookPlayerPopupKeepAlive(PopAudio);
         HookPlayerPopupKeepAlive(PopEpisodes);
 
-        // The outside-click hook needs the host window, which only exists once the control is
-        // loaded.
-        Loaded += (_, _) => AttachEpisodeOutsideClickHook();
+        // Each load subscribes again after an unload. The outside-click hook needs the host
+        // window, which only exists once the control is loaded.
+        Loaded += (_, _) =>
+        {
+            var messageEvent = _eventAggregator.GetEvent<MessageSentEvent>();
+            if (!messageEvent.Contains(OnMessageReceived))
+            {
+                messageEvent.Subscribe(OnMessageReceived, ThreadOption.PublisherThread,
+                    false, msg => msg.Key.Equals(PrismManager.PlayerView));
+            }
+
+            AttachEpisodeOutsideClickHook();
+        };
         Unloaded += PlayerView_Unloaded;
     }
 
@@ -419,8 +429,8 @@ public partial class PlayerView
     private void PlayerView_Unloaded(object sender, RoutedEventArgs e)
     {
         SetOverlayKeepControlsVisible(false);
-        // This view stops receiving messages after unload. The episode view model is told to
-        // unsubscribe, and the content is dropped so the next load builds a fresh one.
+        // This view stops receiving messages until it loads again. The episode view model is
+        // told to unsubscribe, and the content is dropped so the next load builds a fresh one.
         _eventAggregator.GetEvent<MessageSentEvent>().Unsubscribe(OnMessageReceived);
         _eventAggregator.GetEvent<MessageSentEvent>().Publish(new KeyDictionary(
             PrismManager.VideoEpisodeLstViewModel,
