@@ -662,7 +662,8 @@ internal class FileInfoMenuViewModel : BindableBase, INavigationAware
                 {
                     userInfo.expire_time = plan.family_plan_expire;
                     userInfo.is_vip = 1;
-                    userInfo.quota = plan.family_quota_list.master_quota;
+                    if (plan.family_quota_list != null)
+                        userInfo.quota = plan.family_quota_list.master_quota;
                     var extra = plan.family_quota_list?.master_extra_quota;
                     if (extra != null && extra.Count > 0)
                         foreach (var quota in extra)

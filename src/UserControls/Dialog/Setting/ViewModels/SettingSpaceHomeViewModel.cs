@@ -233,9 +233,10 @@ namespace ObroLio.Resources.UserControls.Dialog.Setting.ViewModels
                         {
                             UserInfo.expire_time = user.family_plan_expire;
                             UserInfo.is_vip = 1;
-                            // family_quota_list is dereferenced here without a null check, unlike
-                            // the next line.
-                            UserInfo.quota = user.family_quota_list.master_quota;
+                            if (user.family_quota_list != null)
+                            {
+                                UserInfo.quota = user.family_quota_list.master_quota;
+                            }
                             var extra_quota_list = user.family_quota_list?.master_extra_quota;
                             if (extra_quota_list != null && extra_quota_list.Count > 0)
                             {
