@@ -48,7 +48,7 @@ namespace ObroLio.Resources.UserControls.Dialog.Setting.ViewModels
             {
                 // CanUpdateData presumably guards against overlapping or post-last-page requests,
                 // and a fetch happens only when scrolled to the bottom.
-                if (Loading.CanUpdateData && UIHelper.IsScrollToBottom(p))
+                if (Loading.CanUpdateData && PlanHistoryLst != null && UIHelper.IsScrollToBottom(p))
                 {
                     Loading.IsLoadingMore = true;
                     // The page index is pre-incremented, so each scroll asks for the next page,
@@ -60,9 +60,8 @@ namespace ObroLio.Resources.UserControls.Dialog.Setting.ViewModels
                         // sent.
                         if (histories?.Count > 0)
                         {
-                            // PlanHistoryLst is null when the first load failed to parse, so
-                            // AddRange would then run on null. The bound collection is changed on
-                            // the dispatcher, as ContinueWith runs off the UI thread.
+                            // The bound collection is changed on the dispatcher, as ContinueWith
+                            // runs off the UI thread.
                             System.Windows.Application.Current.Dispatcher.Invoke(() => PlanHistoryLst.AddRange(histories));
                         }
                         else
