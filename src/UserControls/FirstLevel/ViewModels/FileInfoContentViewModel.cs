@@ -1340,7 +1340,7 @@ namespace ObroLio.Resources.UserControls.FirstLevel.ViewModels
 							return;
                         }
 					}
-					var dropFiles = ((Array)e.Data.GetData(DataFormats.FileDrop)).Cast<string>().Select(ob => ob).ToList();
+					var dropFiles = (e.Data.GetData(DataFormats.FileDrop) as string[])?.ToList();
 					if (dropFiles != null)
 					{
 						FileUploadCommand.Execute(dropFiles);
