@@ -633,11 +633,12 @@ namespace ObroLio.Resources.Models
                 {
                     if (de.OriginalSource is FrameworkElement element1 && element1.DataContext is FileInfoModel newActive)
                     {
+                        // The target's index is read before the dragged item is removed, so the
+                        // item lands before the target when moved up and after it when moved
+                        // down, and dropping it onto itself leaves it in place.
+                        var to = Files?.IndexOf(newActive) ?? 0;
                         Files?.Remove(oldActive);
-                        // The dragged item is removed first and then inserted after the drop
-                        // target, so the index is read from the list after removal. Dropping an
-                        // item onto itself makes IndexOf return -1, which puts it back at index 0.
-                        Files?.Insert(Files.IndexOf(newActive) + 1, oldActive);
+                        Files?.Insert(Math.Max(to, 0), oldActive);
                     }
                 }
                 else if (p is FileInfoModel model2)

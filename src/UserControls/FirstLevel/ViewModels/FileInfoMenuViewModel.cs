@@ -235,13 +235,15 @@ internal class FileInfoMenuViewModel : BindableBase, INavigationAware
                             {
                                 if (e.DataContext is FileInfoModel f && FilesCollected.Contains(ItemDrag))
                                 {
-                                    // Remove comes before IndexOf, so the target index is computed
-                                    // on the list without the dragged item; the item lands right
-                                    // after the drop target. Dropping onto itself gives IndexOf of
-                                    // -1, so the item goes to the front. The full new order of
-                                    // collect_ids is then sent to the server.
+                                    // The target's index is read before the dragged item is
+                                    // removed, so the item lands before the target when moved up
+                                    // and after it when moved down, and dropping onto itself
+                                    // leaves it in place. A target outside the list puts it at the
+                                    // front. The full new order of collect_ids is then sent to the
+                                    // server.
+                                    var to = FilesCollected.IndexOf(f);
                                     FilesCollected.Remove(ItemDrag);
-                                    FilesCollected.Insert(FilesCollected.IndexOf(f) + 1, ItemDrag);
+                                    FilesCollected.Insert(Math.Max(to, 0), ItemDrag);
                                     _ = FbInterface.File_collect_custom_sortAsync(FilesCollected.Select(file => file.collect_id).ToArray());
                                 }
                             }

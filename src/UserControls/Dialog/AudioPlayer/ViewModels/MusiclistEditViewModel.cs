@@ -205,12 +205,13 @@ namespace ObroLio.Resources.UserControls.Dialog.AudioPlayer.ViewModels
                             {
                                 if (FileInfoML.file_list != null && !ReferenceEquals(item0, item))
                                 {
-                                    // The dragged item is removed before the target's index is
-                                    // looked up, so the index reflects the shortened list.
+                                    // The target's index is read before the dragged item is
+                                    // removed, so the item lands before the target when moved up
+                                    // and after it when moved down; dropping onto itself is
+                                    // skipped above.
+                                    var to = FileInfoML.file_list.IndexOf(item);
                                     FileInfoML.file_list.Remove(item0);
-                                    // The item lands just after the drop target; dropping onto
-                                    // itself puts it back in the same place.
-                                    FileInfoML.file_list.Insert(FileInfoML.file_list.IndexOf(item) + 1, item0);
+                                    FileInfoML.file_list.Insert(Math.Max(to, 0), item0);
                                 }
                             }
                         }
