@@ -176,9 +176,11 @@ namespace ObroLio.Resources.UserControls.Dialog.Files.ViewModels
                 // A new LoadingMoreModel resets the page counter, so the search starts again from
                 // page 1.
                 Loading = new LoadingMoreModel() { IsLoading = true };
+                var loading = Loading;
 
                 FbInterface.File_searchAsync(typeString, FileInfo.fid, ++Loading.IndexPage, Loading.Pagelimit, FileInfo.fid_share, FileInfo.uid_original, 0, 1, 1).ContinueWith((t) =>
                 {
+                    if (!ReferenceEquals(loading, Loading)) return;
                     var lst = IFHandle.Analyze<List<FileInfoModel>>(t.Result, out CodeMsgModel msg, "list");
                     if (lst is not null)
                     {
@@ -282,8 +284,10 @@ namespace ObroLio.Resources.UserControls.Dialog.Files.ViewModels
 
             // Resets paging on every navigation so the listing starts again from page 1.
             Loading = new LoadingMoreModel() { IsLoading = true };
+            var loading = Loading;
             FbInterface.File_listAsync(FileInfo.fid_original,FileInfo.fid_share, FileInfo.uid_original, ++Loading.IndexPage, 20, "update_desc", 0).ContinueWith(t =>
             {
+                if (!ReferenceEquals(loading, Loading)) return;
                 var lst = IFHandle.Analyze<List<FileInfoModel>>(t.Result, out CodeMsgModel msg, "file_list");
                 if (lst is not null)
                 {

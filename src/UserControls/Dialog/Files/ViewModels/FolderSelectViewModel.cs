@@ -288,11 +288,13 @@ namespace ObroLio.Resources.UserControls.Dialog.Files.ViewModels
             {
                 IsLoading = true
             };
+            var loading = Loading;
 
 
 
             FbInterface.File_listAsync(FileInfo.fid_original, FileInfo.fid_share, FileInfo.uid_original, ++Loading.IndexPage, 20, "update_desc", 1).ContinueWith(t =>
             {
+                if (!ReferenceEquals(loading, Loading)) return;
                 var lst = IFHandle.Analyze<List<FileInfoModel>>(t.Result, out var codeMsg, "file_list");
 
                 // Unlike scroll loading, an empty first page still replaces Files, clearing any
