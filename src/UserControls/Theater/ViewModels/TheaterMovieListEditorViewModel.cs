@@ -304,8 +304,8 @@ namespace ObroLio.Resources.UserControls.Theater.ViewModels
         internal TheaterMovieListCoverSelection GetCoverSelection() => _cover;
 
         /// <summary>
-        /// Loads only the first page, so at most PageLimit (50) titles of an existing list appear
-        /// in the editor.
+        /// Loads pages of PageLimit (50) titles until a short page, so a save sends back the whole
+        /// list. A page that fails leaves the editor empty, which the save refuses.
         /// </summary>
         private async Task LoadExistingMediasAsync()
         {
@@ -317,24 +317,34 @@ namespace ObroLio.Resources.UserControls.Theater.ViewModels
             IsLoadingMedias = true;
             try
             {
-                var json = await FbInterface.Movie_playlist_detailAsync(
-                    _movieList.id,
-                    1,
-                    PageLimit,
-                    TheaterMovieListDetailSortHelper.GetSort(TheaterMovieListDetailSort.Default),
-                    TheaterMovieListDetailSortHelper.GetSortBy(TheaterMovieListDetailSort.Default));
-
-                // Cleared only after the request returns, so the items on screen stay in place
-                // while it is pending.
-                Items.Clear();
-                if (TheaterMovieListParser.TryParseDetailResponse(json, out _, out _, out var medias))
+                var medias = new List<TheaterDisplayItemModel>();
+                for (var page = 1; ; page++)
                 {
-                    foreach (var media in medias)
+                    var json = await FbInterface.Movie_playlist_detailAsync(
+                        _movieList.id,
+                        page,
+                        PageLimit,
+                        TheaterMovieListDetailSortHelper.GetSort(TheaterMovieListDetailSort.Default),
+                        TheaterMovieListDetailSortHelper.GetSortBy(TheaterMovieListDetailSort.Default));
+                    if (!TheaterMovieListParser.TryParseDetailResponse(json, out _, out _, out var pageMedias))
                     {
-                        PreparePosterItem(media);
-                        media.IsSelected = false;
-                        Items.Add(media);
+                        medias.Clear();
+                        break;
                     }
+
+                    medias.AddRange(pageMedias);
+                    if (pageMedias.Count < PageLimit)
+                        break;
+                }
+
+                // Cleared only after the requests return, so the items on screen stay in place
+                // while they are pending.
+                Items.Clear();
+                foreach (var media in medias)
+                {
+                    PreparePosterItem(media);
+                    media.IsSelected = false;
+                    Items.Add(media);
                 }
             }
             catch
