@@ -28,6 +28,7 @@ internal sealed class TheaterTvDetailViewModel : TheaterDetailViewModelBase
     private int _progressEpisodeYear;
     private bool _isYearSeason;
     private int _episodePage = 1;
+    private int _episodeLoadVersion;
 
     public ObservableCollection<TheaterSeasonTabItem> Seasons { get; } = new();
 
@@ -464,6 +465,7 @@ internal sealed class TheaterTvDetailViewModel : TheaterDetailViewModelBase
     {
         if (Media == null || string.IsNullOrWhiteSpace(Media.imdb_id))
             return;
+        var version = ++_episodeLoadVersion;
 
         if (reset)
         {
@@ -479,6 +481,9 @@ internal sealed class TheaterTvDetailViewModel : TheaterDetailViewModelBase
         {
             var language = GetDetailLanguage();
             var json = await FbInterface.Imdb_episode_listAsync(0, Media.imdb_id, _currentSeason, _episodePage, 0, 0, language, EpisodePageLimit);
+            // A load started later, such as another season, supersedes this one.
+            if (version != _episodeLoadVersion)
+                return;
             if (!TheaterMediaDetailParser.TryParseEpisodeList(json, out var msg, out var items))
             {
                 // A parse failure on a later page only ends paging; a message is shown only when
@@ -525,12 +530,15 @@ internal sealed class TheaterTvDetailViewModel : TheaterDetailViewModelBase
         finally
         {
             // Runs on every exit path, including the early return after a failed parse, so the
-            // loading indicators are always cleared.
-            _isRefreshingEpisodes = false;
-            IsLoadingEpisodes = false;
-            RaisePropertyChanged(nameof(ShowEpisodesLoading));
-            RaisePropertyChanged(nameof(IsLoadingMoreEpisodes));
-            NotifyAllPropertiesChanged();
+            // loading indicators are always cleared, by the latest load only.
+            if (version == _episodeLoadVersion)
+            {
+                _isRefreshingEpisodes = false;
+                IsLoadingEpisodes = false;
+                RaisePropertyChanged(nameof(ShowEpisodesLoading));
+                RaisePropertyChanged(nameof(IsLoadingMoreEpisodes));
+                NotifyAllPropertiesChanged();
+            }
         }
     }
 
