@@ -97,31 +97,34 @@ namespace ObroLio.Resources.UserControls.VlcPlayer.ViewModels
                         {
                             language = encode.language,
                         }));
-                        SubtitleProperty.Item = SubtitleItem;
+                        // The item is kept, so a subtitle selected during the request below does
+                        // not receive this one's srt_name and cached path.
+                        var item = SubtitleItem;
+                        SubtitleProperty.Item = item;
                         SubtitleProperty.ContentText = encode.ContentText;
                         SubtitleProperty.Content = encode.Content;
-                        if (SubtitleItem is not null && !string.IsNullOrWhiteSpace(encode.ContentText))
+                        if (item is not null && !string.IsNullOrWhiteSpace(encode.ContentText))
                         {
                             // A missing srt_name means no earlier conversion stored one, so the
                             // server is asked again just to get a file name for the local copy.
-                            if (string.IsNullOrWhiteSpace(SubtitleItem.srt_name))
+                            if (string.IsNullOrWhiteSpace(item.srt_name))
                             {
                                 // OpenSubtitle items are converted from the locally cached
                                 // download; other types pass their url as is.
-                                var sourceDownloadFilePath = SubtitleItem.Type == SubtitleType.OpenSubtitle ? FileHelper.CacheSubtitlePathFind(SubtitleItem.url) : SubtitleItem.url;
+                                var sourceDownloadFilePath = item.Type == SubtitleType.OpenSubtitle ? FileHelper.CacheSubtitlePathFind(item.url) : item.url;
                                 var json = await FbInterface.Subtitle_convert_encodingAsync(encode.language, "zip_file", sourceDownloadFilePath);
                                 var convert = IFHandle.Analyze<SubtitleConvertModel>(json, out _);
                                 if (convert is not null && !string.IsNullOrWhiteSpace(convert.srt_name))
                                 {
-                                    SubtitleItem.srt_name = convert.srt_name;
+                                    item.srt_name = convert.srt_name;
                                 }
                             }
-                            if (!string.IsNullOrWhiteSpace(SubtitleItem.srt_name))
+                            if (!string.IsNullOrWhiteSpace(item.srt_name))
                             {
                                 // The local copy is written from the selected encoding's text
                                 // rather than the server response, so it matches what the user
                                 // previewed.
-                                SubtitleItem.upload_file_path = FileHelper.WriteSubtitleTmpCache(SubtitleItem.srt_name, encode.ContentText);
+                                item.upload_file_path = FileHelper.WriteSubtitleTmpCache(item.srt_name, encode.ContentText);
                             }
                         }
                         // The subtitle list receives the same item instance that was just updated
