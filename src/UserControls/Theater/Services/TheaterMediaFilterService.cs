@@ -95,10 +95,10 @@ namespace ObroLio.Resources.UserControls.Theater.Services
                 return false;
             }
 
-            // data may arrive as a JToken or as a plain object, so it is normalized first. A
-            // missing country_list yields no items and the method returns false, with an empty
-            // message.
-            List<ObroLio.Resources.UserControls.Theater.Models.TheaterFilterCountryModel>? parsedCountries = NormalizeDataToken(parsed.data)?["country_list"]
+            // data may arrive as a JToken or as a plain object, so it is normalized first. Data
+            // that is not an object, or a missing country_list, yields no items and the method
+            // returns false, with an empty message.
+            List<ObroLio.Resources.UserControls.Theater.Models.TheaterFilterCountryModel>? parsedCountries = (NormalizeDataToken(parsed.data) as JObject)?["country_list"]
                 ?.ToObject<List<ObroLio.Resources.UserControls.Theater.Models.TheaterFilterCountryModel>>();
             if (parsedCountries is not null)
             {
@@ -131,9 +131,9 @@ namespace ObroLio.Resources.UserControls.Theater.Services
                 return false;
             }
 
-            // If cat_list is missing, the method returns false with an empty message. Blank names
-            // are filtered out below.
-            List<string>? parsedCategories = NormalizeDataToken(parsed.data)?["cat_list"]?.ToObject<List<string>>();
+            // If data is not an object or cat_list is missing, the method returns false with an
+            // empty message. Blank names are filtered out below.
+            List<string>? parsedCategories = (NormalizeDataToken(parsed.data) as JObject)?["cat_list"]?.ToObject<List<string>>();
             if (parsedCategories is not null)
             {
                 categories.AddRange(parsedCategories.Where(item => !string.IsNullOrWhiteSpace(item)));
