@@ -75,6 +75,8 @@ public class SettingsSyncTests : IDisposable
         Assert.Equal(KeepLocalDestinationValidation.Valid, SyncConflictDisplayRules.ValidateKeepLocalDestination(root, source, outside));
         Assert.True(SyncConflictDisplayRules.TryBuildKeepLocalDestinationPath(source, outside, out var destination));
         Assert.Equal(Path.Combine(outside, "Photos"), destination);
+        // A drive root keeps its separator, so it is a valid parent on the sync root's volume.
+        Assert.Equal(KeepLocalDestinationValidation.Valid, SyncConflictDisplayRules.ValidateKeepLocalDestination(root, source, Path.GetPathRoot(source)!));
 
         Assert.Equal(KeepLocalDestinationValidation.InvalidPath, SyncConflictDisplayRules.ValidateKeepLocalDestination(" ", source, outside));
         Assert.Equal(KeepLocalDestinationValidation.SourceOutsideSyncRoot, SyncConflictDisplayRules.ValidateKeepLocalDestination(root, root, outside));

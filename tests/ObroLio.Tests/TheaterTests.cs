@@ -100,6 +100,11 @@ public class TheaterTests
         Assert.True(TheaterMediaDetailParser.TryParseActorDetail(Ok("""{"actor":{"id":3,"name":"B","job":"Director","movie_list":[{"imdb_id":"tt1","type":1},{"imdb_id":""}]}}"""), out _, out var actor));
         Assert.Equal((3, "Director", 1), (actor!.actor_id, actor.role, actor.movie_list.Count));
         Assert.False(TheaterMediaDetailParser.TryParseActorDetail(Ok("""{"actor":[]}"""), out _, out _));
+        // A success reply whose data is not an object fails instead of throwing.
+        Assert.False(TheaterMediaDetailParser.TryParseActorList(Ok("[]"), out _, out _));
+        Assert.False(TheaterMediaDetailParser.TryParseActorDetail(Ok("[]"), out _, out _));
+        Assert.False(TheaterMediaDetailParser.TryParseEpisodeList(Ok("[]"), out _, out _));
+        Assert.False(TheaterMediaFilterService.TryParseCountries(Ok("[]"), out _, out _));
         Assert.False(TheaterMediaDetailParser.TryParseActorList("""{"code":-2,"msg":"expired"}""", out var code, out _));
         Assert.Equal("expired", code.msg);
     }

@@ -289,6 +289,18 @@ public class TransferTests
     }
 
     [Fact]
+    public async Task ShareInvite_PickedSuggestionReplacesOnlyTheTypedEntry()
+    {
+        var invite = new ObroLio.Resources.UserControls.Dialog.Share.ViewModels.ShareInviteViewModel(new Prism.Events.EventAggregator(), null!)
+            { EmailAddress = "bob@x.com,bo" };
+        invite.EmailAddressSearchWriteCommand.Execute(new UserInfoModel { email = "bob2@x.com" });
+        // The command waits 500 ms before it writes, and clears the suggestions last.
+        for (var i = 0; i < 100 && invite.UserSearch is null; i++)
+            await Task.Delay(50);
+        Assert.Equal("bob@x.com,bob2@x.com,", invite.EmailAddress);
+    }
+
+    [Fact]
     public void OfflineSubtitles_LanguageIsTheNameAfterTheVideos()
     {
         Assert.Equal("en", DownloadSubtitleHelper.GetOfflineSubtitleLang("Movie.mp4", "Movie.en.srt"));
