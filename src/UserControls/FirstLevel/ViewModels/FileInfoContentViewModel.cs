@@ -1196,6 +1196,7 @@ namespace ObroLio.Resources.UserControls.FirstLevel.ViewModels
 					// upHandled makes the resulting duplicate events be ignored once.
 					if (downHandled)
 					{
+						downHandled = false;
 						if (e.Source is FrameworkElement element && element.DataContext is FileInfoModel)
 						{
 							upHandled = true;
@@ -1339,7 +1340,7 @@ namespace ObroLio.Resources.UserControls.FirstLevel.ViewModels
 							return;
                         }
 					}
-					var dropFiles = ((Array)e.Data.GetData(DataFormats.FileDrop)).Cast<string>().Select(ob => ob).ToList();
+					var dropFiles = (e.Data.GetData(DataFormats.FileDrop) as string[])?.ToList();
 					if (dropFiles != null)
 					{
 						FileUploadCommand.Execute(dropFiles);
