@@ -120,14 +120,8 @@ namespace ObroLio.Resources.UserControls.Theater.ViewModels
                     if (!TheaterMovieListParser.TryParseDetailResponse(raw, out _, out _, out var mediaList))
                         return;
 
-                    var count = 0;
-                    foreach (var media in mediaList)
-                    {
-                        loaded.Add(media);
-                        count++;
-                    }
-
-                    if (count < 50)
+                    loaded.AddRange(mediaList);
+                    if (mediaList.Count < 50)
                         break;
                     page++;
                 }
