@@ -39,8 +39,8 @@ namespace ObroLio.Resources.UserControls.Dialog.ViewModels
                             Task<string> tk = FbInterface.Share_activity_listAsync(Activity, ++this.Loading.IndexPage, this.Loading.Pagelimit);
                             tk.ContinueWith(t =>
                             {
-                                // Reading t.Result inside the continuation rethrows a fault of the
-                                // request task, which then leaves IsLoadingMore set to true.
+                                // A failed request comes back as a string, so t.Result does not
+                                // throw here.
                                 List<ActivityShareModel> activityShareModelLst = IFHandle.Analyze<List<ActivityShareModel>>(t.Result, out CodeMsgModel model, "list");
                                 if (activityShareModelLst?.Count > 0)
                                 {

@@ -143,8 +143,8 @@ internal class FilesPreviewViewModel : BindableBase, INavigationAware
                                        Loading.IsLastPage = true;
                                    }
                                    // Reset after either outcome so the next scroll can load again;
-                                   // t.Result throws here if the request failed, which leaves this
-                                   // flag set.
+                                   // a failed request comes back as a string, so t.Result does not
+                                   // throw.
                                    Loading.IsLoadingMore = false;
 
                                });

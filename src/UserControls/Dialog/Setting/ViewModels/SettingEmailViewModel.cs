@@ -44,8 +44,8 @@ namespace ObroLio.Resources.UserControls.Dialog.Setting.ViewModels
                             if (args.Result == ButtonResult.Yes)
                             {
                                 IFHandle.Analyze<CodeMsgModel>(args.Parameters.GetValue<string>("request"), out var msgModel, "");
-                                // msgModel is dereferenced before the null-conditional check
-                                // below, so a response that cannot be parsed throws here.
+                                // Analyze always sets msgModel: a response that cannot be parsed
+                                // gives code -1.
                                 if (msgModel.code == 1)
                                 {
                                     // Changes App.GlobalVariable.UserInfo directly, because
