@@ -281,13 +281,13 @@ namespace ObroLio.Resources.UserControls.Dialog.ViewModels
                         // dialog.
                         if (FileInfo is not null)
                         {
-                            tasks = Images.Cast<string>()
+                            tasks = Images
                                 .Select(path => FbInterface.File_comment_uploadAsync(FileInfo.fid_original, FileInfo.uid_original, new System.IO.FileInfo(path)))
                                 .ToArray();
                         }
                         else if (ArticleDetail is not null)
                         {
-                            tasks = Images.Cast<string>()
+                            tasks = Images
                                 .Select(path => FbInterface.Channel_article_comment_uploadAsync(ArticleDetail.id, new System.IO.FileInfo(path)))
                                 .ToArray();
                         }

@@ -239,7 +239,7 @@ namespace ObroLio.Resources.UserControls.Dialog.ViewModels
                 if (parameters.GetValue<object>("Paths") is List<string> list)
                 {
                     //加载图片集
-                    Paths = list.Cast<string>().Select(strPath => new FileInfoUriModel() { Path = strPath }).ToList();
+                    Paths = list.Select(strPath => new FileInfoUriModel() { Path = strPath }).ToList();
 
                     //找到Path为重叠的图片进行标记改变
                     var index = Paths.FirstOrDefault(x => x.Path == path);

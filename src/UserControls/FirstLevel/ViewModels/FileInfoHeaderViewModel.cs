@@ -106,7 +106,7 @@ namespace ObroLio.Resources.UserControls.FirstLevel.ViewModels
 							var lstStr = IFHandle.Analyze<string[]>(t.Result, out _, "list");
 							if (lstStr != null)
 							{
-								HistoryLst = new ObservableCollection<SearchHistoryModel>(lstStr.Cast<string>().Select(item => new SearchHistoryModel { word = item }).ToList());
+								HistoryLst = new ObservableCollection<SearchHistoryModel>(lstStr.Select(item => new SearchHistoryModel { word = item }).ToList());
 							}
 							else
 							{
@@ -213,7 +213,7 @@ namespace ObroLio.Resources.UserControls.FirstLevel.ViewModels
 									var lstStr = IFHandle.Analyze<string[]>(t.Result, out _, "list");
 									if (lstStr != null)
 									{
-										HistoryLst = new ObservableCollection<SearchHistoryModel>(lstStr.Cast<string>().Select(item => new SearchHistoryModel { word = item }).ToList());
+										HistoryLst = new ObservableCollection<SearchHistoryModel>(lstStr.Select(item => new SearchHistoryModel { word = item }).ToList());
 									}
 									else
 									{

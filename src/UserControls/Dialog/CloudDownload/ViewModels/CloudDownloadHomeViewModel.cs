@@ -210,7 +210,7 @@ namespace ObroLio.Resources.UserControls.Dialog.CloudDownload.ViewModels
                 {
                     // A drop that carries no FileDrop data gives an empty list here and is
                     // ignored by the count check.
-                    List<string> files = (e.Data.GetData(DataFormats.FileDrop) as string[] ?? new string[0]).Cast<string>().Select(ob => { return ob; }).ToList();
+                    List<string> files = (e.Data.GetData(DataFormats.FileDrop) as string[] ?? new string[0]).ToList();
                     // Multi-file drops are ignored, as is any file that is missing or whose
                     // extension is not exactly ".torrent". The comparison is case-sensitive, so
                     // ".TORRENT" is rejected.
