@@ -24,10 +24,10 @@ namespace ObroLio.Resources.Models {
         public string TitleText => !string.IsNullOrWhiteSpace(Title) ? $"{Episode}. {Title}" : $"E{Episode}";
 
         /// <summary>
-        /// Season always comes from the caller, because the episode item itself supplies no season
-        /// here.
+        /// The episode item's own season comes first; the season or year it was requested under
+        /// stands in only when the item gives none.
         /// </summary>
-        public int Season => FallbackSeason;
+        public int Season => Source.season > 0 ? Source.season : FallbackSeason;
 
         public string RatingText => TheaterMediaTextHelper.FormatRating(Source.rating);
 

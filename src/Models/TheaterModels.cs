@@ -316,12 +316,10 @@ internal static class TheaterDisplayItemBuilder
         item.ShowCenterPlayIcon = false;
         item.ShowProgressBar = false;
         item.Progress = 0;
-        // The overlay flag is computed from the DurationText present before this call, while the
-        // text is rebuilt two lines later; a first call on a fresh item hides the duration even
-        // when one gets built.
+        // The text is rebuilt before the overlay flag reads it, so a fresh item shows its duration.
+        item.DurationText = TheaterMediaTextHelper.BuildDurationText(item.Media, TheaterCardLayout.CoverOnly);
         item.ShowDurationOverlay = isMovie && mediaHasRuntime(item.Media) && !string.IsNullOrWhiteSpace(item.DurationText);
         item.RatingText = TheaterMediaTextHelper.FormatRating(item.Media?.rating);
-        item.DurationText = TheaterMediaTextHelper.BuildDurationText(item.Media, TheaterCardLayout.CoverOnly);
         return item;
     }
 
@@ -357,7 +355,8 @@ internal static class TheaterDisplayItemBuilder
         item.ShowRatingOnRight = false;
         item.ShowDetailButton = false;
         item.ShowCenterPlayIcon = false;
-        // Like the detail layout, this flag reads DurationText before line 321 replaces it.
+        // Like the detail layout, this flag reads the DurationText rebuilt just before it.
+        item.DurationText = TheaterMediaTextHelper.BuildDurationText(item.Media, TheaterCardLayout.CoverOnly);
         item.ShowDurationOverlay =
             (item.Media?.IsMovie ?? false) &&
             mediaHasRuntime(item.Media) &&
@@ -365,7 +364,6 @@ internal static class TheaterDisplayItemBuilder
         item.ShowProgressBar = false;
         item.Progress = 0;
         item.RatingText = TheaterMediaTextHelper.FormatRating(item.Media?.rating);
-        item.DurationText = TheaterMediaTextHelper.BuildDurationText(item.Media, TheaterCardLayout.CoverOnly);
         return item;
     }
 
@@ -394,11 +392,11 @@ internal static class TheaterDisplayItemBuilder
             item.ShowRatingOnRight = true;
             item.ShowDetailButton = true;
             item.ShowCenterPlayIcon = true;
+            item.DurationText = TheaterMediaTextHelper.BuildDurationText(item.Media, TheaterCardLayout.RecentPlay);
             item.ShowDurationOverlay = !string.IsNullOrWhiteSpace(item.DurationText);
             // Progress is kept here, unlike the grid layouts, which reset it to 0.
             item.ShowProgressBar = item.Progress > 0;
             item.RatingText = TheaterMediaTextHelper.FormatRating(item.Media?.rating);
-            item.DurationText = TheaterMediaTextHelper.BuildDurationText(item.Media, TheaterCardLayout.RecentPlay);
             return item;
         }
 

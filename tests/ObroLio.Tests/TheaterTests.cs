@@ -63,11 +63,12 @@ public class TheaterTests
         Assert.True(TheaterSectionParser.TryParseSectionMediaListResponse(Ok("""[{"name":"Drama"}]"""), TheaterSectionType.Genre, false, out _, out var genres));
         Assert.Equal((TheaterDisplayItemKind.Genre, TheaterCardLayout.Genre), (genres[0].Kind, genres[0].CardLayout));
 
-        // An offline card keeps the row it sits in but is always drawn as a cover.
+        // An offline card keeps the row it sits in but is always drawn as a cover, with the
+        // duration built on the spot.
         var offline = TheaterDisplayItemBuilder.ApplySectionLayout(
-            new TheaterDisplayItemModel { IsOfflineSectionItem = true, Media = new TheaterMediaModel { type = 1 } },
+            new TheaterDisplayItemModel { IsOfflineSectionItem = true, Media = new TheaterMediaModel { type = 1, runtime = 90 } },
             new TheaterSectionModel { type = "recent" });
-        Assert.Equal((TheaterCardLayout.CoverOnly, 138d, TheaterSectionType.Recent), (offline.CardLayout, offline.ItemWidth, offline.SourceSectionType));
+        Assert.Equal((TheaterCardLayout.CoverOnly, 138d, TheaterSectionType.Recent, true), (offline.CardLayout, offline.ItemWidth, offline.SourceSectionType, offline.ShowDurationOverlay));
     }
 
     [Fact]
@@ -152,6 +153,10 @@ public class TheaterTests
         Assert.Equal([1, 2, 3], TheaterSeasonSelectionStore.NormalizeSeasonList([3, 0, 1, -1, 3, 2]));
         Assert.Equal([1999, 2020, -1], TheaterSeasonSelectionStore.NormalizeYearList([-1, 2020, 5, 1999, 2020]));
         Assert.Empty(TheaterSeasonSelectionStore.NormalizeSeasonList(null!));
+        // An episode listed under a year chip keeps its own season; the year stands in only
+        // without one.
+        Assert.Equal((2, 2019), (new TheaterEpisodeDisplayModel(new Episode_listItem { season = 2 }, 2019).Season,
+            new TheaterEpisodeDisplayModel(new Episode_listItem(), 2019).Season));
     }
 
     [Fact]
