@@ -734,9 +734,9 @@ namespace ObroLio.Resources.UserControls.Theater.ViewModels
                 FileInfoModel top = _folderState.FolderStack.Peek();
                 if (top.fid_original == breadcrumb.FolderId)
                 {
-                    // The subscription context is recomputed from the folder now on top of the
-                    // stack.
-                    _folderState.SubscribeFile = top.fid_org > 0 ? top : null;
+                    // A subscribed folder on top becomes the context; for an ordinary one the
+                    // context set further up the path stays.
+                    _folderState.SubscribeFile = top.fid_org > 0 ? top : _folderState.SubscribeFile;
                     _folderState.CurrentFolderId = top.fid_original;
                     RebuildFolderBreadcrumbs();
                     _folderState.IsLoaded = false;
@@ -1099,10 +1099,10 @@ namespace ObroLio.Resources.UserControls.Theater.ViewModels
             }
             finally
             {
-                // Only the newest home load may clear the loading or refreshing flags. A
-                // superseded load leaves them to the load that replaced it, so the spinner stays
-                // up until the latest response is handled.
-                if (sequence == _homeLoadSequence)
+                // The newest home load clears the loading or refreshing flags. A superseded
+                // initial load or refresh clears its own flag too: while one is up, only a silent
+                // reload can replace it, and that reload never clears a flag.
+                if (sequence == _homeLoadSequence || loadMode != TheaterTabLoadMode.Silent)
                 {
                     EndTabLoad(state, tabIndex, notifyUi, loadMode);
                 }
