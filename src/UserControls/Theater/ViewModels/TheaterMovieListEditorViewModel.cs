@@ -305,7 +305,7 @@ namespace ObroLio.Resources.UserControls.Theater.ViewModels
 
         /// <summary>
         /// Loads pages of PageLimit (50) titles until a short page, so a save sends back the whole
-        /// list. A page that fails leaves the editor empty, which the save refuses.
+        /// list. A page that fails leaves the editor empty and says so.
         /// </summary>
         private async Task LoadExistingMediasAsync()
         {
@@ -326,9 +326,10 @@ namespace ObroLio.Resources.UserControls.Theater.ViewModels
                         PageLimit,
                         TheaterMovieListDetailSortHelper.GetSort(TheaterMovieListDetailSort.Default),
                         TheaterMovieListDetailSortHelper.GetSortBy(TheaterMovieListDetailSort.Default));
-                    if (!TheaterMovieListParser.TryParseDetailResponse(json, out _, out _, out var pageMedias))
+                    if (!TheaterMovieListParser.TryParseDetailResponse(json, out var code, out _, out var pageMedias))
                     {
                         medias.Clear();
+                        ShowMessage(string.IsNullOrWhiteSpace(code.msg) ? Lang.TheaterLoadFailed : code.msg);
                         break;
                     }
 
@@ -354,7 +355,10 @@ namespace ObroLio.Resources.UserControls.Theater.ViewModels
             {
                 IsLoadingMedias = false;
                 RaiseMediaPropertiesChanged();
-                SaveDraft();
+                // A session that ended while the load ran keeps no draft, so the next opening
+                // reads its own list.
+                if (_sessionActive)
+                    SaveDraft();
             }
         }
 
