@@ -505,6 +505,10 @@ internal class CommentViewModel : BindableBase, IDialogAware
         // Without an argument, the focused comment is reloaded.
         if (comment == null) comment = Comment;
 
+        // Both trackers are replaced before the page numbers are taken, so this load asks for
+        // the first page and paging state from the previously shown comment does not carry over.
+        LoadingParent = new LoadingMoreModel();
+        LoadingSon = new LoadingMoreModel();
         Task<string> task = null;
         Task<string> sonTask = null;
         if (FileInfo != null)
@@ -526,11 +530,6 @@ internal class CommentViewModel : BindableBase, IDialogAware
                 ++LoadingSon.IndexPage);
         }
 
-        // The page numbers for the requests above were taken from the current trackers. Both
-        // trackers are then replaced, so paging state from the previously shown comment does not
-        // carry over to this one.
-        LoadingParent = new LoadingMoreModel();
-        LoadingSon = new LoadingMoreModel();
         // Both requests run in one loading dialog. The "requests" result keeps the task order: [0]
         // is the parents, [1] is the replies.
         _dialog.ShowDialog(PrismManager.LoadingView, new DialogParameters { { "task", new[] { task, sonTask } } },

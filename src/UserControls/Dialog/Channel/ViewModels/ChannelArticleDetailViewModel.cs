@@ -214,9 +214,9 @@ namespace ObroLio.Resources.UserControls.Dialog.Channel.ViewModels {
                 if (Loading.CanUpdateData && UIHelper.IsScrollToBottom(p)) {
                     Loading.IsLoadingMore = true;
                     // The index is raised before the request and lowered again on failure, so a
-                    // failed page can be retried. This path always uses the newest-first order,
-                    // even after IsAsc was set.
-                    FbInterface.Channel_article_comment_listAsync(ArticleDetail.id, ++Loading.IndexPage, "update_time_desc", 20).ContinueWith(t => {
+                    // failed page can be retried. The order is the one the first page was loaded
+                    // in.
+                    FbInterface.Channel_article_comment_listAsync(ArticleDetail.id, ++Loading.IndexPage, IsAsc?"dateline_asc": "update_time_desc", 20).ContinueWith(t => {
                         var data = IFHandle.Analyze<List<CommentModel>>(t.Result, out var code,"list");
                         if (data != null) {
                             if (data.Count > 0) {

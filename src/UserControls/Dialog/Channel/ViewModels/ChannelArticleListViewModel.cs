@@ -249,6 +249,9 @@ namespace ObroLio.Resources.UserControls.Dialog.Channel.ViewModels
                             if (channelArticleLstModel != null)
                             {
                                 ChannelArticleLst.article_list = channelArticleLstModel.article_list;
+                                // Search results come as one page, so scrolling appends no list
+                                // pages to them.
+                                Loading.IsLastPage = true;
                             }
                         });
                     }
@@ -261,6 +264,9 @@ namespace ObroLio.Resources.UserControls.Dialog.Channel.ViewModels
                             if (channelArticleLstModel != null)
                             {
                                 ChannelArticleLst.article_list = channelArticleLstModel.article_list;
+                                // The list starts again at page 1, so scrolling goes on from there.
+                                Loading.IndexPage = 1;
+                                Loading.IsLastPage = channelArticleLstModel.article_list.Count < 20;
                             }
                         });
                     }
@@ -382,6 +388,9 @@ namespace ObroLio.Resources.UserControls.Dialog.Channel.ViewModels
                             if (channelArticleLstModel != null)
                             {
                                 ChannelArticleLst.article_list = channelArticleLstModel.article_list;
+                                // The list starts again at page 1, so scrolling goes on from there.
+                                Loading.IndexPage = 1;
+                                Loading.IsLastPage = channelArticleLstModel.article_list.Count < 20;
                             }
                         });
                     }
