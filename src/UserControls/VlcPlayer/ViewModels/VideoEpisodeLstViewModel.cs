@@ -682,15 +682,16 @@ namespace ObroLio.Resources.UserControls.VlcPlayer.ViewModels
 
                 if (generation == _loadGeneration && SelectedSeason == season)
                 {
+                    // The cache is written on the UI thread, where every reader of it runs.
                     if (all.Count == 0)
                     {
-                        _episodesBySeason.Remove(season);
+                        await RunOnUi(() => _episodesBySeason.Remove(season)).ConfigureAwait(false);
                     }
                     else
                     {
-                        _episodesBySeason[season] = all;
                         await RunOnUi(() =>
                         {
+                            _episodesBySeason[season] = all;
                             if (generation != _loadGeneration || SelectedSeason != season)
                                 return;
                             EpisodeLst = WrapEpisodes(all, season);

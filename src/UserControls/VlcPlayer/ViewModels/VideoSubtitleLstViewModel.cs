@@ -242,6 +242,14 @@ internal class VideoSubtitleLstViewModel : BindableBase
         _eventAggregator = eventAggregator;
         _dialog = dialog;
 
+        // The newest constructed instance always replaces the active one, even one created
+        // directly rather than through GetOrCreate. It does so before Unsubscribe goes out, so
+        // the older instance sees that it is no longer active and detaches.
+        lock (ActiveLock)
+        {
+            _activeInstance = this;
+        }
+
         //清除订阅
         _eventAggregator.GetEvent<MessageSentEvent>().Publish(
             new KeyDictionary(PrismManager.VideoSubtitleLstViewModel,
@@ -251,13 +259,6 @@ internal class VideoSubtitleLstViewModel : BindableBase
         _eventAggregator.GetEvent<MessageSentEvent>().Subscribe(OnMessageReceived, ThreadOption.PublisherThread,
             false,
             msg => msg.Key.Equals(PrismManager.VideoSubtitleLstViewModel));
-
-        // The newest constructed instance always replaces the active one, even one created
-        // directly rather than through GetOrCreate.
-        lock (ActiveLock)
-        {
-            _activeInstance = this;
-        }
 
         ////////////////////////////////////////////////////////////////////////////////
         // 命令初始化
