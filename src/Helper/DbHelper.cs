@@ -44,6 +44,8 @@ public static class DataBaseHelper
         var path = Path.Combine(Path.Combine(App.GlobalVariable.RoamingPath, "Data"), dbName);
         connection?.Close();
         connection = null;
+        // Closed connections stay open in the pool, holding the file, until the pool is cleared.
+        SqliteConnection.ClearAllPools();
         GC.Collect();
         GC.WaitForPendingFinalizers();
         File.Delete(path);
@@ -53,6 +55,8 @@ public static class DataBaseHelper
     {
         connection?.Close();
         connection = null;
+        // Closed connections stay open in the pool, holding the file, until the pool is cleared.
+        SqliteConnection.ClearAllPools();
         GC.Collect();
         GC.WaitForPendingFinalizers();
     }

@@ -72,6 +72,13 @@ namespace ObroLio.Resources.Helper
                     value = "11001";
                 }
                 system!.Close();
+
+                // The Enable value that PartEnable saved decides; until one is saved, the
+                // emulation value above stands.
+                RegistryKey? part = Registry.CurrentUser.OpenSubKey("SOFTWARE\\APP\\Series\\Part");
+                if (part?.GetValue("Enable") is object saved)
+                    value = saved.ToString()!;
+                part?.Close();
             }
             catch (Exception ex)
             {

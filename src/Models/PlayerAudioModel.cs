@@ -793,7 +793,7 @@ namespace ObroLio.Resources.Models
                             foreach (var item in JsonStr)
                             {
                                 // Only the first lyrics key is tried. An empty or unparsable value
-                                // ends the search without falling back to the lyric service.
+                                // ends the search and falls back to the lyric service below.
                                 if (item.Key.Contains("lyrics") && item.Value?.Type == JTokenType.String)
                                 {
                                     string ggg = item.Value.ToString();
@@ -809,7 +809,7 @@ namespace ObroLio.Resources.Models
                                 }
                             }
                         }
-                        else
+                        // Without a lyrics tag that gives lines, the lyric service is queried.
                         {
                             FbInterface.Get_lyric_by_music_fileAsync(FileInfo.fid, FileInfo.fid_share, FileInfo.uid_original)
                                 .ContinueWith(async n =>
